@@ -1,0 +1,3 @@
+namespace MitaZo.TordeTra.Services;
+
+public record ServiceModuleMessageEventArgs(string Command, string[] Parameters);

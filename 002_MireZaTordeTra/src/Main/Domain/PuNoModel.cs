@@ -1,0 +1,43 @@
+using System.Text.Json.Serialization;
+
+namespace MireZa.TordeTra.Main.Domain;
+
+/// <summary>
+/// JSON model for a received push message; the property names must match the wire keys given in the
+/// attributes.
+/// </summary>
+internal class PuNoPayload
+{
+    [JsonPropertyName("data")]
+    public DataPayload Data { get; set; }
+
+    [JsonPropertyName("notification")]
+    public ŃotificationPayload Notification { get; set; }
+}
+
+internal class DataPayload
+{
+    [JsonPropertyName("action")]
+    public string Action { get; set; }
+
+    [JsonPropertyName("gateway_id")]
+    public string GatewayId { get; set; }
+
+    [JsonPropertyName("device_id")]
+    public string DeviceId { get; set; }
+
+    [JsonPropertyName("user_id")]
+    public string UserId { get; set; }
+}
+
+/// <summary>
+/// The type name uses a non-ASCII first letter; references must use it exactly as written.
+/// </summary>
+internal class ŃotificationPayload
+{
+    [JsonPropertyName("title")]
+    public string Title { get; set; }
+
+    [JsonPropertyName("body")]
+    public string Body { get; set; }
+}
