@@ -22,7 +22,15 @@ public class DeviceIdentifierGetter
 
     public string? GetUUID()
     {
-        DetermineUUID();
+        try
+        {
+            DetermineUUID();
+        }
+        catch (Exception exception)
+        {
+            // No firmware table API here (kernel32 is Windows only).
+            _logger.Info(exception);
+        }
         return _UUID;
     }
 

@@ -1,4 +1,5 @@
 using Microsoft.Win32;
+using TordeTra.Shared.Models;
 
 namespace TordeTra.Shared;
 
@@ -8,6 +9,33 @@ public class OsVersionGetter
     public OsVersionGetter(Logger logger)
     {
         _logger = logger;
+    }
+
+    /// <summary>
+    /// Reads edition, installation type and build from HKLM; the ESU state only when a user SID is
+    /// given. Values that cannot be read stay empty.
+    /// </summary>
+    public VersionWin OsVersion(string? userSid = null)
+    {
+        var version = new VersionWin();
+        try
+        {
+            using RegistryKey? key = RegistryKey.OpenBaseKey(RegistryHive.LocalMachine, RegistryView.Registry64)
+                .OpenSubKey(@"SOFTWARE\Microsoft\Windows NT\CurrentVersion");
+            if (key != null)
+            {
+                version.Edition = GetRegistryValueSafely(key, "EditionID");
+                version.Platform = GetRegistryValueSafely(key, "InstallationType") ?? "";
+                version.BuildNumber = GetRegistryValueSafely(key, "CurrentBuildNumber");
+            }
+            if (userSid != null)
+                version.EsuEnabled = CheckESURegistry(userSid);
+        }
+        catch (Exception exception)
+        {
+            _logger.Info(exception);
+        }
+        return version;
     }
 
     /// <summary>

@@ -55,6 +55,16 @@ public class Sender
 
         try
         {
+            if (!OperatingSystem.IsWindows())
+            {
+                // Pipes are Unix sockets here: they take no ACL, so the socket file's rights are
+                // opened instead.
+                _listenableServer = new NamedPipeServerStream(_serverName, PipeDirection.In, 3, PipeTransmissionMode.Byte, PipeOptions.Asynchronous, 16384, 1024);
+                _cmdClient.ChangeSocketRights();
+                _pipeStorage.SetPipeName(_serverName);
+                return true;
+            }
+
             // Gives authenticated users read and write access, so processes under other accounts
             // can connect.
             PipeSecurity pipeSecurity = new PipeSecurity();
