@@ -168,15 +168,15 @@ namespace MireZa.TordeTra
                 {
                     if (clientID != _serviceModule.GetClientID())
                     {
-                        _clientMessenger.SendRespondToApp(ServiceEvent.Connected.BuildMessage("connected", "false", deviceUUID));
+                        _clientMessenger.SendRespondToApp(ServiceEvent.connectionStatusVerification.BuildMessage("connected", "false", deviceUUID));
                         return;
                     }
                 }
-                _clientMessenger.SendRespondToApp(ServiceEvent.Connected.BuildMessage("connected", "true", deviceUUID));
+                _clientMessenger.SendRespondToApp(ServiceEvent.connectionStatusVerification.BuildMessage("connected", "true", deviceUUID));
                 SetIdentity(clientID, userSid);
                 return;
             }
-            _clientMessenger.SendRespondToApp(ServiceEvent.Connected.BuildMessage("disconnected", "true", deviceUUID));
+            _clientMessenger.SendRespondToApp(ServiceEvent.connectionStatusVerification.BuildMessage("disconnected", "true", deviceUUID));
             SetIdentity(clientID, userSid);    
         }
 
@@ -212,7 +212,7 @@ namespace MireZa.TordeTra
                 {
                     _logger.Info("Different team " + team + "|" + _serviceModule.GetTeamName());
                     _logger.Debug("Different team created this connection.");
-                    _clientMessenger.SendRespondToApp(ServiceEvent.DifferentTeamUsername.BuildMessage("differentTeamUsername", _serviceModule.GetTeamName()));
+                    _clientMessenger.SendRespondToApp(ServiceEvent.checkConnectionCreator.BuildMessage("differentTeamUsername", _serviceModule.GetTeamName()));
                     return;
                 }
 
@@ -220,17 +220,17 @@ namespace MireZa.TordeTra
                 {
                     _logger.Info("Different user " + user + "|" + _serviceModule.GetUserName());
                     _logger.Debug("Different username created this connection.");
-                    _clientMessenger.SendRespondToApp(ServiceEvent.DifferentTeamUsername.BuildMessage("differentTeamUsername", _serviceModule.GetUserName()));
+                    _clientMessenger.SendRespondToApp(ServiceEvent.checkConnectionCreator.BuildMessage("differentTeamUsername", _serviceModule.GetUserName()));
                     return;
                 }
 
-                _clientMessenger.SendRespondToApp(ServiceEvent.DifferentTeamUsername.BuildMessage("correct", _serviceModule.GetTeamName()));
+                _clientMessenger.SendRespondToApp(ServiceEvent.checkConnectionCreator.BuildMessage("correct", _serviceModule.GetTeamName()));
                 _logger.SetUsernameTeamname(user, team);
             }
             else
             {
                 _logger.SetUsernameTeamname(user, team);
-                _clientMessenger.SendRespondToApp(ServiceEvent.DifferentTeamUsername.BuildMessage("correct", "none"));
+                _clientMessenger.SendRespondToApp(ServiceEvent.checkConnectionCreator.BuildMessage("correct", "none"));
                 _serviceModule.SetTeamName(team);
                 _serviceModule.SetUserName(user);
                 await _serviceModule.StartDevicePosture(true);
@@ -265,19 +265,19 @@ namespace MireZa.TordeTra
             try
             {
                 DeviceLoginTokenResult deviceLoginTokenResult = await _serviceModule.GetDeviceLoginToken();
-                _clientMessenger.SendRespondToApp(ServiceEvent.DeviceLoginToken.BuildMessage(deviceLoginTokenResult.DeviceToken.DeviceToken, deviceLoginTokenResult.DeviceUUID));
+                _clientMessenger.SendRespondToApp(ServiceEvent.deviceLoginToken.BuildMessage(deviceLoginTokenResult.DeviceToken.DeviceToken, deviceLoginTokenResult.DeviceUUID));
             }
             catch (DeviceUUIDIsNullException)
             {
                 string deviceUUID = _serviceModule.GetDeviceUUID();
                 _logger.Info("Can not determine DeviceUUID device login token");
-                _clientMessenger.SendRespondToApp(ServiceEvent.DeviceLoginToken.BuildMessage("UnknownException", deviceUUID));
+                _clientMessenger.SendRespondToApp(ServiceEvent.deviceLoginToken.BuildMessage("UnknownException", deviceUUID));
             }
             catch (Exception e)
             {
                 string deviceUUID = _serviceModule.GetDeviceUUID();
                 _logger.Info("Can not determine device login token: " + e.Message);
-                _clientMessenger.SendRespondToApp(ServiceEvent.DeviceLoginToken.BuildMessage("UnknownException", deviceUUID));
+                _clientMessenger.SendRespondToApp(ServiceEvent.deviceLoginToken.BuildMessage("UnknownException", deviceUUID));
             }
         }
 
@@ -318,11 +318,11 @@ namespace MireZa.TordeTra
                 if (isClient)
                 {
                     _clientMessenger.SendRespondToApp($"issuedToken;{result.TokenResponse.AccessToken};{result.TokenResponse.ExpiresIn};{result.TeamName};{result.TokenResponse.UserUUID}");
-                    _updaterMessenger.SendRespondToUpdater(UpdaterCommand.NewToken.BuildMessage(result.TokenResponse.AccessToken, result.TokenResponse.ExpiresIn, result.TeamName, result.TokenResponse.UserUUID));
+                    _updaterMessenger.SendRespondToUpdater(UpdaterCommand.issueToken.BuildMessage(result.TokenResponse.AccessToken, result.TokenResponse.ExpiresIn, result.TeamName, result.TokenResponse.UserUUID));
                     return;
                 }
 
-                _updaterMessenger.SendRespondToUpdater(UpdaterCommand.NewToken.BuildMessage(result.TokenResponse.AccessToken, result.TokenResponse.ExpiresIn, result.TeamName, result.TokenResponse.UserUUID));
+                _updaterMessenger.SendRespondToUpdater(UpdaterCommand.issueToken.BuildMessage(result.TokenResponse.AccessToken, result.TokenResponse.ExpiresIn, result.TeamName, result.TokenResponse.UserUUID));
             }
             catch (NoSuchTokenException)
             {
@@ -334,7 +334,7 @@ namespace MireZa.TordeTra
                     return;
                 }
 
-                _updaterMessenger.SendRespondToUpdater(UpdaterCommand.NewToken.BuildMessage("noSuchToken"));
+                _updaterMessenger.SendRespondToUpdater(UpdaterCommand.issueToken.BuildMessage("noSuchToken"));
             }
             catch (RefreshTokenExpiredException)
             {
@@ -348,7 +348,7 @@ namespace MireZa.TordeTra
                 }
 
                 _logger.Info("Expired");
-                _updaterMessenger.SendRespondToUpdater(UpdaterCommand.NewToken.BuildMessage("noSuchToken"));
+                _updaterMessenger.SendRespondToUpdater(UpdaterCommand.issueToken.BuildMessage("noSuchToken"));
             }
             catch (Exception e)
             {
@@ -360,7 +360,7 @@ namespace MireZa.TordeTra
                     return;
                 }
 
-                _updaterMessenger.SendRespondToUpdater(UpdaterCommand.NewToken.BuildMessage("noSuchToken"));
+                _updaterMessenger.SendRespondToUpdater(UpdaterCommand.issueToken.BuildMessage("noSuchToken"));
             }
         }
 
@@ -435,13 +435,13 @@ namespace MireZa.TordeTra
 
         private async Task RefreshUser()
         {
-            _clientMessenger.SendRespondToApp(ServiceEvent.Refreshed.ToMessageString());
+            _clientMessenger.SendRespondToApp(ServiceEvent.refreshData.ToMessageString());
             bool debug_mode = await _serviceModule.SetDebugMode();
             _updaterMessenger.SendDebugMode(debug_mode);
         }
         private async Task RefreshTeam()
         {
-            _clientMessenger.SendRespondToApp(ServiceEvent.Refreshed.ToMessageString());
+            _clientMessenger.SendRespondToApp(ServiceEvent.refreshData.ToMessageString());
             bool debug_mode = await _serviceModule.SetDebugMode();
             _updaterMessenger.SendDebugMode(debug_mode);
         }
@@ -458,7 +458,7 @@ namespace MireZa.TordeTra
                 return;
             }
 
-            _clientMessenger.SendRespondToApp(ServiceEvent.ExpiredLogOut.ToMessageString());
+            _clientMessenger.SendRespondToApp(ServiceEvent.logout.ToMessageString());
             await LogOutFromClient();
         }
 
@@ -514,8 +514,8 @@ namespace MireZa.TordeTra
                     ConnectionStatus currentStatus = _serviceModule.GetConnectionStatus();
                     if (currentStatus == ConnectionStatus.Connected || currentStatus == ConnectionStatus.Reconnecting)
                     {
-                        _clientMessenger.SendRespondToApp(ServiceEvent.Reconnecting.ToMessageString());
-                        await _serviceModule.ReconnectToOtherGateway(connectionData[0], connectionData[1], watchDog: true);
+                        _clientMessenger.SendRespondToApp(ServiceEvent.forcedReconnecting.ToMessageString());
+                        await _serviceModule.ReconnectToOtherGateway(connectionData[0], connectionData[1], ignoreMfa: true);
                     }
                 }
                 return;
@@ -550,7 +550,7 @@ namespace MireZa.TordeTra
             string[] connectionData = _serviceModule.GetConnectionData();
             if (connectionData[1] != "" && (gatewayUUID == "" || connectionData[1] == gatewayUUID))
             {
-                _clientMessenger.SendRespondToApp(ServiceEvent.ForcedDisconnected.BuildMessage("true", cause));
+                _clientMessenger.SendRespondToApp(ServiceEvent.forcedDisconnect.BuildMessage("true", cause));
                 await _serviceModule.Disconnect();
             }
             else if (connectionData[1] != "" && gatewayUUID != "")
@@ -560,7 +560,7 @@ namespace MireZa.TordeTra
             else
             {
                 _logger.Debug("Already disconnected");
-                _clientMessenger.SendRespondToApp(ServiceEvent.ForcedDisconnected.BuildMessage("false", cause));
+                _clientMessenger.SendRespondToApp(ServiceEvent.forcedDisconnect.BuildMessage("false", cause));
             }
         }
 
@@ -573,13 +573,13 @@ namespace MireZa.TordeTra
                 string deviceUUIDResult = _serviceModule.GetDeviceUUID();
                 if (deviceUUIDResult != null && deviceUUIDResult == deviceUUID && userUUIDResult != null && userUUIDResult == userUUID)
                 {
-                    _clientMessenger.SendRespondToApp(ServiceEvent.ForcedResetPinBio.BuildMessage(cause));
+                    _clientMessenger.SendRespondToApp(ServiceEvent.forcedResetPinBio.BuildMessage(cause));
                     return;
                 }
                 _logger.Info("Bad device UUID or user UUID");
                 return;
             }
-            _clientMessenger.SendRespondToApp(ServiceEvent.ForcedResetPinBio.BuildMessage(cause));
+            _clientMessenger.SendRespondToApp(ServiceEvent.forcedResetPinBio.BuildMessage(cause));
         }
 
         private async Task ForcedLogOut(string cause, string deviceUUID)
@@ -592,7 +592,7 @@ namespace MireZa.TordeTra
                 {
                     if (TryBeginLogOut())
                     {
-                        _clientMessenger.SendRespondToApp(ServiceEvent.ForcedLogOut.BuildMessage(cause));
+                        _clientMessenger.SendRespondToApp(ServiceEvent.forcedLogout.BuildMessage(cause));
                         await LogOutFromClient();
                     }
                 }
@@ -601,7 +601,7 @@ namespace MireZa.TordeTra
             {
                 if (TryBeginLogOut())
                 {
-                    _clientMessenger.SendRespondToApp(ServiceEvent.ForcedLogOut.BuildMessage(cause));
+                    _clientMessenger.SendRespondToApp(ServiceEvent.forcedLogout.BuildMessage(cause));
                     await LogOutFromClient();
                 }
             }
@@ -616,7 +616,7 @@ namespace MireZa.TordeTra
         {
             _serviceModule.AwakeFromSleepMode((string message, string agent, string gatewayUUID) =>
             {
-                _clientMessenger.SendRespondToApp(ServiceEvent.ConnectionState.BuildMessage(agent, message, gatewayUUID));
+                _clientMessenger.SendRespondToApp(ServiceEvent.connectionStatusUpdate.BuildMessage(agent, message, gatewayUUID));
                 return true;
             });
         }
@@ -687,7 +687,7 @@ namespace MireZa.TordeTra
                     string? currentAccessToken = _serviceModule.GetCurrentAccessToken();
                     _preUpdateRepository.SavePreUpdateState(wasConnected, currentAccessToken);
                     
-                    _updaterMessenger.SendRespondToUpdater(UpdaterCommand.AppState.ToMessageString());
+                    _updaterMessenger.SendRespondToUpdater(UpdaterCommand.appState.ToMessageString());
                     break;
 
                 case "installationCompleted":
@@ -819,7 +819,7 @@ namespace MireZa.TordeTra
         private void GetAndSendUUID()
         {
             string uuid = _serviceModule.GetDeviceUUID();
-            _updaterMessenger.SendRespondToUpdater(UpdaterCommand.UUID.BuildMessage(uuid));
+            _updaterMessenger.SendRespondToUpdater(UpdaterCommand.receiveDeviceUUID.BuildMessage(uuid));
         }
 
         // ============================================

@@ -236,11 +236,11 @@ namespace MireZa.TordeTra.Messengers
             // "already-connected" is reported to the app as a plain "connected".
             if (message == "already-connected")
             {
-                _clientSender.SendRespondToApp(ServiceEvent.Connected.BuildMessage(agent, "connected", gatewayUUID));
+                _clientSender.SendRespondToApp(ServiceEvent.connectionStatusUpdate.BuildMessage(agent, "connected", gatewayUUID));
             }
             else
             {
-                _clientSender.SendRespondToApp(ServiceEvent.Connected.BuildMessage(agent, message, gatewayUUID));
+                _clientSender.SendRespondToApp(ServiceEvent.connectionStatusUpdate.BuildMessage(agent, message, gatewayUUID));
             }
         }
 
@@ -267,7 +267,7 @@ namespace MireZa.TordeTra.Messengers
         {
             try
             {
-                _clientSender.SendRespondToApp(ServiceEvent.UpdateReady.BuildMessage(manifestJson, isManual, isForcedUpdate));
+                _clientSender.SendRespondToApp(ServiceEvent.updateReady.BuildMessage(manifestJson, isManual, isForcedUpdate));
             }
             catch (Exception ex)
             {
@@ -279,7 +279,7 @@ namespace MireZa.TordeTra.Messengers
         {
             try
             {
-                _clientSender.SendRespondToApp(ServiceEvent.CheckingUpdate.ToMessageString());
+                _clientSender.SendRespondToApp(ServiceEvent.checkingUpdate.ToMessageString());
             }
             catch (Exception ex)
             {
@@ -296,7 +296,7 @@ namespace MireZa.TordeTra.Messengers
         {
             try
             {
-                _clientSender.SendRespondToApp(ServiceEvent.InstallUpdate.BuildMessage(manifestJson));
+                _clientSender.SendRespondToApp(ServiceEvent.installUpdate.BuildMessage(manifestJson));
             }
             catch (Exception ex)
             {
@@ -308,7 +308,7 @@ namespace MireZa.TordeTra.Messengers
         {
             try
             {
-                _clientSender.SendRespondToApp(ServiceEvent.NoUpdate.ToMessageString());
+                _clientSender.SendRespondToApp(ServiceEvent.noUpdate.ToMessageString());
             }
             catch (Exception ex)
             {
@@ -323,7 +323,7 @@ namespace MireZa.TordeTra.Messengers
         {
             try
             {
-                _clientSender.SendRespondToApp(ServiceEvent.UpdateFound.BuildMessage(version, isManual, isForcedUpdate, autoUpdateEnabled));
+                _clientSender.SendRespondToApp(ServiceEvent.updateFound.BuildMessage(version, isManual, isForcedUpdate, autoUpdateEnabled));
             }
             catch (Exception ex)
             {
@@ -335,7 +335,7 @@ namespace MireZa.TordeTra.Messengers
         {
             try
             {
-                _clientSender.SendRespondToApp(ServiceEvent.UpdateError.BuildMessage(errorCode));
+                _clientSender.SendRespondToApp(ServiceEvent.updateError.BuildMessage(errorCode));
             }
             catch (Exception ex)
             {

@@ -150,7 +150,7 @@ public class UpdaterMessenger
                         // continue skips the connection check for this message.
                         case "ping":
                             _logger.Debug("Processing ping command");
-                            SendRespondToUpdater(UpdaterCommand.Response.BuildMessage(["true"]));
+                            SendRespondToUpdater(UpdaterCommand.connectToUpdater.BuildMessage(["true"]));
                             continue;
                         // Guards are ordered from the most parameters to the fewest, so the first
                         // match uses every field present. Missing flags default to "false". For
@@ -369,7 +369,7 @@ public class UpdaterMessenger
     {
         try
         {
-            SendRespondToUpdater(UpdaterCommand.GetUpdate.ToMessageString());
+            SendRespondToUpdater(UpdaterCommand.getUpdate.ToMessageString());
         }
         catch (Exception e)
         {
@@ -385,7 +385,7 @@ public class UpdaterMessenger
         try
         {
             _logger.Info("Sending manualCheckUpdate to Updater");
-            SendRespondToUpdater(UpdaterCommand.ManualCheckUpdate.ToMessageString());
+            SendRespondToUpdater(UpdaterCommand.manualCheckUpdate.ToMessageString());
         }
         catch (Exception e)
         {
@@ -401,7 +401,7 @@ public class UpdaterMessenger
         // Token and expiry travel as two separate parameters, in that order.
         try
         {
-            SendRespondToUpdater(UpdaterCommand.LogIn.BuildMessage([
+            SendRespondToUpdater(UpdaterCommand.logIn.BuildMessage([
                 accessToken.Token,
                 accessToken.ExpiresIn
             ]));
@@ -419,7 +419,7 @@ public class UpdaterMessenger
     {
         try
         {
-            SendRespondToUpdater(UpdaterCommand.LogOut.ToMessageString());
+            SendRespondToUpdater(UpdaterCommand.logOut.ToMessageString());
         }
         catch (Exception e)
         {
@@ -435,7 +435,7 @@ public class UpdaterMessenger
         try
         {
             // bool.ToString gives "True" or "False", so it is lowered to send "true" or "false".
-            SendRespondToUpdater(UpdaterCommand.SetDebugMode.BuildMessage([debugMode.ToString().ToLower()]));
+            SendRespondToUpdater(UpdaterCommand.setDebugMode.BuildMessage([debugMode.ToString().ToLower()]));
         }
         catch (Exception e)
         {
@@ -451,7 +451,7 @@ public class UpdaterMessenger
         // The status is sent exactly as the caller passes it. No formatting is applied here.
         try
         {
-            SendRespondToUpdater(UpdaterCommand.ClientConnected.BuildMessage([connected]));
+            SendRespondToUpdater(UpdaterCommand.clientConnected.BuildMessage([connected]));
         }
         catch (Exception e)
         {
@@ -467,7 +467,7 @@ public class UpdaterMessenger
         try
         {
             _logger.Info("Sending installUpdate command to updater");
-            SendRespondToUpdater(UpdaterCommand.InstallUpdate.ToMessageString());
+            SendRespondToUpdater(UpdaterCommand.installUpdate.ToMessageString());
         }
         catch (Exception e)
         {

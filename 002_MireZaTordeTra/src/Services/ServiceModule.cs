@@ -194,7 +194,7 @@ public class ServiceModule
                 else
                 {
                     OnServiceModuleMessage?.Invoke(new ServiceModuleMessageEventArgs("sendRespondToApp",
-                        MessageCommandExtensions.BuildMessage(ServiceEvent.DevicePostureFailed,
+                        MessageCommandExtensions.BuildMessage(ServiceEvent.postureCheckDisconnect,
                             devicePostureCheckStatus.Message)));
                     await StartDevicePosture(false);
                 }
@@ -209,7 +209,7 @@ public class ServiceModule
                 // travels to the app as the literal "true" or "false".
                 var canReplace = _protoService.GetPersistent();
                 OnServiceModuleMessage?.Invoke(new ServiceModuleMessageEventArgs("sendRespondToApp",
-                    MessageCommandExtensions.BuildMessage(ServiceEvent.SlotsRequired,
+                    MessageCommandExtensions.BuildMessage(ServiceEvent.slotsRequired,
                         slotsJson, agentName, gatewayUUID, canReplace ? "true" : "false")));
             }
 
@@ -220,7 +220,7 @@ public class ServiceModule
             if (respond)
             {
                 OnServiceModuleMessage?.Invoke(new ServiceModuleMessageEventArgs("sendRespondToApp",
-                    MessageCommandExtensions.BuildMessage(ServiceEvent.NoSlotAvailable, ex.Message)));
+                    MessageCommandExtensions.BuildMessage(ServiceEvent.noSlotAvailable, ex.Message)));
             }
 
             await StartDevicePosture(false);
@@ -230,7 +230,7 @@ public class ServiceModule
             if (respond)
             {
                 OnServiceModuleMessage?.Invoke(new ServiceModuleMessageEventArgs("sendRespondToApp",
-                    MessageCommandExtensions.BuildMessage(ServiceEvent.ConnectionState, agentName, "mfarequired",
+                    MessageCommandExtensions.BuildMessage(ServiceEvent.connectionStatusUpdate, agentName, "mfarequired",
                         gatewayUUID)));
             }
 
@@ -241,7 +241,7 @@ public class ServiceModule
             if (respond)
             {
                 OnServiceModuleMessage?.Invoke(new ServiceModuleMessageEventArgs("sendRespondToApp",
-                    MessageCommandExtensions.BuildMessage(ServiceEvent.ConnectionState, agentName, "mfaforbidden",
+                    MessageCommandExtensions.BuildMessage(ServiceEvent.connectionStatusUpdate, agentName, "mfaforbidden",
                         gatewayUUID)));
             }
 
@@ -260,7 +260,7 @@ public class ServiceModule
             if (respond)
             {
                 OnServiceModuleMessage?.Invoke(new ServiceModuleMessageEventArgs("sendRespondToApp",
-                    MessageCommandExtensions.BuildMessage(ServiceEvent.ConnectionState, agentName, "error",
+                    MessageCommandExtensions.BuildMessage(ServiceEvent.connectionStatusUpdate, agentName, "error",
                         gatewayUUID)));
             }
 
@@ -370,7 +370,7 @@ public class ServiceModule
         return userData;
     }
 
-    public async Task ReconnectToOtherGateway(string agentName, string gatewayUUID, bool ignoreMfa, string? otp = null)
+    public async Task ReconnectToOtherGateway(string agentName, string gatewayUUID, bool ignoreMfa = false, string? otp = null)
     {
         try
         {
@@ -421,13 +421,13 @@ public class ServiceModule
         catch (NoSlotAvailableException ex)
         {
             OnServiceModuleMessage?.Invoke(new ServiceModuleMessageEventArgs("sendRespondToApp",
-                MessageCommandExtensions.BuildMessage(ServiceEvent.NoSlotAvailable, ex.Message)));
+                MessageCommandExtensions.BuildMessage(ServiceEvent.noSlotAvailable, ex.Message)));
         }
         catch (Exception ex)
         {
             _logger.Debug(ex);
             OnServiceModuleMessage?.Invoke(new ServiceModuleMessageEventArgs("sendRespondToApp",
-                MessageCommandExtensions.BuildMessage(ServiceEvent.ConnectionState, agentName, "error",
+                MessageCommandExtensions.BuildMessage(ServiceEvent.connectionStatusUpdate, agentName, "error",
                     gatewayUUID)));
         }
     }
@@ -443,7 +443,7 @@ public class ServiceModule
             {
                 if (respond)
                     OnServiceModuleMessage?.Invoke(new ServiceModuleMessageEventArgs("sendRespondToApp",
-                        MessageCommandExtensions.BuildMessage(ServiceEvent.ConnectionState, "", message, "")));
+                        MessageCommandExtensions.BuildMessage(ServiceEvent.connectionStatusUpdate, "", message, "")));
                 return true;
             }, respond, removeData);
         }
@@ -453,7 +453,7 @@ public class ServiceModule
             // a connecting or connected state.
             if (respond)
                 OnServiceModuleMessage?.Invoke(new ServiceModuleMessageEventArgs("sendRespondToApp",
-                    MessageCommandExtensions.BuildMessage(ServiceEvent.ConnectionState, "none", "disconnected", "")));
+                    MessageCommandExtensions.BuildMessage(ServiceEvent.connectionStatusUpdate, "none", "disconnected", "")));
         }
     }
 

@@ -5,4 +5,4 @@ namespace MireZa.TordeTra.Services;
 /// </summary>
 /// <param name="Command">Command from service module</param>
 /// <param name="Parameters">Parameters of service module</param>
-public record ServiceModuleMessageEventArgs(string Command, string[] Parameters);
+public record ServiceModuleMessageEventArgs(string Command, params string[] Parameters);

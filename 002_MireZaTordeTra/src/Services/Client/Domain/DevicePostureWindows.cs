@@ -13,10 +13,8 @@ using System.DirectoryServices.AccountManagement;
 using System.Security.Cryptography;
 using TordeTra.Shared.Models;
 using Microsoft.Win32;
-using MireZa.TordeTra.GraphQL;
 using MireZa.TordeTra.Main;
 using Microsoft.Extensions.Hosting;
-using MireZa.TordeTra.Main.Monitoring.Sentry;
 
 namespace MireZa.TordeTra.Services.Client.Domain;
 
@@ -798,11 +796,11 @@ public class DevicePostureWindows : IDevicePosture
                 var drive = new DriveInfo(driveInfo.Name);  
                 
                 var enStatus = GetDiscEncryptionStatus(drive);
-                _logger.Debug($"-- {driveInfo.Name} Type: {driveInfo.DriveType.ToString()} EnStatus: {enStatus.ToString()} ResultForDPC: {enStatus != DiscEncryptionStatus.FullyDecrypted || driveInfo.DriveType != DriveType.Fixed}");
+                _logger.Debug($"-- {driveInfo.Name} Type: {driveInfo.DriveType.ToString()} EnStatus: {enStatus.ToString()} ResultForDPC: {enStatus != DiscEncryptionStatus.Unprotected || driveInfo.DriveType != DriveType.Fixed}");
                 
                 // Only fixed drives that are fully decrypted clear the flag. Removable drives and
                 // drives whose status is Unknown do not.
-                if (disk_encryption_enabled && enStatus == DiscEncryptionStatus.FullyDecrypted
+                if (disk_encryption_enabled && enStatus == DiscEncryptionStatus.Unprotected
                                             && driveInfo.DriveType == DriveType.Fixed)
                 {
                     disk_encryption_enabled = false;

@@ -1,4 +1,3 @@
-using TordeTra.Shared.Utils;
 
 using System.Text.Json;
 

@@ -1,6 +1,5 @@
 using MireZa.TordeTra.Services.Proto.Boundary.Protocols.Configs;
 using TordeTra.Shared;
-using MireZa.TordeTra.Services.Proto.Settings;
 using System;
 using System.Net.Sockets;
 using System.Text.Json;

@@ -238,7 +238,7 @@ namespace MireZa.TordeTra.Services.Proto.Domain
                                 // this loop's token source, so the continue below exits.
                                 if (reconnectResult is ReconnectResult.TokenExpired
                                     or ReconnectResult.SubnetConflict
-                                    or ReconnectResult.NoSlots or ReconnectResult.Forbidden
+                                    or ReconnectResult.NoSlotAvailable or ReconnectResult.Unrecoverable
                                     or ReconnectResult.GatewayUnavailable)
                                 {
                                     await Disconnect(details.Agent);

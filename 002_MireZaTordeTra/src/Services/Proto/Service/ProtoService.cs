@@ -5,9 +5,7 @@ using MireZa.TordeTra.Main;
 using MireZa.TordeTra.Services.Proto.Boundary;
 using MireZa.TordeTra.Services.Proto.Boundary.Protocols;
 using MireZa.TordeTra.Services.Proto.Boundary.Protocols.Configs;
-using MireZa.TordeTra.Services.Proto.Boundary.Vpn.Data;
 using MireZa.TordeTra.Services.Proto.Domain;
-using MireZa.TordeTra.Services.Proto.Repository;
 
 namespace MireZa.TordeTra.Services.Proto.Service;
 
