@@ -155,6 +155,22 @@ public sealed class MireZaRun : IAsyncDisposable
         return (await App.Expect("connectionStatusVerification;"))[3];
     }
 
+    /// <summary>
+    /// A signed-in session: connect, authorization, the app's own login, loginCompleted; waits for the
+    /// updater's logIn and the push channel. Returns the device UUID and the tokens given.
+    /// </summary>
+    public async Task<(string Device, string[] Tokens)> SignIn(StandInApi api, string user = "bob@acme.test", string password = "bob-pass")
+    {
+        await Connect();
+        await Updater.Expect("clientConnected;True");
+        var device = await Authorize();
+        var tokens = await api.Login(user, password);
+        Send(["loginCompleted", .. tokens]);
+        await Updater.Expect($"logIn;{tokens[0]};{tokens[4]}");
+        await api.WaitForPushChannels(tokens[3], 1);
+        return (device, tokens);
+    }
+
     public void CloseSession() => _toService!.Dispose();
 
     public string Log() =>
