@@ -33,7 +33,9 @@ namespace MireZa.TordeTra.Services.Proto.Domain
             {
                 await GetAdapter(privateIp, firstPing, metric);
 
-                var pingResult = await PowershellPing(firstGatewayPrivateIp + " -l 0 -S " + privateIp + " -n 4");
+                var pingResult = await PowershellPing(OperatingSystem.IsWindows()
+                    ? firstGatewayPrivateIp + " -l 0 -S " + privateIp + " -n 4"
+                    : "-s 0 -I " + privateIp + " -c 4 " + firstGatewayPrivateIp);
 
                 if (!pingResult)
                 {
@@ -68,7 +70,8 @@ namespace MireZa.TordeTra.Services.Proto.Domain
 
             var bufferStr = stdOutBuffer.ToString();
 
-            bool ifExist = bufferStr.Contains("TTL=");
+            // Windows prints "TTL=", iputils "ttl=".
+            bool ifExist = bufferStr.Contains("TTL=", StringComparison.OrdinalIgnoreCase);
 
             if (!ifExist)
             {
