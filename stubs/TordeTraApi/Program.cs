@@ -22,4 +22,6 @@ app.MapPost("/auth/login", (HttpRequest request) =>
     return Results.Json(api.Tokens.Issue(form["team"]!, (string)user["uuid"]!));
 });
 
+GatewayEndpoints.Map(app, api);
+
 app.Run();
