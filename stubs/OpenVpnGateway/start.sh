@@ -40,6 +40,7 @@ fi
 unshare -n sleep infinity </dev/null >/dev/null 2>&1 &
 holder=$!
 echo "$holder" > "$dir/holder.pid"
+trap '"$here/stop.sh" "$state" "$n"' ERR
 for _ in $(seq 50); do
   [ "$(readlink /proc/$holder/ns/net)" != "$(readlink /proc/$$/ns/net)" ] && break; sleep 0.1
 done
