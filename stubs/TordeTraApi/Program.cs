@@ -22,6 +22,8 @@ app.MapPost("/auth/login", (HttpRequest request) =>
     return Results.Json(api.Tokens.Issue(form["team"]!, (string)user["uuid"]!));
 });
 
+GatewayEndpoints.Map(app, api);
 UserEndpoints.Map(app, api);
 DeviceEndpoints.Map(app, api);
+
 app.Run();
