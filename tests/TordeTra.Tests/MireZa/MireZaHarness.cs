@@ -180,6 +180,12 @@ public sealed class MireZaRun : IAsyncDisposable
             return reader.ReadToEnd();
         }));
 
+    /// <summary>Waits until the log holds the text this many times.</summary>
+    public async Task WaitForLog(string text, int count = 1)
+    {
+        for (var i = 0; i < 100 && Log().Split(text).Length - 1 < count; i++) await Task.Delay(100);
+    }
+
     public async ValueTask DisposeAsync()
     {
         if (!Process.HasExited) Process.Kill(true);

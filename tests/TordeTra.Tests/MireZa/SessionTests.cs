@@ -10,7 +10,7 @@ public class SessionTests(StandInApi api) : IClassFixture<StandInApi>
         await using var run = new MireZaRun(api);
         await run.WaitForPipes();
         Assert.True(File.Exists(run.Pipe("TordeTraPipe")) && File.Exists(run.Pipe("MireZaPipe")));
-        for (var i = 0; i < 50 && !run.Log().Contains("Waiting for client"); i++) await Task.Delay(100);
+        await run.WaitForLog("Waiting for client");
         Assert.Contains("Client pipe created successfully", run.Log());
     }
 
@@ -49,6 +49,7 @@ public class SessionTests(StandInApi api) : IClassFixture<StandInApi>
         run.CloseSession();
         await run.Updater.Expect("clientConnected;False");
         // The next session is accepted on the recreated pipe.
+        await run.WaitForLog("Waiting for client", 2);
         await run.Connect();
         await run.Updater.Expect("clientConnected;True");
     }
