@@ -19,6 +19,10 @@ public class PushTests(StandInApi api) : IClassFixture<StandInApi>
         await run.Updater.Expect("setDebugMode;true");
         await api.Push("checkAppUpdate");
         await run.Updater.Expect("manualCheckUpdate");
+        Assert.DoesNotContain("Device Posture Check Starts", run.Log());
+        await api.Push("refreshDevicePostureCheck");
+        await run.WaitForLog("Device Posture Check Starts");
+        Assert.Contains("Device Posture Check Starts", run.Log());
     }
 
     [Fact]

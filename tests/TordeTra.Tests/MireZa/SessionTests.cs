@@ -12,6 +12,8 @@ public class SessionTests(StandInApi api) : IClassFixture<StandInApi>
         Assert.True(File.Exists(run.Pipe("TordeTraPipe")) && File.Exists(run.Pipe("MireZaPipe")));
         await run.WaitForLog("Waiting for client");
         Assert.Contains("Client pipe created successfully", run.Log());
+        // setDeviceInfoAPI ran at start, with the app version read from run/TordeTra.exe.
+        Assert.Contains("Device API info set", run.Log());
     }
 
     [Fact]
