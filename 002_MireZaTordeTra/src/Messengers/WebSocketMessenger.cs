@@ -54,7 +54,10 @@ public class WebSocketMessenger
         pushNotifications.WebSocket.Options.SetRequestHeader("Authorization", "Bearer " + accessToken);
         try
         {
-            await pushNotifications.WebSocket.ConnectAsync(_webSocketUri, pushNotifications.Cts.Token);
+            // Login waits for this, so an unanswered connect must not hold it up for long.
+            using var connectTimeout = CancellationTokenSource.CreateLinkedTokenSource(pushNotifications.Cts.Token);
+            connectTimeout.CancelAfter(TimeSpan.FromSeconds(10));
+            await pushNotifications.WebSocket.ConnectAsync(_webSocketUri, connectTimeout.Token);
         }
         catch (Exception e)
         {
