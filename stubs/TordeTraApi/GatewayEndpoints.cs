@@ -1,9 +1,10 @@
-// Stand-in for the provider's gateway endpoints (OpenVPN configs with MFA, OR tokens, device slots,
-// access log, root certificate), for runs and tests on this machine only. Gateways, their MFA codes
-// and the slot limit come from seed.json ("gateways", "slots"). Configs point at the OpenVPN gateway
-// stand-in (stubs/OpenVpnGateway) through its state dir, given as --gateway-state <dir>: the
-// gateway's gw<n>/gateway.json gives remote, port, tunnel address and CA; each config's freshly
-// issued credentials and client address go to users/<vpn_username>, which the gateway checks.
+// Stand-in for the provider's gateway endpoints (OpenVPN and IKEv2 configs with MFA, OR tokens,
+// device slots, access log, root certificate), for runs and tests on this machine only. Gateways,
+// their MFA codes and the slot limit come from seed.json ("gateways", "slots"). Configs point at the
+// OpenVPN gateway stand-in (stubs/OpenVpnGateway) through its state dir, given as --gateway-state
+// <dir>: the gateway's gw<n>/gateway.json gives remote, port, tunnel address and CA; each config's
+// freshly issued credentials and client address go to users/<vpn_username>, which the gateway (or,
+// for IKEv2, the rasdial stand-in stubs/WindowsRas) checks.
 using System.Collections.Concurrent;
 using System.Security.Cryptography;
 using System.Text.Json.Nodes;
@@ -38,14 +39,14 @@ public static class GatewayEndpoints
             return stateDir != null && File.Exists(file) ? JsonNode.Parse(File.ReadAllText(file))!.AsObject() : null;
         }
 
-        bool ServesOvpn(JsonObject gateway) =>
-            gateway["protocols"]?.AsArray().Any(p => (string?)p == "ovpn") == true;
+        bool Serves(JsonObject gateway, string protocol) =>
+            gateway["protocols"]?.AsArray().Any(p => (string?)p == protocol) == true;
 
-        app.MapGet("/gateways/{gw}/configs/ovpn", (string gw, HttpRequest request) =>
+        app.MapGet("/gateways/{gw}/configs/{protocol:regex(^(ovpn|ikev2)$)}", (string gw, string protocol, HttpRequest request) =>
         {
             var grant = api.Tokens.Check(request);
             if (grant == null) return Error(401, "unauthorized");
-            var gateway = gateways.FirstOrDefault(g => (string?)g["uuid"] == gw && ServesOvpn(g));
+            var gateway = gateways.FirstOrDefault(g => (string?)g["uuid"] == gw && Serves(g, protocol));
             if (gateway == null) return Error(404, "not_found");
 
             // A gateway the client reports as failed is replaced by the first other one that is up
@@ -54,7 +55,7 @@ public static class GatewayEndpoints
             var failed = request.Query.Where(q => FailedGatewayKey.IsMatch(q.Key)).Select(q => q.Value.ToString()).ToHashSet();
             if (failed.Contains(gw))
             {
-                var other = gateways.FirstOrDefault(g => ServesOvpn(g) && !failed.Contains((string)g["uuid"]!) && ServerOf(g) != null
+                var other = gateways.FirstOrDefault(g => Serves(g, protocol) && !failed.Contains((string)g["uuid"]!) && ServerOf(g) != null
                                                          && ((bool?)g["mfa"] != true || (bool?)gateway["mfa"] == true));
                 if (other != null)
                 {
@@ -107,8 +108,21 @@ public static class GatewayEndpoints
                 var username = "u" + Convert.ToHexString(RandomNumberGenerator.GetBytes(6)).ToLowerInvariant();
                 var password = RandomNumberGenerator.GetString("ABCDEFGHIJKLMNOPQRSTUVWXYZabcdefghijklmnopqrstuvwxyz0123456789", 24);
                 var file = Path.Combine(stateDir!, "users", username);
-                File.WriteAllLines(file + ".tmp", [password, clientIp, (string)server["netmask"]!, serverNo, device, grant.UserUuid]);
+                File.WriteAllLines(file + ".tmp", [password, clientIp, (string)server["netmask"]!, serverNo, device, grant.UserUuid, protocol]);
                 File.Move(file + ".tmp", file);
+
+                // IKEv2 dials the gateway's host by name (the phonebook's PhoneNumber).
+                if (protocol == "ikev2")
+                    return Results.Json(new
+                    {
+                        recommended_gateway_id = recommended,
+                        gw_private_ip = gwIp,
+                        vpn_username = username,
+                        client_private_ip = clientIp,
+                        interface_metric = (int?)gateway["interface_metric"],
+                        vpn_password = password,
+                        hostname = (string)server["remote"]!
+                    });
 
                 var ovpn = $"client\ndev tun\nproto tcp-client\nremote {server["remote"]} {server["port"]}\nnobind\n" +
                            "connect-retry-max 1\nremote-cert-tls server\nverb 3\n" +
@@ -194,7 +208,7 @@ public static class GatewayEndpoints
         return (Part("device_uuid"), Part("os"));
     }
 
-    /// <summary>The issued users: password, client ip, netmask, server, device uuid, user uuid, file.</summary>
+    /// <summary>The issued users: password, client ip, netmask, server, device uuid, user uuid, protocol, file.</summary>
     private static IEnumerable<string[]> ReadUsers(string stateDir) =>
         Directory.GetFiles(Path.Combine(stateDir, "users")).Where(f => !f.EndsWith(".tmp"))
             .Select(f => File.ReadAllLines(f).Append(f).ToArray());
@@ -202,6 +216,6 @@ public static class GatewayEndpoints
     private static void RemoveUsers(string stateDir, Func<string[], bool> match)
     {
         foreach (var user in ReadUsers(stateDir).Where(u => u.Length > 6 && match(u)).ToList())
-            File.Delete(user[6]);
+            File.Delete(user[^1]);
     }
 }
