@@ -23,5 +23,6 @@ app.MapPost("/auth/login", (HttpRequest request) =>
 });
 
 GatewayEndpoints.Map(app, api);
+PostureEndpoints.Map(app, api);
 
 app.Run();
