@@ -24,6 +24,6 @@ app.MapPost("/auth/login", (HttpRequest request) =>
 
 GatewayEndpoints.Map(app, api);
 UserEndpoints.Map(app, api);
-DeviceEndpoints.Map(app, api);
+PostureEndpoints.Map(app, api);
 
 app.Run();
