@@ -11,6 +11,7 @@ using MireZa.TordeTra.Services.Client.Boundary;
 using MireZa.TordeTra.Services.Client.Domain;
 using MireZa.TordeTra.Services.Client.Service;
 using MireZa.TordeTra.Services.Proto.Boundary;
+using MireZa.TordeTra.Services.Proto.Boundary.Protocols.Agents;
 using MireZa.TordeTra.Services.Proto.Domain;
 using MireZa.TordeTra.Services.Proto.Service;
 using Microsoft.AspNetCore.DataProtection;
@@ -132,7 +133,15 @@ public class MireZaService : BackgroundService
         var protoRepository = new ProtoRepository(storage);
         var webApiConfigClient = new WebApiConfigClient(_logger, apiClient);
         // The VPN agents join here as each one builds.
-        IAgent[] agents = [];
+        IAgent[] agents =
+        [
+            // Debian's openvpn on Linux; on Windows the one bundled beside the service.
+            new Services.Proto.Boundary.Protocols.Agents.OpenVPN.OpenVPN(_logger, new ProtocolProcess(_logger),
+                certificateVerifier, rootFolder + "ovpn-management.txt", rootFolder + "ovpn-credentials.txt",
+                rootFolder + "config.ovpn", OperatingSystem.IsWindows()
+                    ? Path.Combine(DriverPackage.Folder("openvpn"), "openvpn.exe")
+                    : "/usr/sbin/openvpn")
+        ];
         var vpnManager = new VpnManager(_logger, agents, internetConnection);
         var protoService = new ProtoService(_logger, protoRepository, new WebApiCertificateClient(_logger, apiClient),
             webApiConfigClient, new WebApiSlotsClient(_logger, apiClient),

@@ -64,6 +64,10 @@ public class OpenVPN : IAgent, IDisposable
         {
             return await DoConnect(_currentConfig, _os, _appVersion);
         }
+        catch (SubnetConflictException)
+        {
+            throw;
+        }
         catch (Exception e)
         {
             _logger.Info(e);
@@ -190,6 +194,12 @@ public class OpenVPN : IAgent, IDisposable
             _openVPNPort = config.ManagementPort;
             CreateCredentialsFile(config.VpnUsername, config.VpnPassword);
             CreateConfigFile(config);
+
+            // Authenticode exists only on Windows, where the bundled binary must carry this
+            // service's signer; a mismatch ends in the catch below and Connect returns false.
+            if (OperatingSystem.IsWindows() && !_certificateVerifier.HaveSameCertificate(_openVPNBinaryPath))
+                throw new OvpnNotSignedException(
+                    $"Certificate check failed for {_openVPNBinaryPath}: {_certificateVerifier.LastVerificationDetail}");
 
             var arguments =
                 $"--config \"{_configPath}\" --auth-user-pass \"{_credentialsPath}\" --auth-nocache " +
