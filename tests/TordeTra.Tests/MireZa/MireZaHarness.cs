@@ -42,7 +42,12 @@ public sealed class StandInApi : IDisposable
     private readonly Process _process;
     private readonly HttpClient _http = new();
 
-    public StandInApi()
+    public StandInApi() : this("")
+    {
+    }
+
+    /// <summary>With more arguments for the API, e.g. "--seed file --gateway-state dir".</summary>
+    internal StandInApi(string args)
     {
         var listener = new TcpListener(IPAddress.Loopback, 0);
         listener.Start();
@@ -50,7 +55,7 @@ public sealed class StandInApi : IDisposable
         listener.Stop();
         Url = $"http://127.0.0.1:{port}";
         var dir = Built.Output("stubs/TordeTraApi");
-        _process = Built.Start(Path.Combine(dir, "TordeTraApi.dll"), $"--urls {Url}", new(), dir);
+        _process = Built.Start(Path.Combine(dir, "TordeTraApi.dll"), $"--urls {Url} {args}", new(), dir);
         for (var i = 0; i < 100; i++)
         {
             try { _http.GetAsync(Url + "/admin/push").Result.EnsureSuccessStatusCode(); return; }
@@ -111,7 +116,7 @@ public sealed class MireZaRun : IAsyncDisposable
     /// <summary>MireZa keeps its state here (CommonApplicationData on Linux is /usr/share).</summary>
     private static readonly string StoragePath = "/usr/share\\TordeTra\\Service\\memory.txt";
 
-    public readonly string Dir = Path.Combine(Path.GetTempPath(), "mireza-test-" + Guid.NewGuid().ToString("N")[..8]);
+    public readonly string Dir;
     public readonly Lines App, Updater;
     public string ServiceDir => Path.Combine(Dir, "run", "service");
     public string Pipe(string name) => Path.Combine(Dir, "CoreFxPipe_" + name);
@@ -119,9 +124,15 @@ public sealed class MireZaRun : IAsyncDisposable
     private NamedPipeClientStream? _toService;
     private StreamWriter? _writer;
 
-    public MireZaRun(StandInApi api)
+    /// <summary>
+    /// Given a former run's Dir, this run is that service started again: same place (its data is
+    /// protected per place), with the state it stored (tokens, connection).
+    /// </summary>
+    public MireZaRun(StandInApi api, string? formerDir = null)
     {
-        File.Delete(StoragePath);
+        Dir = formerDir ?? Path.Combine(Path.GetTempPath(), "mireza-test-" + Guid.NewGuid().ToString("N")[..8]);
+        if (formerDir == null)
+            File.Delete(StoragePath);
         CopyDirectory(Built.Output("002_MireZaTordeTra"), ServiceDir);
         File.Copy(Path.Combine(Built.Output("stubs/TordeTraApp"), "TordeTra.exe"), Path.Combine(Dir, "run", "TordeTra.exe"));
         App = new Lines(Pipe("TordeTraAppPipe"));
@@ -231,6 +242,19 @@ public sealed class Lines : IDisposable
     }
 
     public bool IsConnected => _server.IsConnected;
+
+    /// <summary>The next line that starts with the prefix, skipping the lines before it.</summary>
+    public async Task<string[]> WaitFor(string prefix, int timeoutMs = 60000)
+    {
+        using var cts = new CancellationTokenSource(timeoutMs);
+        try
+        {
+            while (true)
+                if (await _lines.Reader.ReadAsync(cts.Token) is var line && line.StartsWith(prefix))
+                    return line.Split(';');
+        }
+        catch (OperationCanceledException) { throw new TimeoutException($"no line {prefix}"); }
+    }
 
     /// <summary>The next line; it must start with the prefix. Returns it split on ';'.</summary>
     public async Task<string[]> Expect(string prefix, int timeoutMs = 20000)
