@@ -221,8 +221,10 @@ namespace MireZa.TordeTra.Messengers
                 catch (Exception err)
                 {
                     // Unlike the close path, an error also calls Stop, which raises "disconnect"
-                    // unless an update is running.
-                    _ = Stop();
+                    // unless an update is running. A service stop is no error: the stored
+                    // connection stays for the next start (MireZaService.StopAsync).
+                    if (!stoppingToken.IsCancellationRequested)
+                        _ = Stop();
                     InvokeClientConnected(false);
                     _logger.Error(err);
                     break;

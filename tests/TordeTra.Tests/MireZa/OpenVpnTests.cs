@@ -93,6 +93,9 @@ public class OpenVpnTests(OpenVpnLab lab) : IClassFixture<OpenVpnLab>
         var first = await SignedIn();
         first.Send("connectMfa", "openvpn", GwMfa, "true", "246810");
         await State(first, "connected", GwMfa);
+        // The service stops (as at shutdown): the tunnel goes down, the stored connection stays.
+        Process.Start("kill", ["-TERM", first.Process.Id.ToString()]).WaitForExit();
+        await first.Process.WaitForExitAsync();
         await first.DisposeAsync();
         await NoTunnel();
 
