@@ -111,12 +111,19 @@ public class OpenVpnTests(OpenVpnLab lab) : IClassFixture<OpenVpnLab>
     {
         await using var run = await SignedIn();
         await Connected(run, Gw1);
-        foreach (var openvpn in Process.GetProcessesByName("openvpn"))
-            openvpn.Kill();
-
-        await State(run, "reconnecting", Gw1);
-        await State(run, "connected", Gw1);
-        Assert.StartsWith("10.208.1.", Tunnel());
+        try
+        {
+            lab.Gateway("stop.sh", 1);
+            await State(run, "reconnecting", Gw1);
+            lab.Gateway("start.sh", 1);
+            await State(run, "connected", Gw1);
+            Assert.StartsWith("10.208.1.", Tunnel());
+        }
+        finally
+        {
+            if (!File.Exists(Path.Combine(lab.State, "gw1", "openvpn.pid")))
+                lab.Gateway("start.sh", 1);
+        }
     }
 
     [Fact]

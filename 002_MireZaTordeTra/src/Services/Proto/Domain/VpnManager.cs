@@ -299,6 +299,9 @@ namespace MireZa.TordeTra.Services.Proto.Domain
                                         wasConnected = true;
                                         ConnectionStatus = ConnectionStatus.Connected;
                                         sendDisconnected("connected", agentName, gatewayUUID);
+                                        // As for WireGuard, a forced reconnect ends with this
+                                        // success (the old process's exit also reports a failure).
+                                        Interlocked.Exchange(ref details.ForceReconnect, 0);
                                         // After a successful reconnect, waits 10 s before the next
                                         // ping round.
                                         await Task.Delay(_checkConnectionTime);
