@@ -1,4 +1,5 @@
 using TordeTra.Shared;
+using TordeTra.Shared.Models;
 using MireZa.TordeTra.Main;
 using MireZa.TordeTra.Services.Client.Domain.Models;
 using System;
@@ -186,7 +187,7 @@ public class DevicePostureLinux : IDevicePosture
             _logger.Debug(e);
         }
 
-        OsSpecLinux getOsSpecLinux = await GetOperationSystemSpec();
+        OsSpecLinux getOsSpecLinux = await GetOperationSystemSpec(avList);
 
         return new DevicePosture(deviceName, os, deviceID, hostname, appVersion, lockScreen, 
             JsonSerializer.Serialize(versionLinux), JsonSerializer.Serialize(getOsSpecLinux));
@@ -273,9 +274,13 @@ public class DevicePostureLinux : IDevicePosture
     {
         return _deviceIdentifierGetter.GetUUID();
     }
+    /// <summary>
+    /// Linux has no security center to ask, so, as on a Windows server, the antivirus comes from the
+    /// API's process list (ClientService fetches it only for devices that are not clients).
+    /// </summary>
     public bool IsClient(string userSid)
     {
-        return true;
+        return false;
     }
 
     public string GetOS()
@@ -380,6 +385,64 @@ public class DevicePostureLinux : IDevicePosture
                 rulesResult[i] = new RuleResult();
                 rulesResult[i].Uuid = rules[i].Uuid;
                 RuleDetail rule = rules[i].Rules;
+                if (rule == null)
+                {
+                    continue;
+                }
+
+                if (rule.OsVersion != null)
+                {
+                    // The release goes with the distribution's name; the running kernel stands in
+                    // for the build number. No platform: not a Windows client edition (IsClient).
+                    rulesResult[i].OsVersion = new VersionWin
+                    {
+                        Edition = (linux.Name + " " + linux.OsVersion).Trim(),
+                        BuildNumber = _cmdClient.KernelVersion()
+                    };
+                }
+
+                if (rule.AppVersion != null)
+                {
+                    rulesResult[i].AppVersion = appVersion;
+                }
+
+                if (rule.Antivirus != null)
+                {
+                    rulesResult[i].Antivirus = osSpec.Antivirus;
+                }
+
+                if (rule.DiskEncryptionEnabled != null)
+                {
+                    rulesResult[i].DiskEncryptionEnabled = _cmdClient.GetDiskEncryption("/");
+                }
+
+                if (rule.FirewallEnabled != null)
+                {
+                    rulesResult[i].FirewallEnabled = osSpec.FirewallEnabled;
+                }
+
+                if (rule.LockScreenEnabled != null)
+                {
+                    rulesResult[i].LockScreenEnabled = lockScreen;
+                }
+
+                if (rule.FileLocation != null && rule.FileLocation.Length > 0)
+                {
+                    rulesResult[i].FileLocation = rule.FileLocation
+                        .Select(f => new CustomResult(CheckFileLocation(f.Path), f.Uuid)).ToArray();
+                }
+
+                if (rule.RunningService != null && rule.RunningService.Length > 0)
+                {
+                    rulesResult[i].RunningService = rule.RunningService
+                        .Select(s => new CustomResult(CheckServiceRunning(s.Name), s.Uuid)).ToArray();
+                }
+
+                if (rule.RunningProcess != null && rule.RunningProcess.Length > 0)
+                {
+                    rulesResult[i].RunningProcess = rule.RunningProcess
+                        .Select(p => new CustomResult(CheckProcessRunning(p.Name), p.Uuid)).ToArray();
+                }
             }
         }
         
