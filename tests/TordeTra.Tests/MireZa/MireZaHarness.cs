@@ -42,7 +42,10 @@ public sealed class StandInApi : IDisposable
     private readonly Process _process;
     private readonly HttpClient _http = new();
 
-    public StandInApi()
+    public StandInApi() : this("") { }
+
+    /// <summary>With more arguments, e.g. "--seed file".</summary>
+    internal StandInApi(string args)
     {
         var listener = new TcpListener(IPAddress.Loopback, 0);
         listener.Start();
@@ -50,7 +53,7 @@ public sealed class StandInApi : IDisposable
         listener.Stop();
         Url = $"http://127.0.0.1:{port}";
         var dir = Built.Output("stubs/TordeTraApi");
-        _process = Built.Start(Path.Combine(dir, "TordeTraApi.dll"), $"--urls {Url}", new(), dir);
+        _process = Built.Start(Path.Combine(dir, "TordeTraApi.dll"), $"--urls {Url} {args}", new(), dir);
         for (var i = 0; i < 100; i++)
         {
             try { _http.GetAsync(Url + "/admin/push").Result.EnsureSuccessStatusCode(); return; }
@@ -83,6 +86,8 @@ public sealed class StandInApi : IDisposable
     }
 
     /// <summary>Waits until this many push channels are open for the user.</summary>
+    public async Task<JsonNode> Get(string path) => JsonNode.Parse(await _http.GetStringAsync(Url + path))!;
+
     public async Task WaitForPushChannels(string userUuid, int count)
     {
         for (var i = 0; i < 100; i++)
