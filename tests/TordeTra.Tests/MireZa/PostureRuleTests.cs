@@ -35,7 +35,7 @@ public class PostureRuleTests
             Assert.Equal("r1", r.Uuid);
             Assert.Equal("4.7.0", r.AppVersion);
             Assert.StartsWith(File.ReadLines("/etc/os-release").First(l => l.StartsWith("NAME=")).Split('=')[1].Trim('"'), r.OsVersion!.Edition);
-            Assert.Equal(Environment.OSVersion.Version.ToString(3), string.Join('.', r.OsVersion.BuildNumber!.Split('.', '-').Take(3)));
+            Assert.Equal(File.ReadAllText("/proc/sys/kernel/osrelease").Trim(), r.OsVersion.BuildNumber);
             Assert.True(r.LockScreenEnabled);
             Assert.NotNull(r.Antivirus);
             Assert.NotNull(r.DiskEncryptionEnabled);
@@ -46,6 +46,10 @@ public class PostureRuleTests
 
             // A rule that asks for nothing reports nothing.
             Assert.True(results[1].AppVersion == null && results[1].OsVersion == null && results[1].FileLocation == null && results[1].LockScreenEnabled == null);
+
+            // The inventory names each antivirus of the API's list whose process runs.
+            var inventory = await _linux.GetPosture("d1", "4.7.0", "root", "", [new() { AntivirusName = "Sleepy", ProcessName = "sleep" }, new() { AntivirusName = "ClamAV", ProcessName = "clamd" }]);
+            Assert.Contains("\"antivirus\":[{\"name\":\"Sleepy\",\"status\":null}]", inventory.OsSpec);
 
             // The torrent check: one result per client, in order, true while it runs.
             Assert.Equal(["t1:False", "t2:True"],
