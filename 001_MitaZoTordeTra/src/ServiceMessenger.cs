@@ -37,7 +37,7 @@ public class ServiceMessenger
         try
         {
             _logger.Info("Service messenger started, listening for connections");
-            // Runs once per Start, not on each reconnection.
+            // Runs once per Start, and again on each connection (below).
             CheckConnection();
 
             // Use Task.Run to convert blocking operation to async
@@ -79,7 +79,7 @@ public class ServiceMessenger
             var deviceUUID = _clientService.GetDeviceUUID();
             // Announces a missing device UUID so the client service can send one with
             // receiveDeviceUUID.
-            if (deviceUUID == null) SendResponse(MessageCommandExtensions.ToMessageString(UpdaterEvent.MissingDeviceUUID));
+            if (deviceUUID == null) SendResponse(MessageCommandExtensions.ToMessageString(UpdaterEvent.getDeviceUUID));
         }
         catch (Exception ex)
         {
@@ -95,6 +95,9 @@ public class ServiceMessenger
             {
                 _logger.Debug("Waiting for service connection");
                 _serviceSender.WaitForConnection();
+                // A service that started after this one gets its reply pipe and the device UUID
+                // request here.
+                CheckConnection();
 
                 // Connected is signalled before stale buffered input is cleared and reading
                 // starts.

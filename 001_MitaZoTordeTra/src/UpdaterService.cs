@@ -30,7 +30,7 @@ public class UpdaterService : BackgroundService
     /// <summary>
     /// Fixed at compile time; it selects the API endpoint and manifest verification keys in Init.
     /// </summary>
-    public const ApplicationEnvironment CurrentEnvironment = ApplicationEnvironment.Production;
+    public const global::TordeTra.Shared.Models.ApplicationEnvironment CurrentEnvironment = global::TordeTra.Shared.Models.ApplicationEnvironment.Production;
 
     private readonly Logger _logger;
     private MessageBroker _messageBroker;
@@ -110,7 +110,7 @@ public class UpdaterService : BackgroundService
         switch (env)
         {
             // PreRelease and Staging share the same key pair and differ only in API URL.
-            case ApplicationEnvironment.PreRelease:
+            case global::TordeTra.Shared.Models.ApplicationEnvironment.PreRelease:
                 apiUrl = "https://api.pre-release.example/v8";
                 currentKey = new ApiKey
                 {
@@ -123,7 +123,7 @@ public class UpdaterService : BackgroundService
                     Identifier = "STAGING_KEY_ID_2"
                 };
                 break;
-            case ApplicationEnvironment.Staging:
+            case global::TordeTra.Shared.Models.ApplicationEnvironment.Staging:
                 apiUrl = "https://api.staging.example/v8";
                 currentKey = new ApiKey
                 {
@@ -149,6 +149,19 @@ public class UpdaterService : BackgroundService
                     Identifier = "PRODUCTION_KEY_ID_2"
                 };
                 break;
+        }
+
+        // TORDETRA_API_URL points the service at another API; only the key pair given with it is
+        // trusted then.
+        var apiUrlSetting = Environment.GetEnvironmentVariable("TORDETRA_API_URL");
+        if (!string.IsNullOrEmpty(apiUrlSetting))
+        {
+            apiUrl = apiUrlSetting;
+            currentKey = secondKey = new ApiKey
+            {
+                Value = Environment.GetEnvironmentVariable("TORDETRA_UPDATE_KEY") ?? "",
+                Identifier = Environment.GetEnvironmentVariable("TORDETRA_UPDATE_KEY_ID") ?? ""
+            };
         }
 
         // Changing this purpose string makes data protected under the old one unreadable,

@@ -68,7 +68,7 @@ public class Program
                         // Configure DataProtection for sensitive data storage
                         services.AddDataProtection();
 
-                        services.AddSingleton(logger);
+                        services.AddSingleton<Logger>(logger);
                         // Required by Windows Service — do not remove
                         services.AddHostedService<UpdaterService>();
                     })

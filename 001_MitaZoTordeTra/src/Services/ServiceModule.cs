@@ -120,7 +120,7 @@ public class ServiceModule
             // Send 'checking-update' event only for manual checks
             if (args.Context.Trigger == CheckTrigger.Manual && _serviceConnected)
             {
-                SendResponse(UpdaterEvent.CheckingForUpdate.ToMessageString());
+                SendResponse(UpdaterEvent.checkingUpdate.ToMessageString());
             }
             return Task.CompletedTask;
         };
@@ -138,7 +138,7 @@ public class ServiceModule
                 // message arguments expect; the same conversion is used throughout.
                 string autoUpdateEnabledStr = _autoUpdateEnabled.ToString().ToLower();
                 _logger.Info($"Update found: {version}, manual: {isManual}, forced: {args.Context.IsForcedUpdate}, autoUpdateEnabled: {autoUpdateEnabledStr}");
-                SendResponse(UpdaterEvent.UpdateAvailable.BuildMessage(version, isManual.ToString().ToLower(), args.Context.IsForcedUpdate.ToString().ToLower(), autoUpdateEnabledStr));
+                SendResponse(UpdaterEvent.updateFound.BuildMessage(version, isManual.ToString().ToLower(), args.Context.IsForcedUpdate.ToString().ToLower(), autoUpdateEnabledStr));
             }
             return Task.CompletedTask;
         };
@@ -162,7 +162,7 @@ public class ServiceModule
                 }
 
                 _logger.Info($"Update ready: {args.Manifest.Version}, manual: {isManual}, forced: {args.Context.IsForcedUpdate}");
-                SendResponse(UpdaterEvent.UpdateDownloaded.BuildMessage(
+                SendResponse(UpdaterEvent.updateReady.BuildMessage(
                     manifestJson,
                     isManual.ToString().ToLower(),
                     args.Context.IsForcedUpdate.ToString().ToLower()));
@@ -180,7 +180,7 @@ public class ServiceModule
                 var manifestJson = args.PendingUpdate.Manifest != null
                     ? JsonSerializer.Serialize(args.PendingUpdate.Manifest)
                     : "{}";
-                SendResponse(UpdaterEvent.ForcedUpdate.BuildMessage(manifestJson));
+                SendResponse(UpdaterEvent.forceInstallUpdate.BuildMessage(manifestJson));
             }
             return Task.CompletedTask;
         };
@@ -209,7 +209,7 @@ public class ServiceModule
             // Only send manual checks to UI (don't spam on periodic checks)
             if (args.Context.Trigger == CheckTrigger.Manual && _serviceConnected)
             {
-                SendResponse(UpdaterEvent.UpdateNotAvailable.ToMessageString());
+                SendResponse(UpdaterEvent.noUpdate.ToMessageString());
             }
             return Task.CompletedTask;
         };
@@ -240,11 +240,11 @@ public class ServiceModule
                         var errorType = args.ErrorType switch
                         {
                             UpdateCheckErrorType.InsufficientDiskSpace => "insufficient-disk-space",
-                            UpdateCheckErrorType.ChecksumVerificationFailure => "checksum-verification-failed",
-                            UpdateCheckErrorType.CodeSigningVerificationFailure => "signature-verification-failed",
+                            UpdateCheckErrorType.ChecksumVerificationFailed => "checksum-verification-failed",
+                            UpdateCheckErrorType.SignatureVerificationFailed => "signature-verification-failed",
                             _ => "unknown-error"
                         };
-                        SendResponse(UpdaterEvent.UpdateFailed.BuildMessage(errorType));
+                        SendResponse(UpdaterEvent.updateError.BuildMessage(errorType));
                     }
                 }
             }
@@ -319,7 +319,7 @@ public class ServiceModule
                 bool isForcedDue = pendingUpdate.IsForcedUpdateDue();
                 // The "true" argument marks this as manual. Forced means the pending update's
                 // deadline has already passed, not merely that it has one.
-                SendResponse(UpdaterEvent.UpdateDownloaded.BuildMessage(manifestJson, "true", isForcedDue.ToString().ToLower()));
+                SendResponse(UpdaterEvent.updateReady.BuildMessage(manifestJson, "true", isForcedDue.ToString().ToLower()));
             }
         }
         else
@@ -432,7 +432,7 @@ public class ServiceModule
                 _apiClient.RefreshAppVersion();
 
                 // Send update-succeed message to Electron (modern protocol support)
-                SendResponse(UpdaterEvent.UpdateSucceed.ToMessageString());
+                SendResponse(UpdaterEvent.installationCompleted.ToMessageString());
 
                 // Note: Cannot send update-reboot-request after installation as service will be replaced
                 // The new service will trigger initial check on startup which will detect successful update
@@ -451,12 +451,12 @@ public class ServiceModule
             var errorType = GetInstallationErrorCode(result.FailureType);
 
             // Notify update failed with specific error type
-            SendResponse(UpdaterEvent.UpdateFailed.BuildMessage(errorType));
+            SendResponse(UpdaterEvent.updateError.BuildMessage(errorType));
 
             // Send update completion status for authenticated users
             // NOTE: Only send update-failure message on actual installation failure (not during download)
             // This prevents "failed" status from being sent during normal update flow
-            SendResponse(UpdaterEvent.UpdateFinishedFailure.BuildMessage(result.ErrorMessage ?? "Unknown error"));
+            SendResponse(UpdaterEvent.installationFailed.BuildMessage(result.ErrorMessage ?? "Unknown error"));
         }
         catch (Exception ex)
         {
@@ -466,8 +466,8 @@ public class ServiceModule
             if (_serviceConnected)
             {
                 // Exception during installation = signature verification failed
-                SendResponse(UpdaterEvent.UpdateFailed.BuildMessage("signature-verification-failed"));
-                SendResponse(UpdaterEvent.UpdateFinishedFailure.BuildMessage(ex.Message));
+                SendResponse(UpdaterEvent.updateError.BuildMessage("signature-verification-failed"));
+                SendResponse(UpdaterEvent.installationFailed.BuildMessage(ex.Message));
             }
         }
         finally

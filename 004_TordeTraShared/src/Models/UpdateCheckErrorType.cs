@@ -13,5 +13,12 @@ public enum UpdateCheckErrorType
     InsufficientDiskSpace,
     ChecksumVerificationFailed,
     SignatureVerificationFailed,
-    UnknownError
+    UnknownError,
+    NotFound,
+    ClientNotLoggedIn,
+    ClientNotConnected,
+    UpdatesDisabled,
+    FileModified,
+    ConnectionRequired,
+    ServerError
 }

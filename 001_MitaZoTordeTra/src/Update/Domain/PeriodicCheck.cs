@@ -482,10 +482,10 @@ public class PeriodicCheck
                     await RaiseEventAsync(OnError, new UpdateErrorEventArgs
                     {
                         Context = context,
-                        ErrorType = UpdateCheckErrorType.VerificationError,
+                        ErrorType = UpdateCheckErrorType.ManifestVerificationFailed,
                         Message = "Manifest verification failed"
                     });
-                    MarkCheckFailed(UpdateCheckErrorType.VerificationError);
+                    MarkCheckFailed(UpdateCheckErrorType.ManifestVerificationFailed);
                     return;
                 }
             }
@@ -573,10 +573,10 @@ public class PeriodicCheck
                 await RaiseEventAsync(OnError, new UpdateErrorEventArgs
                 {
                     Context = context,
-                    ErrorType = UpdateCheckErrorType.InsufficientStorage,
+                    ErrorType = UpdateCheckErrorType.InsufficientDiskSpace,
                     Message = $"{ex.RequiredBytes};{ex.AvailableBytes}"
                 });
-                MarkCheckFailed(UpdateCheckErrorType.InsufficientStorage);
+                MarkCheckFailed(UpdateCheckErrorType.InsufficientDiskSpace);
                 return;
             }
             catch (Exception ex)
@@ -624,10 +624,10 @@ public class PeriodicCheck
                 await RaiseEventAsync(OnError, new UpdateErrorEventArgs
                 {
                     Context = context,
-                    ErrorType = UpdateCheckErrorType.ChecksumMismatch,
+                    ErrorType = UpdateCheckErrorType.ChecksumVerificationFailed,
                     Message = ex.Message
                 });
-                MarkCheckFailed(UpdateCheckErrorType.ChecksumMismatch);
+                MarkCheckFailed(UpdateCheckErrorType.ChecksumVerificationFailed);
                 return;
             }
             catch (UpdateVerificationException ex)
@@ -645,10 +645,10 @@ public class PeriodicCheck
                 await RaiseEventAsync(OnError, new UpdateErrorEventArgs
                 {
                     Context = context,
-                    ErrorType = UpdateCheckErrorType.ChecksumMismatch,
+                    ErrorType = UpdateCheckErrorType.ChecksumVerificationFailed,
                     Message = ex.Message
                 });
-                MarkCheckFailed(UpdateCheckErrorType.ChecksumMismatch);
+                MarkCheckFailed(UpdateCheckErrorType.ChecksumVerificationFailed);
                 return;
             }
             SetCyclePhase(CyclePhase.Installing);
