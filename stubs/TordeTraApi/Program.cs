@@ -22,4 +22,5 @@ app.MapPost("/auth/login", (HttpRequest request) =>
     return Results.Json(api.Tokens.Issue(form["team"]!, (string)user["uuid"]!));
 });
 
+UpdateEndpoints.Map(app, api);
 app.Run();
