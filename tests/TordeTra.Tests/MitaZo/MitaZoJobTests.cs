@@ -1,0 +1,127 @@
+using System.Security.Cryptography;
+using System.Text.Json;
+using MitaZo.TordeTra.Main.Storage.Models;
+using MitaZo.TordeTra.Update.Domain.Models;
+
+namespace TordeTra.Tests.MitaZo;
+
+/// <summary>Jobs U1-U8 of the updater, with the test playing MireZa over the real pipes.</summary>
+[Collection("Pipes")]
+public class MitaZoJobTests
+{
+    const string DeviceUuid = "0d3c6a52-8a47-4f7e-9d3e-6c1b2a4f5e60";
+
+    static async Task<MitaZoRun> Started(Action<MitaZoRun>? before = null, StandInApi? api = null)
+    {
+        var run = new MitaZoRun(api ?? new StandInApi());
+        before?.Invoke(run);
+        await run.StartAsync();
+        Assert.NotNull(await run.Expect("getDeviceUUID"));
+        run.Send("receiveDeviceUUID;" + DeviceUuid);
+        return run;
+    }
+
+    [Fact]
+    public async Task U1_StartAsksForDeviceUuidAndRecordsAnInterruptedInstall()
+    {
+        await using var run = await Started(r => r.Storage.SetPendingUpdate(new PendingUpdate
+        {
+            Version = "4.8.0.20", FilePath = "/nonexistent.msi", LastInstallAttempt = DateTime.UtcNow
+        }));
+
+        Assert.Equal("Installation was interrupted", run.Storage.GetPendingUpdate()!.LastFailureMessage);
+        Assert.Contains("NSIS startup sweep failed", run.Log);
+    }
+
+    [Fact]
+    public async Task U2_DeviceUuidIsStoredEncrypted()
+    {
+        await using var run = await Started();
+        run.Send("manualCheckUpdate");
+        await run.Expect("checkingUpdate");
+
+        Assert.Equal(DeviceUuid, run.Storage.GetDeviceUUID());
+        Assert.DoesNotContain(DeviceUuid, File.ReadAllText(MitaZoRun.StorageFile));
+    }
+
+    [Fact]
+    public async Task U3_LogInRunsAnAuthenticatedCheck()
+    {
+        await using var run = await Started();
+        run.Send($"logIn;{run.Api.Token()};3600");
+
+        Assert.Equal("updateFound;4.8.0;false;false;true", await run.Expect("updateFound"));
+        Assert.EndsWith(";false;false", await run.Expect("updateReady"));
+    }
+
+    [Fact]
+    public async Task U4_ManualCheckDownloadsVerifiesAndReportsReady()
+    {
+        await using var run = await Started();
+        run.Send($"issueToken;{run.Api.Token()};3600");
+        run.Send("manualCheckUpdate");
+
+        await run.Expect("checkingUpdate");
+        Assert.Equal("updateFound;4.8.0;true;false;true", await run.Expect("updateFound"));
+        var ready = (await run.Expect("updateReady"))!.Split(';');
+        Assert.Equal(["true", "false"], ready[2..]);
+        var manifest = JsonSerializer.Deserialize<UpdateManifest>(ready[1])!;
+        var package = await File.ReadAllBytesAsync(Path.Combine(run.Api.Dir, "TordeTra-4.8.0.msi"));
+        Assert.Equal(Convert.ToHexString(SHA256.HashData(package)), manifest.Checksum, ignoreCase: true);
+
+        run.Send("manualCheckUpdate");
+        Assert.Equal(ready[1], (await run.Expect("updateReady"))!.Split(';')[1]);
+    }
+
+    [Fact]
+    public async Task U5_ClientStartTriggersACheckWithoutManualMessages()
+    {
+        await using var run = await Started();
+        run.Send($"issueToken;{run.Api.Token()};3600");
+        run.Send("clientConnected;True");
+
+        Assert.Equal("updateFound;4.8.0;false;false;true", await run.Expect("updateFound"));
+        Assert.EndsWith(";false;false", await run.Expect("updateReady"));
+    }
+
+    [Fact]
+    public async Task U6_InstallAsksForAppStateAndReportsTheCodeSigningFailure()
+    {
+        await using var run = await Started();
+        run.Send($"issueToken;{run.Api.Token()};3600");
+        run.Send("manualCheckUpdate");
+        await run.Expect("updateReady");
+        run.Send("installUpdate");
+
+        await run.Expect("getAppState");
+        // Authenticode is Windows-only, and the stand-in package is unsigned.
+        Assert.Equal("updateError;signature-verification-failed", await run.Expect("updateError"));
+        Assert.StartsWith("installationFailed;", await run.Expect("installationFailed"));
+        Assert.Equal(InstallationFailureType.CodeSigningVerificationFailure, run.Storage.GetPendingUpdate()!.LastFailureType);
+    }
+
+    [Fact]
+    public async Task U7_UnauthorizedCheckAsksForANewTokenAndRetries()
+    {
+        await using var run = await Started();
+        run.Send("logIn;not-a-token;3600");
+
+        await run.Expect("issueNewToken");
+        run.Send($"issueToken;{run.Api.Token()};3600");
+        Assert.Equal("updateFound;4.8.0;false;false;true", await run.Expect("updateFound"));
+    }
+
+    [Fact]
+    public async Task U8_DebugModeAppStateAndStop()
+    {
+        await using var run = await Started();
+        run.Send("setDebugMode;true");
+        run.Send("appState");
+        run.Send("stop");
+
+        Assert.Null(await run.Expect("no such line"));
+        Assert.Contains("Debug mode set to: True", run.Log);
+        Assert.Contains("Service acknowledged pre-update state capture", run.Log);
+        Assert.Contains("Service messenger stopped", run.Log);
+    }
+}
