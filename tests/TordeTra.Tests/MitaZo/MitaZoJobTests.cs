@@ -11,7 +11,7 @@ public class MitaZoJobTests
 {
     const string DeviceUuid = "0d3c6a52-8a47-4f7e-9d3e-6c1b2a4f5e60";
 
-    static async Task<MitaZoRun> Started(Action<MitaZoRun>? before = null, StandInApi? api = null)
+    internal static async Task<MitaZoRun> Started(Action<MitaZoRun>? before = null, StandInApi? api = null)
     {
         var run = new MitaZoRun(api ?? new StandInApi());
         before?.Invoke(run);
@@ -37,8 +37,7 @@ public class MitaZoJobTests
     public async Task U2_DeviceUuidIsStoredEncrypted()
     {
         await using var run = await Started();
-        run.Send("manualCheckUpdate");
-        await run.Expect("checkingUpdate");
+        for (var i = 0; i < 100 && run.Storage.GetDeviceUUID() == null; i++) await Task.Delay(100);
 
         Assert.Equal(DeviceUuid, run.Storage.GetDeviceUUID());
         Assert.DoesNotContain(DeviceUuid, File.ReadAllText(MitaZoRun.StorageFile));
@@ -109,6 +108,7 @@ public class MitaZoJobTests
         await run.Expect("issueNewToken");
         run.Send($"issueToken;{run.Api.Token()};3600");
         Assert.Equal("updateFound;4.8.0;false;false;true", await run.Expect("updateFound"));
+        await run.Expect("updateReady");
     }
 
     [Fact]
