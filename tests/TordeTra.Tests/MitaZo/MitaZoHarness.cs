@@ -93,6 +93,7 @@ public sealed class MitaZoRun : IAsyncDisposable
     readonly Channel<string?> _lines = Channel.CreateUnbounded<string?>();
     readonly List<string> _seen = new();
     UpdaterService? _service;
+    Process? _process;
     StreamWriter? _writer;
 
     public MitaZoRun(StandInApi api, string? trustedKey = null)
@@ -120,6 +121,22 @@ public sealed class MitaZoRun : IAsyncDisposable
     {
         _service = new UpdaterService(_protection, Logger);
         await _service.StartAsync(CancellationToken.None);
+        await ConnectAsync();
+    }
+
+    /// <summary>Starts the built MitaZo program instead (its logs: UpdaterLogs beside it).</summary>
+    public async Task StartProcessAsync()
+    {
+        _process = Process.Start(new ProcessStartInfo(Path.Combine(AppContext.BaseDirectory, "MitaZo"))
+        {
+            WorkingDirectory = _dir, RedirectStandardOutput = true
+        })!;
+        _process.BeginOutputReadLine();
+        await ConnectAsync();
+    }
+
+    async Task ConnectAsync()
+    {
         await _commands.ConnectAsync(10000);
         _writer = new StreamWriter(_commands) { AutoFlush = true, NewLine = "\n" };
     }
@@ -158,6 +175,11 @@ public sealed class MitaZoRun : IAsyncDisposable
     public async ValueTask DisposeAsync()
     {
         if (_service != null) await _service.StopAsync(CancellationToken.None);
+        if (_process != null)
+        {
+            Process.Start("kill", $"-TERM {_process.Id}").WaitForExit();
+            if (!_process.WaitForExit(10000)) _process.Kill();
+        }
         _commands.Dispose();
         _replies.Dispose();
         Api.Dispose();

@@ -1,6 +1,5 @@
 using System.Security.Cryptography;
 using System.Text.Json;
-using MitaZo.TordeTra.Main.Storage.Models;
 using MitaZo.TordeTra.Update.Domain.Models;
 
 namespace TordeTra.Tests.MitaZo;
@@ -22,15 +21,19 @@ public class MitaZoJobTests
     }
 
     [Fact]
-    public async Task U1_StartAsksForDeviceUuidAndRecordsAnInterruptedInstall()
+    public async Task U1_TheProgramStartsConnectsAndAsksForTheDeviceUuid()
     {
-        await using var run = await Started(r => r.Storage.SetPendingUpdate(new PendingUpdate
-        {
-            Version = "4.8.0.20", FilePath = "/nonexistent.msi", LastInstallAttempt = DateTime.UtcNow
-        }));
+        var log = Path.Combine(AppContext.BaseDirectory, "UpdaterLogs");
+        if (Directory.Exists(log)) Directory.Delete(log, true);
+        await using var run = new MitaZoRun(new StandInApi());
+        await run.StartProcessAsync();
 
-        Assert.Equal("Installation was interrupted", run.Storage.GetPendingUpdate()!.LastFailureMessage);
-        Assert.Contains("NSIS startup sweep failed", run.Log);
+        Assert.NotNull(await run.Expect("getDeviceUUID"));
+        var text = "";
+        for (var i = 0; i < 100 && !text.Contains("Service connected: True"); i++, await Task.Delay(100))
+            text = string.Concat(Directory.GetFiles(log).Select(File.ReadAllText));
+        Assert.Contains("Service connected: True", text);
+        Assert.Contains("NSIS startup sweep failed", text);
     }
 
     [Fact]

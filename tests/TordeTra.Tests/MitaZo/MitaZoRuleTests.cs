@@ -3,6 +3,7 @@ using System.Text.Json.Nodes;
 using Microsoft.AspNetCore.DataProtection;
 using MitaZo.TordeTra.Main;
 using MitaZo.TordeTra.Main.Storage;
+using MitaZo.TordeTra.Main.Storage.Models;
 using MitaZo.TordeTra.Update.Boundary;
 using MitaZo.TordeTra.Update.Domain;
 using MitaZo.TordeTra.Update.Domain.Models;
@@ -39,6 +40,17 @@ public class MitaZoRuleTests
         else
             Assert.Equal(expected, await run.Expect("updateError"));
         Assert.Null(run.Storage.GetPendingUpdate());
+    }
+
+    [Fact]
+    public async Task InterruptedInstallIsRecordedAtStart()
+    {
+        await using var run = await MitaZoJobTests.Started(r => r.Storage.SetPendingUpdate(new PendingUpdate
+        {
+            Version = "4.8.0.20", FilePath = "/nonexistent.msi", LastInstallAttempt = DateTime.UtcNow
+        }));
+
+        Assert.Equal("Installation was interrupted", run.Storage.GetPendingUpdate()!.LastFailureMessage);
     }
 
     [Theory]
