@@ -183,5 +183,6 @@ public sealed class MitaZoRun : IAsyncDisposable
         _commands.Dispose();
         _replies.Dispose();
         Api.Dispose();
+        Directory.Delete(_dir, true);
     }
 }

@@ -22,9 +22,10 @@ public class MitaZoRuleTests
     [InlineData("checksum", "updateError;checksum-verification-failed")]
     [InlineData("signature", "updateError;unknown-error")]
     [InlineData("channel", null)]
-    public async Task CheckFailuresReachTheAppAsItsErrorCodes(string fault, string? expected)
+    [InlineData("current", "noUpdate")]
+    public async Task ManualCheckOutcomesReachTheAppAsItsCodes(string fault, string? expected)
     {
-        var api = new StandInApi();
+        var api = new StandInApi(seed => seed["updates"]!["packages"]![0]!["version"] = fault == "current" ? "4.7.0" : "4.8.0");
         var otherKey = Convert.ToBase64String(ECDsa.Create(ECCurve.NamedCurves.nistP256).ExportSubjectPublicKeyInfo());
         await using var run = new MitaZoRun(api, fault == "signature" ? otherKey : null);
         if (fault == "channel") run.Storage.SetChannel("nightly");
@@ -38,7 +39,7 @@ public class MitaZoRuleTests
         if (expected == null)
             await Assert.ThrowsAsync<TimeoutException>(() => run.Expect("updateError", 3));
         else
-            Assert.Equal(expected, await run.Expect("updateError"));
+            Assert.Equal(expected, await run.Expect(expected.Split(';')[0]));
         Assert.Null(run.Storage.GetPendingUpdate());
     }
 
