@@ -100,6 +100,11 @@ public class MitaZoJobTests
         Assert.Equal("updateError;signature-verification-failed", await run.Expect("updateError"));
         Assert.StartsWith("installationFailed;", await run.Expect("installationFailed"));
         Assert.Equal(InstallationFailureType.CodeSigningVerificationFailure, run.Storage.GetPendingUpdate()!.LastFailureType);
+
+        // a failed pending update is dropped, so the next manual check starts afresh
+        run.Send("manualCheckUpdate");
+        await run.Expect("checkingUpdate");
+        await run.Expect("updateReady");
     }
 
     [Fact]
