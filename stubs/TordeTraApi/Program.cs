@@ -23,4 +23,6 @@ app.MapPost("/auth/login", (HttpRequest request) =>
 });
 
 UpdateEndpoints.Map(app, api);
+GatewayEndpoints.Map(app, api);
+
 app.Run();

@@ -6,7 +6,8 @@ using System.Text.Json.Nodes;
 using System.Threading.Channels;
 using Microsoft.AspNetCore.DataProtection;
 using Microsoft.Extensions.DependencyInjection;
-using MitaZo.TordeTra;
+using Microsoft.Extensions.Hosting;
+using Microsoft.Extensions.Hosting.Internal;
 using MitaZo.TordeTra.Main.Storage;
 using TordeTra.Shared;
 
@@ -15,7 +16,7 @@ namespace TordeTra.Tests.MitaZo;
 /// <summary>The stand-in API as a process on 127.0.0.1, from a copy of its seed.</summary>
 public sealed class StandInApi : IDisposable
 {
-    static readonly string Config = new DirectoryInfo(AppContext.BaseDirectory).Parent!.Name;
+    public static readonly string Config = new DirectoryInfo(AppContext.BaseDirectory).Parent!.Name;
     public static readonly string Root = FindRoot();
     readonly Process _process;
     public string Url { get; }
@@ -68,75 +69,76 @@ public sealed class StandInApi : IDisposable
     {
         var dir = new DirectoryInfo(AppContext.BaseDirectory);
         while (!File.Exists(Path.Combine(dir!.FullName, "TordeTra.sln"))) dir = dir.Parent;
-        // The services read the app version from the nearest TordeTra.exe above their folder.
-        File.Copy(Path.Combine(dir.FullName, $"stubs/TordeTraApp/bin/{Config}/net10.0/TordeTra.exe"),
-            Path.Combine(AppContext.BaseDirectory, "TordeTra.exe"), true);
         return dir.FullName;
     }
 }
 
 /// <summary>
-/// MitaZo as the host runs it (UpdaterService with a real data protection provider and a
-/// ServiceLogger) against the stand-in API; the test plays MireZa on MitaZoPipe / MireZaPipe.
+/// The built MitaZo program in the run layout (TordeTra.exe at the root, MitaZo/, service/ with
+/// its logs) against the stand-in API; the test plays MireZa on MitaZoPipe / MireZaPipe.
 /// </summary>
 public sealed class MitaZoRun : IAsyncDisposable
 {
     public static readonly string StorageFile = Environment.GetFolderPath(Environment.SpecialFolder.CommonApplicationData) + "\\TordeTra\\Updater\\memory.txt";
     public static readonly string Downloads = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.CommonApplicationData), "TordeTra", "Updater", "Downloads");
+    static readonly string Layout = MakeLayout();
+    static readonly string Logs = Path.Combine(Layout, "service", "UpdaterLogs");
 
     public StandInApi Api { get; }
-    public ServiceLogger Logger { get; }
-    readonly string _dir = Directory.CreateTempSubdirectory("mitazo-run").FullName;
-    readonly IDataProtectionProvider _protection;
+    readonly string _trustedKey;
     readonly NamedPipeServerStream _replies = new("MireZaPipe", PipeDirection.In, 1, PipeTransmissionMode.Byte, PipeOptions.Asynchronous);
     readonly NamedPipeClientStream _commands = new(".", "MitaZoPipe", PipeDirection.Out);
     readonly Channel<string?> _lines = Channel.CreateUnbounded<string?>();
     readonly List<string> _seen = new();
-    UpdaterService? _service;
     Process? _process;
     StreamWriter? _writer;
 
     public MitaZoRun(StandInApi api, string? trustedKey = null)
     {
         Api = api;
-        Logger = new ServiceLogger("UpdaterLog_", "UpdaterLogs", _dir);
-        _protection = new ServiceCollection().AddDataProtection()
-            .PersistKeysToFileSystem(Directory.CreateDirectory(Path.Combine(_dir, "keys"))).Services
-            .BuildServiceProvider().GetRequiredService<IDataProtectionProvider>();
+        _trustedKey = trustedKey ?? (string)api.Seed["updates"]!["public_key"]!;
         File.Delete(StorageFile);
         if (Directory.Exists(Downloads)) Directory.Delete(Downloads, true);
-        Environment.SetEnvironmentVariable("TORDETRA_API_URL", api.Url);
-        Environment.SetEnvironmentVariable("TORDETRA_UPDATE_KEY", trustedKey ?? (string)api.Seed["updates"]!["public_key"]!);
-        Environment.SetEnvironmentVariable("TORDETRA_UPDATE_KEY_ID", (string)api.Seed["updates"]!["key_id"]!);
+        if (Directory.Exists(Logs)) Directory.Delete(Logs, true);
         _ = Task.Run(ReadReplies);
     }
 
-    /// <summary>The encrypted storage the service uses, opened with the same protector.</summary>
-    public Storage Storage => new(StorageFile, Logger, _protection.CreateProtector("MireZa.TordeTra.v1"));
+    /// <summary>The encrypted storage the service uses, opened with its key ring.</summary>
+    public Storage Storage
+    {
+        get
+        {
+            // the host's environment, from which its data protection takes the application name
+            var protection = new ServiceCollection()
+                .AddSingleton<IHostEnvironment>(new HostingEnvironment { ApplicationName = "MitaZo", ContentRootPath = Path.Combine(Layout, "MitaZo") })
+                .AddDataProtection()
+                .PersistKeysToFileSystem(new DirectoryInfo(Path.Combine(Layout, "home/.aspnet/DataProtection-Keys"))).Services
+                .BuildServiceProvider().GetRequiredService<IDataProtectionProvider>();
+            var logger = new ServiceLogger("Test_", "logs", Path.Combine(Layout, "home"));
+            return new Storage(StorageFile, logger, protection.CreateProtector("MireZa.TordeTra.v1"));
+        }
+    }
 
-    public string Log => string.Concat(Directory.GetFiles(Path.Combine(_dir, "UpdaterLogs")).Select(File.ReadAllText));
+    public string Log => Directory.Exists(Logs) ? string.Concat(Directory.GetFiles(Logs).Select(File.ReadAllText)) : "";
 
-    /// <summary>Starts the service and connects to its pipe, as MireZa does.</summary>
+    /// <summary>Waits until MitaZo's log holds the text.</summary>
+    public async Task<bool> Logged(string text)
+    {
+        for (var i = 0; i < 100 && !Log.Contains(text); i++) await Task.Delay(100);
+        return Log.Contains(text);
+    }
+
+    /// <summary>Starts MitaZo as the README does and connects to its pipe, as MireZa does.</summary>
     public async Task StartAsync()
     {
-        _service = new UpdaterService(_protection, Logger);
-        await _service.StartAsync(CancellationToken.None);
-        await ConnectAsync();
-    }
-
-    /// <summary>Starts the built MitaZo program instead (its logs: UpdaterLogs beside it).</summary>
-    public async Task StartProcessAsync()
-    {
-        _process = Process.Start(new ProcessStartInfo(Path.Combine(AppContext.BaseDirectory, "MitaZo"))
-        {
-            WorkingDirectory = _dir, RedirectStandardOutput = true
-        })!;
+        var dir = Path.Combine(Layout, "MitaZo");
+        var start = new ProcessStartInfo("dotnet") { ArgumentList = { Path.Combine(dir, "MitaZo.dll") }, WorkingDirectory = dir, RedirectStandardOutput = true };
+        start.Environment["HOME"] = Path.Combine(Layout, "home");
+        start.Environment["TORDETRA_API_URL"] = Api.Url;
+        start.Environment["TORDETRA_UPDATE_KEY"] = _trustedKey;
+        start.Environment["TORDETRA_UPDATE_KEY_ID"] = (string)Api.Seed["updates"]!["key_id"]!;
+        _process = Process.Start(start)!;
         _process.BeginOutputReadLine();
-        await ConnectAsync();
-    }
-
-    async Task ConnectAsync()
-    {
         await _commands.ConnectAsync(10000);
         _writer = new StreamWriter(_commands) { AutoFlush = true, NewLine = "\n" };
     }
@@ -174,15 +176,33 @@ public sealed class MitaZoRun : IAsyncDisposable
 
     public async ValueTask DisposeAsync()
     {
-        if (_service != null) await _service.StopAsync(CancellationToken.None);
         if (_process != null)
         {
-            Process.Start("kill", $"-TERM {_process.Id}").WaitForExit();
-            if (!_process.WaitForExit(10000)) _process.Kill();
+            // Stopped as a service is; the pipes are closed once the checks have stopped, and only
+            // the crash reporter's flush is left then.
+            Process.Start("kill", $"-TERM {_process.Id}")!.WaitForExit();
+            await Logged("Periodic check stopped");
+            _process.Kill();
+            _process.WaitForExit();
         }
         _commands.Dispose();
         _replies.Dispose();
         Api.Dispose();
-        Directory.Delete(_dir, true);
+    }
+
+    static string MakeLayout()
+    {
+        var layout = Path.Combine(Path.GetTempPath(), "mitazo-layout");
+        if (Directory.Exists(layout)) Directory.Delete(layout, true);
+        var bin = Path.Combine(StandInApi.Root, $"001_MitaZoTordeTra/bin/{StandInApi.Config}/net10.0");
+        foreach (var file in Directory.GetFiles(bin, "*", SearchOption.AllDirectories))
+        {
+            var target = Path.Combine(layout, "MitaZo", Path.GetRelativePath(bin, file));
+            Directory.CreateDirectory(Path.GetDirectoryName(target)!);
+            File.Copy(file, target);
+        }
+        Directory.CreateDirectory(Path.Combine(layout, "service"));
+        File.Copy(Path.Combine(StandInApi.Root, $"stubs/TordeTraApp/bin/{StandInApi.Config}/net10.0/TordeTra.exe"), Path.Combine(layout, "TordeTra.exe"));
+        return layout;
     }
 }

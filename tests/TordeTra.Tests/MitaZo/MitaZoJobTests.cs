@@ -10,10 +10,9 @@ public class MitaZoJobTests
 {
     const string DeviceUuid = "0d3c6a52-8a47-4f7e-9d3e-6c1b2a4f5e60";
 
-    internal static async Task<MitaZoRun> Started(Action<MitaZoRun>? before = null, StandInApi? api = null)
+    internal static async Task<MitaZoRun> Started(StandInApi? api = null)
     {
         var run = new MitaZoRun(api ?? new StandInApi());
-        before?.Invoke(run);
         await run.StartAsync();
         Assert.NotNull(await run.Expect("getDeviceUUID"));
         run.Send("receiveDeviceUUID;" + DeviceUuid);
@@ -23,24 +22,17 @@ public class MitaZoJobTests
     [Fact]
     public async Task U1_TheProgramStartsConnectsAndAsksForTheDeviceUuid()
     {
-        var log = Path.Combine(AppContext.BaseDirectory, "UpdaterLogs");
-        if (Directory.Exists(log)) Directory.Delete(log, true);
-        await using var run = new MitaZoRun(new StandInApi());
-        await run.StartProcessAsync();
+        await using var run = await Started();
 
-        Assert.NotNull(await run.Expect("getDeviceUUID"));
-        var text = "";
-        for (var i = 0; i < 100 && !text.Contains("Service connected: True"); i++, await Task.Delay(100))
-            text = string.Concat(Directory.GetFiles(log).Select(File.ReadAllText));
-        Assert.Contains("Service connected: True", text);
-        Assert.Contains("NSIS startup sweep failed", text);
+        Assert.True(await run.Logged("Service connected: True"));
+        Assert.Contains("NSIS startup sweep failed", run.Log);
     }
 
     [Fact]
     public async Task U2_DeviceUuidIsStoredEncrypted()
     {
         await using var run = await Started();
-        for (var i = 0; i < 100 && run.Storage.GetDeviceUUID() == null; i++) await Task.Delay(100);
+        Assert.True(await run.Logged("DeviceUUID set"));
 
         Assert.Equal(DeviceUuid, run.Storage.GetDeviceUUID());
         Assert.DoesNotContain(DeviceUuid, File.ReadAllText(MitaZoRun.StorageFile));
@@ -128,8 +120,8 @@ public class MitaZoJobTests
         run.Send("stop");
 
         Assert.Null(await run.Expect("no such line"));
+        Assert.True(await run.Logged("Service messenger stopped"));
         Assert.Contains("Debug mode set to: True", run.Log);
         Assert.Contains("Service acknowledged pre-update state capture", run.Log);
-        Assert.Contains("Service messenger stopped", run.Log);
     }
 }

@@ -46,10 +46,13 @@ public class MitaZoRuleTests
     [Fact]
     public async Task InterruptedInstallIsRecordedAtStart()
     {
-        await using var run = await MitaZoJobTests.Started(r => r.Storage.SetPendingUpdate(new PendingUpdate
+        await using var run = new MitaZoRun(new StandInApi());
+        run.Storage.SetPendingUpdate(new PendingUpdate
         {
             Version = "4.8.0.20", FilePath = "/nonexistent.msi", LastInstallAttempt = DateTime.UtcNow
-        }));
+        });
+        await run.StartAsync();
+        await run.Expect("getDeviceUUID");
 
         Assert.Equal("Installation was interrupted", run.Storage.GetPendingUpdate()!.LastFailureMessage);
     }
@@ -60,7 +63,7 @@ public class MitaZoRuleTests
     public async Task ForcedUpdateInstallsOnceItsDeadlineHasPassed(string deadline, bool forced)
     {
         var api = new StandInApi(seed => seed["updates"]!["packages"]![0]!["forced_update_after"] = deadline);
-        await using var run = await MitaZoJobTests.Started(api: api);
+        await using var run = await MitaZoJobTests.Started(api);
         run.Send($"issueToken;{api.Token()};3600");
         run.Send("clientConnected;true");
 
@@ -162,6 +165,7 @@ public class MitaZoRuleTests
         if (Directory.Exists(MitaZoRun.Downloads)) Directory.Delete(MitaZoRun.Downloads, true);
         var apiBase = new APIBase(logger, api.Url, new WebApiTokenStorage(), ApplicationEnvironment.Production);
         apiBase.SetHeaderInformations("0d3c6a52-8a47-4f7e-9d3e-6c1b2a4f5e60");
+        apiBase.SetAppVersion("4.7.0.12");
         var client = new WebApiUpdateClient(logger, new APIClient(apiBase, logger));
         var key = new ApiKey { Value = (string)api.Seed["updates"]!["public_key"]!, Identifier = (string)api.Seed["updates"]!["key_id"]! };
         var check = new PeriodicCheck(logger, new ManifestGetter(logger, client, new ManifestVerifier(logger, [key])),
