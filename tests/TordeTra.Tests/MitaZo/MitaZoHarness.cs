@@ -42,6 +42,7 @@ public sealed class StandInApi : IDisposable
             ArgumentList = { Path.Combine(apiDir, $"bin/{Config}/net10.0/TordeTraApi.dll"), "--urls", Url, "--seed", Path.Combine(Dir, "seed.json") },
             RedirectStandardOutput = true
         })!;
+        _process.BeginOutputReadLine();
         for (var i = 0; ; i++)
         {
             try { using var client = new TcpClient("127.0.0.1", port); break; }
