@@ -189,6 +189,8 @@ public sealed class MitaZoRun : IAsyncDisposable
         _commands.Dispose();
         _replies.Dispose();
         Api.Dispose();
+        File.Delete(StorageFile);
+        if (Directory.Exists(Downloads)) Directory.Delete(Downloads, true);
     }
 
     static string MakeLayout()
