@@ -22,6 +22,7 @@ app.MapPost("/auth/login", (HttpRequest request) =>
     return Results.Json(api.Tokens.Issue(form["team"]!, (string)user["uuid"]!));
 });
 
+UpdateEndpoints.Map(app, api);
 GatewayEndpoints.Map(app, api);
 UserEndpoints.Map(app, api);
 PostureEndpoints.Map(app, api);
