@@ -11,6 +11,8 @@ using MireZa.TordeTra.Services.Client.Boundary;
 using MireZa.TordeTra.Services.Client.Domain;
 using MireZa.TordeTra.Services.Client.Service;
 using MireZa.TordeTra.Services.Proto.Boundary;
+using MireZa.TordeTra.Services.Proto.Boundary.Protocols.Agents.Wireguard;
+using MireZa.TordeTra.Services.Proto.Boundary.Protocols.Agents.Wireguard.Boundary;
 using MireZa.TordeTra.Services.Proto.Domain;
 using MireZa.TordeTra.Services.Proto.Service;
 using Microsoft.AspNetCore.DataProtection;
@@ -132,7 +134,15 @@ public class MireZaService : BackgroundService
         var protoRepository = new ProtoRepository(storage);
         var webApiConfigClient = new WebApiConfigClient(_logger, apiClient);
         // The VPN agents join here as each one builds.
-        IAgent[] agents = [];
+        var (wgManager, wgStatistic) = WireGuardPlatform.CreateManager(_logger);
+        var wgSessionDataSender = new WireGuardSecureSessionDataSender(new WireGuardSecurity(), _logger);
+        var wgGatewayApiClient = new WgGatewayApiClient(_logger);
+        // wg-quick names the interface after the file: TordeTra.
+        var wireGuard = new WireGuard(_logger, wgManager, wgStatistic, Path.Combine(rootFolder, "TordeTra.conf"),
+            new WireGuardAllowedIpsCalculator(), new WireGuardDomainNameTranslator(_logger),
+            new WireGuardSessionRoutine(_logger, wgSessionDataSender, wgGatewayApiClient), wgSessionDataSender,
+            webApiConfigClient, wgGatewayApiClient, clientService.GetDeviceUUID);
+        IAgent[] agents = [wireGuard];
         var vpnManager = new VpnManager(_logger, agents, internetConnection);
         var protoService = new ProtoService(_logger, protoRepository, new WebApiCertificateClient(_logger, apiClient),
             webApiConfigClient, new WebApiSlotsClient(_logger, apiClient),

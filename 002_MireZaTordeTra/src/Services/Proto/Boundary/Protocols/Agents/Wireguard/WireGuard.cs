@@ -222,7 +222,7 @@ public class WireGuard : IAgent
 
                 // After a StartFail the cached registration is not reused: the config is refreshed and a
                 // fresh activation is started instead.
-                if (checkResult == ActivationCheckResult.Ok && reason != ReconnectReason.StartFail &&
+                if (checkResult == ActivationCheckResult.Exists && reason != ReconnectReason.StartFail &&
                     !forceFreshActivation && _cacheActivationResult != null)
                 {
                     if (await StartFullTunnel(config, _cacheActivationResult, cancellationToken))

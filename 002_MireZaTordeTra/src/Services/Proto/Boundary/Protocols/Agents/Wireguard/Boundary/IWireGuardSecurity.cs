@@ -6,7 +6,7 @@ namespace MireZa.TordeTra.Services.Proto.Boundary.Protocols.Agents.Wireguard.Bou
 /// </summary>
 public interface IWireGuardSecurity
 {
-    (byte[] e2eKey, byte[] transportKey) DeriveTransportKeys(string presharedKeyBase64);
+    (byte[] C2s, byte[] S2c) DeriveTransportKeys(string presharedKeyBase64);
     byte[] EncryptMessage(byte[] key, string message);
     string DecryptMessage(byte[] key, byte[] message);
 }

@@ -5,5 +5,5 @@ namespace MireZa.TordeTra.Services.Proto.Boundary.Protocols.Agents.Wireguard.Bou
 /// </summary>
 public interface IWireguardStatistic
 {
-    (ulong bytesReceived, ulong bytesSent)? GetStatistics();
+    (ulong BytesReceived, ulong BytesSent)? GetStatistics();
 }

@@ -1,6 +1,5 @@
 using System.Diagnostics;
 using TordeTra.Shared;
-using MireZa.TordeTra.Services.Proto.Boundary.Agents.Wireguard.Boundary.Managers;
 
 namespace MireZa.TordeTra.Services.Proto.Boundary.Protocols.Agents.Wireguard.Boundary;
 
@@ -44,7 +43,7 @@ public class WireGuardLinuxManager : IWireGuardManager, IWireguardStatistic
     /// Sums the transfer counters over all peers of the interface; null means no peer line parsed
     /// or the command failed, which callers must tell apart from a genuine zero.
     /// </summary>
-    public (ulong rx, ulong tx)? GetStatistics()
+    public (ulong BytesReceived, ulong BytesSent)? GetStatistics()
     {
         try
         {

@@ -1,5 +1,4 @@
 using TordeTra.Shared;
-using MireZa.TordeTra.Services.Proto.Boundary.Agents.Wireguard.Boundary.Managers;
 
 namespace MireZa.TordeTra.Services.Proto.Boundary.Protocols.Agents.Wireguard.Boundary;
 

@@ -243,15 +243,17 @@ namespace MireZa.TordeTra.Services.Proto.Boundary.Protocols.Agents.Wireguard.Bou
                     _consecutiveFailures = 0;
                     return SessionStep.Continue;
 
-                case WireGuardSessionOutcome.ActivationLost:
-                case WireGuardSessionOutcome.Unauthorized:
+                case WireGuardSessionOutcome.PeerNotFound:
+                case WireGuardSessionOutcome.SessionMissing:
+                case WireGuardSessionOutcome.DeviceMismatch:
                     return SessionStep.Reconnect;
 
                 case WireGuardSessionOutcome.IpMismatch:
                     return SessionStep.ReconnectIpChanged;
 
-                case WireGuardSessionOutcome.TransportFailure:
-                case WireGuardSessionOutcome.ProtocolError:
+                case WireGuardSessionOutcome.Timeout:
+                case WireGuardSessionOutcome.TransportError:
+                case WireGuardSessionOutcome.InvalidState:
                     // Only transport and protocol errors are tolerated up to the limit, e.g. with
                     // 3, the third consecutive one reconnects; any Ok resets the count.
                     if (++_consecutiveFailures >= _maxConsecutiveFailures)

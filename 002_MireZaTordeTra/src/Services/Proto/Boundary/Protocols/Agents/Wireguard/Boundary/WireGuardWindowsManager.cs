@@ -2,8 +2,6 @@ using System.Diagnostics;
 using System.Net;
 using System.Net.Sockets;
 using System.Runtime.InteropServices;
-using MireZa.TordeTra.Services.Platforms.Windows;
-using MireZa.TordeTra.Services.Proto.Boundary.Protocols.Services;
 using Logger = TordeTra.Shared.Logger;
 
 namespace MireZa.TordeTra.Services.Proto.Boundary.Protocols.Agents.Wireguard.Boundary;
@@ -99,7 +97,7 @@ public class WireGuardWindowsManager : IWireGuardManager, IWireguardStatistic
         });
     }
 
-    public (ulong bytesRx, ulong bytesTx)? GetStatistics() 
+    public (ulong BytesReceived, ulong BytesSent)? GetStatistics() 
     {
         var adapter = WireGuardOpenAdapter(_adapterName);
         if (adapter == IntPtr.Zero)
