@@ -25,5 +25,6 @@ app.MapPost("/auth/login", (HttpRequest request) =>
 GatewayEndpoints.Map(app, api);
 UserEndpoints.Map(app, api);
 PostureEndpoints.Map(app, api);
+WireGuardEndpoints.Map(app, api);
 
 app.Run();

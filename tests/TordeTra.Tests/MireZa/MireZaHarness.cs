@@ -42,7 +42,10 @@ public sealed class StandInApi : IDisposable
     private readonly Process _process;
     private readonly HttpClient _http = new();
 
-    public StandInApi()
+    public StandInApi() : this("") { }
+
+    /// <summary>With more arguments for the stand-in (e.g. --seed, --gateway-state).</summary>
+    internal StandInApi(string args)
     {
         var listener = new TcpListener(IPAddress.Loopback, 0);
         listener.Start();
@@ -50,7 +53,7 @@ public sealed class StandInApi : IDisposable
         listener.Stop();
         Url = $"http://127.0.0.1:{port}";
         var dir = Built.Output("stubs/TordeTraApi");
-        _process = Built.Start(Path.Combine(dir, "TordeTraApi.dll"), $"--urls {Url}", new(), dir);
+        _process = Built.Start(Path.Combine(dir, "TordeTraApi.dll"), $"--urls {Url} {args}", new(), dir);
         for (var i = 0; i < 100; i++)
         {
             try { _http.GetAsync(Url + "/admin/push").Result.EnsureSuccessStatusCode(); return; }
@@ -231,6 +234,19 @@ public sealed class Lines : IDisposable
     }
 
     public bool IsConnected => _server.IsConnected;
+
+    /// <summary>Skips lines until one starts with the prefix; returns it split on ';'.</summary>
+    public async Task<string[]> Until(string prefix, int timeoutMs = 20000)
+    {
+        using var cts = new CancellationTokenSource(timeoutMs);
+        try
+        {
+            while (true)
+                if (await _lines.Reader.ReadAsync(cts.Token) is var line && line.StartsWith(prefix))
+                    return line.Split(';');
+        }
+        catch (OperationCanceledException) { throw new TimeoutException($"no line {prefix}"); }
+    }
 
     /// <summary>The next line; it must start with the prefix. Returns it split on ';'.</summary>
     public async Task<string[]> Expect(string prefix, int timeoutMs = 20000)
