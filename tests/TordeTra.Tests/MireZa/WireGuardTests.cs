@@ -64,10 +64,11 @@ public class WireGuardTests(WireGuardGatewayFixture gw) : IClassFixture<WireGuar
     {
         await using var run = new WireGuardRun(gw.Api);
         await run.SignIn(gw.Api);
+        var earlier = gw.ActivationIds();
         run.Send("connect", "wireguard", WireGuardGatewayFixture.Gateway, "false");
         await run.App.Until($"connectionStatusUpdate;wireguard;connected;{WireGuardGatewayFixture.Gateway}", 60000);
 
-        var activation = Assert.Single(gw.ActivationIds());
+        var activation = Assert.Single(gw.ActivationIds().Except(earlier));
         await gw.WaitForGatewayLog($"sess_start activation={activation}");
         // allowed 10.209.1.0/24 minus disallowed 10.209.1.128/25
         Assert.Contains("AllowedIPs = 10.209.1.0/25", File.ReadAllText(Conf));
@@ -76,6 +77,34 @@ public class WireGuardTests(WireGuardGatewayFixture gw) : IClassFixture<WireGuar
         await run.App.Until("connectionStatusUpdate;;disconnected;", 30000);
         await gw.WaitForGatewayLog($"sess_end activation={activation}");
         Assert.False(WireGuardRun.TunnelUp());
+    }
+
+    [Fact]
+    public async Task ALostSessionReusesTheActivationAndALostActivationGetsAFreshOne()
+    {
+        await using var run = new WireGuardRun(gw.Api);
+        await run.SignIn(gw.Api);
+        var earlier = gw.ActivationIds();
+        run.Send("connect", "wireguard", WireGuardGatewayFixture.Gateway, "false");
+        await run.App.Until($"connectionStatusUpdate;wireguard;connected;{WireGuardGatewayFixture.Gateway}", 60000);
+        var first = Assert.Single(gw.ActivationIds().Except(earlier));
+
+        // The gateway ends the session: sess_ping gets session_missing, the activation still exists.
+        File.WriteAllText(Path.Combine(gw.Activations, first + ".drop"), "");
+        await run.App.Until("connectionStatusUpdate;wireguard;reconnecting;", 30000);
+        await run.App.Until("connectionStatusUpdate;wireguard;connected;", 60000);
+        Assert.Equal([first], gw.ActivationIds().Except(earlier));
+        await gw.WaitForGatewayLog($"activation_check activation={first} status=exists");
+        await gw.WaitForGatewayLog($"sess_start activation={first}", 2);
+
+        // The gateway forgets the activation: peer_not_found, then a fresh activation.
+        File.WriteAllText(Path.Combine(gw.Activations, first + ".revoked"), "");
+        await run.App.Until("connectionStatusUpdate;wireguard;reconnecting;", 30000);
+        await run.App.Until("connectionStatusUpdate;wireguard;connected;", 60000);
+        var second = Assert.Single(gw.ActivationIds().Except(earlier));
+        Assert.NotEqual(first, second);
+        await gw.WaitForGatewayLog($"activation_check activation={first} status=not_found");
+        await gw.WaitForGatewayLog($"sess_start activation={second}");
     }
 }
 
