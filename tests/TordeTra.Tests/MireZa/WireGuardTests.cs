@@ -1,5 +1,9 @@
 using System.Diagnostics;
 using System.Text.Json.Nodes;
+using MireZa.TordeTra.Services.Proto.Boundary.Protocols.Agents.Wireguard;
+using MireZa.TordeTra.Services.Proto.Boundary.Protocols.Agents.Wireguard.Boundary;
+using MireZa.TordeTra.Services.Proto.Boundary.Protocols.Configs;
+using MireZa.TordeTra.Services.Proto.Domain;
 
 namespace TordeTra.Tests.MireZa;
 
@@ -105,6 +109,26 @@ public class WireGuardTests(WireGuardGatewayFixture gw) : IClassFixture<WireGuar
         Assert.NotEqual(first, second);
         await gw.WaitForGatewayLog($"activation_check activation={first} status=not_found");
         await gw.WaitForGatewayLog($"sess_start activation={second}");
+    }
+
+    [Theory]
+    [InlineData("172.31.1.50", "255.255.255.0", true)] // in the gateway link's 172.31.1.0/24
+    [InlineData("172.16.0.10", "255.240.0.0", true)] // 172.16.0.0/12 holds that link
+    [InlineData("172.31.1.1", "255.255.255.0", false)] // an interface with the client's own ip is the tunnel
+    [InlineData("10.209.1.10", "255.255.255.0", false)]
+    public async Task ASubnetOverlappingALocalNetworkIsRefusedBeforeActivation(string ip, string mask, bool conflict)
+    {
+        var log = WireGuardRuleTests.Log;
+        var sender = new WireGuardSecureSessionDataSender(new WireGuardSecurity(), log);
+        var gatewayApi = new WgGatewayApiClient(log);
+        var agent = new WireGuard(log, null!, null!, "", null!, null!, new WireGuardSessionRoutine(log, sender, gatewayApi),
+            sender, null!, gatewayApi, () => "");
+        var connect = agent.Connect(new WireGuardConfig { ClientPrivateIp = ip, ClientPrivateMask = mask }, "linux", "4.7.0",
+            WireGuardGatewayFixture.Gateway, CancellationToken.None);
+        if (conflict)
+            await Assert.ThrowsAsync<SubnetConflictException>(() => connect);
+        else
+            Assert.False(await connect); // past the check; there is no API to activate at
     }
 }
 

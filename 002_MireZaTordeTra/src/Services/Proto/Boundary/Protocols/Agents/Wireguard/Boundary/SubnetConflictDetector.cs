@@ -35,7 +35,7 @@ public static class SubnetConflictDetector
                 var prefix = address.PrefixLength;
                 // Two networks overlap when the shorter prefix puts both in the same network.
                 var common = Math.Min(prefix, vpnPrefix);
-                if (Network(address.Address, common) == Network(vpnIp, common))
+                if (Network(address.Address, common).Equals(Network(vpnIp, common)))
                     return $"{Network(address.Address, prefix)}/{prefix}";
             }
         }
