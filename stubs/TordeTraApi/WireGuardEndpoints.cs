@@ -6,7 +6,8 @@
 // and tunnel address at that gateway, and a user certificate signed by the team CA for the gateway's
 // management API. An activation makes a fresh WireGuard key pair and preshared key (wireguard-tools'
 // `wg genkey`, `wg pubkey`, `wg genpsk`) and writes them to wg<n>/activations/<uuid>.json, where the
-// gateway takes it up as a peer; it replaces the device's earlier activation at that gateway.
+// gateway takes it up as a peer (and marks it with <uuid>.peer, which the reply waits for); it
+// replaces the device's earlier activation at that gateway.
 // These gateways ask for no second factor and take no device slot.
 using System.Diagnostics;
 using System.Security.Cryptography;
@@ -111,6 +112,9 @@ public static class WireGuardEndpoints
             var file = Path.Combine(folder, (string)activation["activation_uuid"]! + ".json");
             File.WriteAllText(file + ".tmp", activation.ToJsonString());
             File.Move(file + ".tmp", file);
+            // The gateway has the peer when it marks it, which it does within a few polls.
+            for (var i = 0; i < 60 && !File.Exists(Path.ChangeExtension(file, ".peer")); i++)
+                Thread.Sleep(50);
 
             var reply = new JsonObject
             {

@@ -3,7 +3,7 @@
 // (interface wg0). It does what the client talks to:
 // - peers: the activations the stand-in API writes to <state>/wg<n>/activations/<uuid>.json become
 //   wg0 peers (public key, preshared key, the client's /32); a removed file removes the peer. Marker
-//   files for tests: <uuid>.drop ends the activation's session, <uuid>.revoked makes the gateway
+//   files: <uuid>.peer tells the API the peer is in place; for tests, <uuid>.drop ends the activation's session, <uuid>.revoked makes the gateway
 //   forget the activation (it answers not_found and peer_not_found) while the peer stays;
 // - management API (mutual TLS on the gateway's outside address): the server certificate and the
 //   client's certificate both chain to the team CA (<state>/wgpki/ca.crt), and the client
@@ -97,12 +97,15 @@ _ = Task.Run(async () =>
                 Wg("set", "wg0", "peer", activation.ClientPubKey, "preshared-key", pskFile, "allowed-ips", activation.ClientPrivateIp + "/32");
                 File.Delete(pskFile);
                 activations[uuid] = activation;
+                // The API answers the activation once the peer is in place.
+                File.WriteAllText(Path.Combine(dirActivations, uuid + ".peer"), "");
                 Log($"peer_added activation={uuid} peer={activation.PeerId} ip={activation.ClientPrivateIp}");
             }
             foreach (var (uuid, activation) in activations.Where(a => !files.ContainsKey(a.Key)))
             {
                 Wg("set", "wg0", "peer", activation.ClientPubKey, "remove");
                 activations.TryRemove(uuid, out _);
+                File.Delete(Path.Combine(dirActivations, uuid + ".peer"));
                 Log($"peer_removed activation={uuid}");
             }
             foreach (var (uuid, activation) in activations)
