@@ -26,5 +26,6 @@ UpdateEndpoints.Map(app, api);
 GatewayEndpoints.Map(app, api);
 UserEndpoints.Map(app, api);
 PostureEndpoints.Map(app, api);
+WireGuardEndpoints.Map(app, api);
 
 app.Run();

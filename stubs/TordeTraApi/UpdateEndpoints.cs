@@ -24,6 +24,8 @@ public static class UpdateEndpoints
             p =>
             {
                 var file = Path.Combine(seedDir, (string)p["file"]!);
+                if (!File.Exists(file)) // a seed copied elsewhere keeps the shipped package
+                    file = Path.Combine(AppContext.BaseDirectory, (string)p["file"]!);
                 var bytes = File.ReadAllBytes(file);
                 return (Seed: p, File: file, Size: bytes.LongLength, Checksum: Convert.ToHexString(SHA256.HashData(bytes)).ToLowerInvariant());
             });

@@ -44,7 +44,7 @@ public sealed class StandInApi : IDisposable
 
     public StandInApi() : this("") { }
 
-    /// <summary>With more arguments, e.g. "--seed file".</summary>
+    /// <summary>With more arguments for the stand-in (e.g. --seed, --gateway-state).</summary>
     internal StandInApi(string args)
     {
         var listener = new TcpListener(IPAddress.Loopback, 0);
@@ -236,6 +236,19 @@ public sealed class Lines : IDisposable
     }
 
     public bool IsConnected => _server.IsConnected;
+
+    /// <summary>Skips lines until one starts with the prefix; returns it split on ';'.</summary>
+    public async Task<string[]> Until(string prefix, int timeoutMs = 20000)
+    {
+        using var cts = new CancellationTokenSource(timeoutMs);
+        try
+        {
+            while (true)
+                if (await _lines.Reader.ReadAsync(cts.Token) is var line && line.StartsWith(prefix))
+                    return line.Split(';');
+        }
+        catch (OperationCanceledException) { throw new TimeoutException($"no line {prefix}"); }
+    }
 
     /// <summary>The next line; it must start with the prefix. Returns it split on ';'.</summary>
     public async Task<string[]> Expect(string prefix, int timeoutMs = 20000)
