@@ -12,6 +12,8 @@ using MireZa.TordeTra.Services.Client.Domain;
 using MireZa.TordeTra.Services.Client.Service;
 using MireZa.TordeTra.Services.Proto.Boundary;
 using MireZa.TordeTra.Services.Proto.Boundary.Protocols.Agents;
+using MireZa.TordeTra.Services.Proto.Boundary.Protocols.Agents.Wireguard;
+using MireZa.TordeTra.Services.Proto.Boundary.Protocols.Agents.Wireguard.Boundary;
 using MireZa.TordeTra.Services.Proto.Domain;
 using MireZa.TordeTra.Services.Proto.Service;
 using Microsoft.AspNetCore.DataProtection;
@@ -133,6 +135,14 @@ public class MireZaService : BackgroundService
         var protoRepository = new ProtoRepository(storage);
         var webApiConfigClient = new WebApiConfigClient(_logger, apiClient);
         // The VPN agents join here as each one builds.
+        var (wgManager, wgStatistic) = WireGuardPlatform.CreateManager(_logger);
+        var wgSessionDataSender = new WireGuardSecureSessionDataSender(new WireGuardSecurity(), _logger);
+        var wgGatewayApiClient = new WgGatewayApiClient(_logger);
+        // wg-quick names the interface after the file: TordeTra.
+        var wireGuard = new WireGuard(_logger, wgManager, wgStatistic, Path.Combine(rootFolder, "TordeTra.conf"),
+            new WireGuardAllowedIpsCalculator(), new WireGuardDomainNameTranslator(_logger),
+            new WireGuardSessionRoutine(_logger, wgSessionDataSender, wgGatewayApiClient), wgSessionDataSender,
+            webApiConfigClient, wgGatewayApiClient, clientService.GetDeviceUUID);
         IAgent[] agents =
         [
             // Debian's openvpn on Linux; on Windows the one bundled beside the service.
@@ -140,7 +150,8 @@ public class MireZaService : BackgroundService
                 certificateVerifier, rootFolder + "ovpn-management.txt", rootFolder + "ovpn-credentials.txt",
                 rootFolder + "config.ovpn", OperatingSystem.IsWindows()
                     ? Path.Combine(DriverPackage.Folder("openvpn"), "openvpn.exe")
-                    : "/usr/sbin/openvpn")
+                    : "/usr/sbin/openvpn"),
+            wireGuard
         ];
         var vpnManager = new VpnManager(_logger, agents, internetConnection);
         var protoService = new ProtoService(_logger, protoRepository, new WebApiCertificateClient(_logger, apiClient),

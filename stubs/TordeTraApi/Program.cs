@@ -22,8 +22,10 @@ app.MapPost("/auth/login", (HttpRequest request) =>
     return Results.Json(api.Tokens.Issue(form["team"]!, (string)user["uuid"]!));
 });
 
+UpdateEndpoints.Map(app, api);
 GatewayEndpoints.Map(app, api);
 UserEndpoints.Map(app, api);
 PostureEndpoints.Map(app, api);
+WireGuardEndpoints.Map(app, api);
 
 app.Run();

@@ -42,11 +42,9 @@ public sealed class StandInApi : IDisposable
     private readonly Process _process;
     private readonly HttpClient _http = new();
 
-    public StandInApi() : this("")
-    {
-    }
+    public StandInApi() : this("") { }
 
-    /// <summary>With more arguments for the API, e.g. "--seed file --gateway-state dir".</summary>
+    /// <summary>With more arguments for the stand-in (e.g. --seed, --gateway-state).</summary>
     internal StandInApi(string args)
     {
         var listener = new TcpListener(IPAddress.Loopback, 0);
@@ -88,6 +86,8 @@ public sealed class StandInApi : IDisposable
     }
 
     /// <summary>Waits until this many push channels are open for the user.</summary>
+    public async Task<JsonNode> Get(string path) => JsonNode.Parse(await _http.GetStringAsync(Url + path))!;
+
     public async Task WaitForPushChannels(string userUuid, int count)
     {
         for (var i = 0; i < 100; i++)
@@ -243,8 +243,8 @@ public sealed class Lines : IDisposable
 
     public bool IsConnected => _server.IsConnected;
 
-    /// <summary>The next line that starts with the prefix, skipping the lines before it.</summary>
-    public async Task<string[]> WaitFor(string prefix, int timeoutMs = 60000)
+    /// <summary>Skips lines until one starts with the prefix; returns it split on ';'.</summary>
+    public async Task<string[]> Until(string prefix, int timeoutMs = 20000)
     {
         using var cts = new CancellationTokenSource(timeoutMs);
         try

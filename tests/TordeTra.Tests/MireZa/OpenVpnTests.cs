@@ -18,7 +18,7 @@ public class OpenVpnTests(OpenVpnLab lab) : IClassFixture<OpenVpnLab>
     }
 
     private static Task<string[]> State(MireZaRun run, string state, string gateway, int timeoutMs = 60000) =>
-        run.App.WaitFor($"connectionStatusUpdate;openvpn;{state};{gateway}", timeoutMs);
+        run.App.Until($"connectionStatusUpdate;openvpn;{state};{gateway}", timeoutMs);
 
     private static async Task Connected(MireZaRun run, string gateway, string prefix = "connect;openvpn")
     {
@@ -42,7 +42,7 @@ public class OpenVpnTests(OpenVpnLab lab) : IClassFixture<OpenVpnLab>
         Assert.Contains("API /access-log (200)", run.Log());
 
         run.Send("disconnect");
-        await run.App.WaitFor("connectionStatusUpdate;;disconnected;");
+        await run.App.Until("connectionStatusUpdate;;disconnected;");
         await NoTunnel();
     }
 
@@ -65,7 +65,7 @@ public class OpenVpnTests(OpenVpnLab lab) : IClassFixture<OpenVpnLab>
         using var api = new StandInApi($"--gateway-state {lab.State} --seed {lab.Seed(1)}");
         await using var run = await SignedIn(api, "alice@acme.test", "alice-pass");
         run.Send("connect", "openvpn", Gw1, "true");
-        var slots = await run.App.WaitFor("slotsRequired;");
+        var slots = await run.App.Until("slotsRequired;");
         Assert.Contains(AlicePhone, slots[1]);
         Assert.Equal(["openvpn", Gw1, "true"], slots[^3..]);
 
@@ -137,7 +137,7 @@ public class OpenVpnTests(OpenVpnLab lab) : IClassFixture<OpenVpnLab>
         await State(run, "connecting", Gw1);
         await State(run, "connected", Gw1);
         run.Send("disconnect");
-        await run.App.WaitFor("connectionStatusUpdate;;disconnected;");
+        await run.App.Until("connectionStatusUpdate;;disconnected;");
         // The success cleared the list: the gateway is asked for again.
         run.Send("connect", "openvpn", GwSilent, "false");
         await State(run, "connecting", GwSilent);
@@ -170,7 +170,7 @@ public class OpenVpnTests(OpenVpnLab lab) : IClassFixture<OpenVpnLab>
         await Connected(run, Gw1);
         run.Send("reconnect", "openvpn", Gw2, "false");
         run.Send("disconnect");
-        await run.App.WaitFor("connectionStatusUpdate;;disconnected;");
+        await run.App.Until("connectionStatusUpdate;;disconnected;");
         await NoTunnel();
         await Task.Delay(3000);
         Assert.Null(Tunnel());
