@@ -1,4 +1,5 @@
 using System.IO.Pipes;
+using System.Runtime.CompilerServices;
 using System.Security.Cryptography;
 using System.Security.Principal;
 using System.Text;
@@ -128,6 +129,9 @@ public class Sender
         return false;
     }
 
+    // A service writes from several threads (app and updater messengers): one connection is made
+    // and one message written at a time, or a second connection takes the messages the peer never reads.
+    [MethodImpl(MethodImplOptions.Synchronized)]
     public bool CreateWritableClient()
     {
         if (_writableClient != null && _writableClient.IsConnected)
@@ -358,6 +362,7 @@ public class Sender
         _messageQueue.Clear();
     }
 
+    [MethodImpl(MethodImplOptions.Synchronized)]
     public void SendMessageToClient(string message)
     {
         try

@@ -121,16 +121,18 @@ public sealed class MireZaRun : IAsyncDisposable
     public string ServiceDir => Path.Combine(Dir, "run", "service");
     public string Pipe(string name) => Path.Combine(Dir, "CoreFxPipe_" + name);
     public readonly Process Process;
-    private NamedPipeClientStream? _toService;
+    private NamedPipeClientStream? _toService, _asUpdater;
     private StreamWriter? _writer;
 
-    public MireZaRun(StandInApi api)
+    /// <summary>With playUpdater false the updater's pipe is left to a real MitaZo; beforeStart gets Dir.</summary>
+    public MireZaRun(StandInApi api, bool playUpdater = true, Action<string>? beforeStart = null)
     {
         File.Delete(StoragePath);
         CopyDirectory(Built.Output("002_MireZaTordeTra"), ServiceDir);
         File.Copy(Path.Combine(Built.Output("stubs/TordeTraApp"), "TordeTra.exe"), Path.Combine(Dir, "run", "TordeTra.exe"));
         App = new Lines(Pipe("TordeTraAppPipe"));
-        Updater = new Lines(Pipe("MitaZoPipe"));
+        Updater = playUpdater ? new Lines(Pipe("MitaZoPipe")) : null!;
+        beforeStart?.Invoke(Dir);
         Process = Built.Start(Path.Combine(ServiceDir, "MireZa.dll"), "",
             new() { ["TORDETRA_API_URL"] = api.Url, ["TMPDIR"] = Dir }, ServiceDir);
     }
@@ -178,6 +180,17 @@ public sealed class MireZaRun : IAsyncDisposable
 
     public void CloseSession() => _toService!.Dispose();
 
+    /// <summary>Writes a line to the service's updater pipe, as MitaZo does.</summary>
+    public async Task SendAsUpdater(string line)
+    {
+        if (_asUpdater == null)
+        {
+            _asUpdater = new NamedPipeClientStream(".", Pipe("MireZaPipe"), PipeDirection.Out);
+            await _asUpdater.ConnectAsync(10000);
+        }
+        await _asUpdater.WriteAsync(System.Text.Encoding.UTF8.GetBytes(line + "\n"));
+    }
+
     public string Log() =>
         string.Join("\n", Directory.GetFiles(Path.Combine(ServiceDir, "ServiceLogs")).Select(f =>
         {
@@ -196,12 +209,13 @@ public sealed class MireZaRun : IAsyncDisposable
         if (!Process.HasExited) Process.Kill(true);
         await Process.WaitForExitAsync();
         _toService?.Dispose();
+        _asUpdater?.Dispose();
         App.Dispose();
-        Updater.Dispose();
+        Updater?.Dispose();
         Directory.Delete(Dir, true);
     }
 
-    private static void CopyDirectory(string from, string to)
+    internal static void CopyDirectory(string from, string to)
     {
         foreach (var dir in Directory.GetDirectories(from, "*", SearchOption.AllDirectories))
             Directory.CreateDirectory(dir.Replace(from, to));
