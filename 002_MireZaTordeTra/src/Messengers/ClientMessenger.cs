@@ -14,8 +14,8 @@ namespace MireZa.TordeTra.Messengers
         private readonly Logger _logger;
         private readonly ClientSender _clientSender;
         /// <summary>
-        /// While true, Stop closes the pipes but skips the "disconnect" event, so the VPN
-        /// connection survives an app update.
+        /// While true, Stop closes the pipes but skips the "disconnect" event, and a closed session
+        /// skips "clientDisconnect", so the VPN connection survives an app update.
         /// </summary>
         private bool _isUpdating;
 
@@ -68,13 +68,17 @@ namespace MireZa.TordeTra.Messengers
                     _clientSender.StopWritableClient();
                     _clientSender.StopListnableServer();
                     // A failed recreate ends the loop after the "clientDisconnect" event below is
-                    // raised.
+                    // raised (outside update mode).
                     pipeCreating = _clientSender.CreateListenableServer();
                     if (!pipeCreating)
                     {
                         _logger.Warn("Failed to recreate client pipe after disconnect");
                     }
-                    if (OnClientMessage != null)
+                    if (_isUpdating)
+                    {
+                        _logger.Info("Client disconnected during update - keeping VPN connection");
+                    }
+                    else if (OnClientMessage != null)
                     {
                         await OnClientMessage.Invoke(new ClientMessageEventArgs("clientDisconnect", []));
                     }
