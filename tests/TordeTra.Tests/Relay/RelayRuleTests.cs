@@ -30,13 +30,14 @@ public class RelayRuleTests(WireGuardGatewayFixture gw) : IClassFixture<WireGuar
     {
         await using var run = new MireZaRun(gw.Api);
         await run.Connect();
+        await run.Authorize(); // the handshake has opened the reply pipe
         await run.Updater.Expect("clientConnected;True");
         await run.SendAsUpdater("ping");
         await run.Updater.Expect("connectToUpdater;true");
-        await run.SendAsUpdater("updateReady"); // no manifest: dropped
+        await run.SendAsUpdater("updateReady"); // no manifest: dropped, the app's next line is noUpdate
         foreach (var (sent, app) in new[]
                  {
-                     ("updateReady;{}", "updateReady;{};false;false"), ("updateReady;{};true", "updateReady;{};true;false"),
+                     ("noUpdate", "noUpdate"), ("updateReady;{}", "updateReady;{};false;false"), ("updateReady;{};true", "updateReady;{};true;false"),
                      ("updateFound;4.8.0;true", "updateFound;4.8.0;true;;true"), ("updateFound;4.8.0;true;true", "updateFound;4.8.0;true;true;true")
                  })
         {

@@ -15,7 +15,9 @@ public class RelayTests
         // getDeviceUUID answered with receiveDeviceUUID
         await relay.WaitForUpdaterLog("DeviceUUID set");
         await run.Connect();
-        await run.Authorize();
+        // MitaZo's first answers may come before the reply to authorization
+        run.Send("authorization", "client1", "4.7.0", "Local", "S-1-5-21-1-2-3-1001");
+        await run.App.Until("connectionStatusVerification;");
         // clientConnected starts a check; nobody signed in, so the download is installed at once
         await run.App.Until("updateError;signature-verification-failed", 40000);
         var tokens = await api.Login("bob@acme.test", "bob-pass");
@@ -44,7 +46,9 @@ public class RelayTests
         await using var relay = new RelayRun(api, updaterFirst: true);
         var run = relay.Service;
         await run.Connect();
-        await run.Authorize();
+        // MitaZo's first answers may come before the reply to authorization
+        run.Send("authorization", "client1", "4.7.0", "Local", "S-1-5-21-1-2-3-1001");
+        await run.App.Until("connectionStatusVerification;");
         await relay.WaitForUpdaterLog("DeviceUUID set");
         await relay.WaitForUpdaterLog("Starting update check (trigger: ClientStart)");
         run.Send(["loginCompleted", .. await api.Login("bob@acme.test", "bob-pass")]);
