@@ -35,6 +35,7 @@ public class LoginTests(StandInApi api) : IClassFixture<StandInApi>
 
         var tokens = await api.Login("bob@acme.test", "bob-pass");
         run.Send(["loginCompleted", .. tokens]);
+        await run.Updater.Expect("logIn;" + tokens[0]);
         run.Send("getAccessToken");
         var reply = await run.App.Expect("autoLoginToken;");
         Assert.NotEqual(tokens[0], reply[1]);

@@ -36,7 +36,9 @@ public class SessionTests(StandInApi api) : IClassFixture<StandInApi>
         var uuid = await run.Authorize();
         Assert.Matches("^[0-9A-F-]{36}$", uuid);
         // The identity holds the tokens: the stored refresh token is found again for this SID.
-        run.Send(["loginCompleted", .. await api.Login("alice@acme.test", "alice-pass")]);
+        var tokens = await api.Login("alice@acme.test", "alice-pass");
+        run.Send(["loginCompleted", .. tokens]);
+        await run.Updater.Expect("logIn;" + tokens[0]);
         run.Send("getAccessToken");
         Assert.Equal("acme", (await run.App.Expect("autoLoginToken;"))[2]);
         Assert.Equal(uuid, await run.Authorize());
