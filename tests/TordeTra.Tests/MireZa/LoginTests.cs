@@ -35,7 +35,7 @@ public class LoginTests(StandInApi api) : IClassFixture<StandInApi>
 
         var tokens = await api.Login("bob@acme.test", "bob-pass");
         run.Send(["loginCompleted", .. tokens]);
-        await run.Updater.Expect("logIn;" + tokens[0]);
+        await run.Updater.Until("logIn;" + tokens[0]);
         run.Send("getAccessToken");
         var reply = await run.App.Expect("autoLoginToken;");
         Assert.NotEqual(tokens[0], reply[1]);
@@ -89,11 +89,13 @@ public class LoginTests(StandInApi api) : IClassFixture<StandInApi>
         await run.Connect();
         await run.Authorize("S-1-5-18");
         run.Send(["loginCompleted", .. await api.Login("bob@acme.test", "bob-pass")]);
+        await run.Updater.Until("logIn;");
         run.Send("getAccessToken");
         await run.App.Expect("autoLoginToken;noSuchToken");
 
         await run.Authorize("unknown", "client1");
         run.Send(["loginCompleted", .. await api.Login("bob@acme.test", "bob-pass")]);
+        await run.Updater.Until("logIn;");
         await run.Authorize("unknown", "client2");
         run.Send("getAccessToken");
         await run.App.Expect("autoLoginToken;noSuchToken");

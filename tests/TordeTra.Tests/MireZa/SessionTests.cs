@@ -38,7 +38,7 @@ public class SessionTests(StandInApi api) : IClassFixture<StandInApi>
         // The identity holds the tokens: the stored refresh token is found again for this SID.
         var tokens = await api.Login("alice@acme.test", "alice-pass");
         run.Send(["loginCompleted", .. tokens]);
-        await run.Updater.Expect("logIn;" + tokens[0]);
+        await run.Updater.Until("logIn;" + tokens[0]);
         run.Send("getAccessToken");
         Assert.Equal("acme", (await run.App.Expect("autoLoginToken;"))[2]);
         Assert.Equal(uuid, await run.Authorize());
