@@ -151,6 +151,8 @@ public class MireZaService : BackgroundService
                 rootFolder + "config.ovpn", OperatingSystem.IsWindows()
                     ? Path.Combine(DriverPackage.Folder("openvpn"), "openvpn.exe")
                     : "/usr/sbin/openvpn"),
+            // rasdial.exe dials the entry of its own phonebook in the data folder over port VPN2-0.
+            new IKEv2(_logger, new ProtocolProcess(_logger), protoRepository, rootFolder + "rasphone.pbk", "2"),
             wireGuard
         ];
         var vpnManager = new VpnManager(_logger, agents, internetConnection);

@@ -126,9 +126,10 @@ public sealed class MireZaRun : IAsyncDisposable
 
     /// <summary>
     /// Given a former run's Dir, this run is that service started again: same place (its data is
-    /// protected per place), with the state it stored (tokens, connection).
+    /// protected per place), with the state it stored (tokens, connection). env adds to the service's
+    /// environment (e.g. PATH and GW_STATE for the rasdial stand-in).
     /// </summary>
-    public MireZaRun(StandInApi api, string? formerDir = null)
+    public MireZaRun(StandInApi api, string? formerDir = null, Dictionary<string, string>? env = null)
     {
         Dir = formerDir ?? Path.Combine(Path.GetTempPath(), "mireza-test-" + Guid.NewGuid().ToString("N")[..8]);
         if (formerDir == null)
@@ -138,7 +139,7 @@ public sealed class MireZaRun : IAsyncDisposable
         App = new Lines(Pipe("TordeTraAppPipe"));
         Updater = new Lines(Pipe("MitaZoPipe"));
         Process = Built.Start(Path.Combine(ServiceDir, "MireZa.dll"), "",
-            new() { ["TORDETRA_API_URL"] = api.Url, ["TMPDIR"] = Dir }, ServiceDir);
+            new(env ?? new()) { ["TORDETRA_API_URL"] = api.Url, ["TMPDIR"] = Dir }, ServiceDir);
     }
 
     public async Task WaitForPipes()
