@@ -127,9 +127,11 @@ public sealed class MireZaRun : IAsyncDisposable
     /// <summary>
     /// Given a former run's Dir, this run is that service started again: same place (its data is
     /// protected per place), with the state it stored (tokens, connection). With playUpdater false
-    /// the updater's pipe is left to a real MitaZo; beforeStart gets Dir.
+    /// the updater's pipe is left to a real MitaZo; beforeStart gets Dir. env adds to the service's
+    /// environment (e.g. PATH and GW_STATE for the rasdial stand-in).
     /// </summary>
-    public MireZaRun(StandInApi api, string? formerDir = null, bool playUpdater = true, Action<string>? beforeStart = null)
+    public MireZaRun(StandInApi api, string? formerDir = null, bool playUpdater = true, Action<string>? beforeStart = null,
+        Dictionary<string, string>? env = null)
     {
         Dir = formerDir ?? Path.Combine(Path.GetTempPath(), "mireza-test-" + Guid.NewGuid().ToString("N")[..8]);
         if (formerDir == null)
@@ -140,7 +142,7 @@ public sealed class MireZaRun : IAsyncDisposable
         Updater = playUpdater ? new Lines(Pipe("MitaZoPipe")) : null!;
         beforeStart?.Invoke(Dir);
         Process = Built.Start(Path.Combine(ServiceDir, "MireZa.dll"), "",
-            new() { ["TORDETRA_API_URL"] = api.Url, ["TMPDIR"] = Dir }, ServiceDir);
+            new(env ?? new()) { ["TORDETRA_API_URL"] = api.Url, ["TMPDIR"] = Dir }, ServiceDir);
     }
 
     public async Task WaitForPipes()
