@@ -37,11 +37,12 @@ public class CmdClient
 
     /// <summary>
     /// True if either iptables or nftables prints rules. A false result means both commands failed
-    /// or printed nothing; it does not separate "no firewall" from "tool missing".
+    /// or printed nothing; it does not separate "no firewall" from "tool missing". iptables always
+    /// prints its chains' policies, so a policy that accepts all is not counted as a rule.
     /// </summary>
     public bool GetFirewallStatus()
     {
-        if (FirewallStatusCommand("iptables -S"))
+        if (FirewallStatusCommand("iptables -S | grep -v '^-P .* ACCEPT$'"))
         {
             return true;
         }

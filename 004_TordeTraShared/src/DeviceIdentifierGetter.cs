@@ -58,10 +58,11 @@ public class DeviceIdentifierGetter
             byte[] smbiosData = new byte[bufferSize];
             Marshal.Copy(buffer, smbiosData, 0, (int)bufferSize);
 
-            // Walks the SMBIOS structures. Each one is a formatted area of "length" bytes followed
-            // by strings that end in a double zero byte. The loop's own i += 2 then steps over
-            // that terminator.
-            for (int i = 0; i < smbiosData.Length; i += 2)
+            // Walks the SMBIOS structures, which start after the 8-byte RawSMBIOSData header
+            // (calling method, version, length). Each one is a formatted area of "length" bytes
+            // followed by strings that end in a double zero byte. The loop's own i += 2 then steps
+            // over that terminator.
+            for (int i = 8; i < smbiosData.Length; i += 2)
             {
                 byte type = smbiosData[i];
                 byte length = smbiosData[i + 1];
@@ -69,8 +70,7 @@ public class DeviceIdentifierGetter
                 if (type == 1) // Type 1: System Information
                 {
                     byte[] uuidBytes = new byte[16];
-                    // The UUID sits 8 bytes into the type 1 structure. This offset is measured
-                    // from the returned buffer, so it relies on the buffer layout as given.
+                    // The UUID sits 8 bytes into the type 1 structure.
                     Array.Copy(smbiosData, i + 8, uuidBytes, 0, 16);
                     string formattedUuid = FormatUUID(uuidBytes);
                     _logger.Info($"Extracted UUID: {formattedUuid.Substring(0, 8)}-...");

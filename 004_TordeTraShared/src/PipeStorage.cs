@@ -48,7 +48,7 @@ public class PipeStorage
             {
                 using (StreamWriter writer = File.CreateText(_path))
                 {
-                    writer.WriteLine(JsonSerializer.Serialize("{}"));
+                    writer.WriteLine("{}");
                 }
 
                 throw new Exception("NoSuchFile");

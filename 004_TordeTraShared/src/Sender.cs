@@ -30,6 +30,8 @@ public class Sender
 
     // Message buffer
     private readonly StringBuilder _readBuffer = new StringBuilder();
+    // Keeps the bytes of a UTF-8 character split across two reads until the rest arrives.
+    private readonly Decoder _decoder = Encoding.UTF8.GetDecoder();
     private readonly Queue<string[]> _messageQueue = new Queue<string[]>();
 
     public Sender(
@@ -249,9 +251,8 @@ public class Sender
             if (bytesRead == 0)
                 return new string[] { "" };
 
-            // Chunks are decoded one at a time, so a multi-byte UTF-8 character split across two
-            // reads will not decode correctly.
-            var chunk = Encoding.UTF8.GetString(buffer, 0, bytesRead);
+            var chunk = new char[_decoder.GetCharCount(buffer, 0, bytesRead)];
+            _decoder.GetChars(buffer, 0, bytesRead, chunk, 0);
             _readBuffer.Append(chunk);
             ProcessBuffer();
 
@@ -359,6 +360,7 @@ public class Sender
     public void ClearReadBuffer()
     {
         _readBuffer.Clear();
+        _decoder.Reset();
         _messageQueue.Clear();
     }
 

@@ -313,7 +313,7 @@ public class APIBase
                             // HandleError always throws, so control never falls through to the
                             // throw below. The JsonException catch only covers deserialization
                             // failures.
-                            HandleError(errorResponse.Error, errorResponse.ErrorDescription, statusCode.ToString());
+                            HandleError(errorResponse?.Error, errorResponse?.ErrorDescription, statusCode.ToString());
                         }
                         catch (JsonException jsonEx)
                         {
@@ -390,10 +390,17 @@ public class APIBase
         // Handle HTTP errors for background operations
         if (response.Content != null)
         {
-            var badResponse = JsonSerializer.Deserialize<ResponseBad>(response.Content);
-            if (badResponse.Error != null && badResponse.Error == "unauthorized")
+            try
             {
-                throw new RefreshTokenExpiredException("UnauthorizedException");
+                var badResponse = JsonSerializer.Deserialize<ResponseBad>(response.Content);
+                if (badResponse?.Error != null && badResponse.Error == "unauthorized")
+                {
+                    throw new RefreshTokenExpiredException("UnauthorizedException");
+                }
+            }
+            catch (JsonException jsonEx)
+            {
+                _logger.Info("Failed to parse error response: " + jsonEx.Message);
             }
         }
         throw new ApiException("ApiException - response is NULL");

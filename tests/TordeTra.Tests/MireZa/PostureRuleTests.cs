@@ -39,7 +39,8 @@ public class PostureRuleTests
             Assert.True(r.LockScreenEnabled);
             Assert.NotNull(r.Antivirus);
             Assert.NotNull(r.DiskEncryptionEnabled);
-            Assert.NotNull(r.FirewallEnabled);
+            // The test's own network namespace has no firewall rules, only iptables' policies.
+            Assert.False(r.FirewallEnabled);
             Assert.Equal(["f1:True", "f2:False"], r.FileLocation!.Select(c => $"{c.Uuid}:{c.Result}"));
             Assert.Equal(["p1:True", "p2:False"], r.RunningProcess!.Select(c => $"{c.Uuid}:{c.Result}"));
             Assert.Equal(["s1:False", "s2:False"], r.RunningService!.Select(c => $"{c.Uuid}:{c.Result}"));

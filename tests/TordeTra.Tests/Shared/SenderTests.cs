@@ -53,6 +53,11 @@ public class SenderTests : IDisposable
         Assert.Equal(new[] { "getAccessToken", "2" }, await _sender.ListeningToServer(cts.Token));
         Assert.Equal(new[] { "disconnect" }, await _sender.ListeningToServer(cts.Token));
 
+        // A two-byte character across the 512-byte reads is decoded whole.
+        var name = new string('a', 498) + "é"; // "loginDetails;" and 498 bytes, then é's first byte
+        await Write(peer, "loginDetails;" + name + "\n");
+        Assert.Equal(new[] { "loginDetails", name }, await _sender.ListeningToServer(cts.Token));
+
         peer.Dispose();
         Assert.Equal(new[] { "" }, await _sender.ListeningToServer(cts.Token)); // peer closed
     }
