@@ -12,6 +12,7 @@ public class MessageBroker
     private readonly Logger _logger;
     private readonly ServiceMessenger _serviceMessenger;
     private readonly ServiceModule _serviceModule;
+    private CancellationTokenSource? _stopSource;
 
     public MessageBroker(Logger logger, ServiceMessenger serviceMessenger, ServiceModule serviceModule)
     {
@@ -28,11 +29,12 @@ public class MessageBroker
     public async Task Start(CancellationToken stoppingToken)
     {
         // The module is initialized before listening begins and shut down in finally, so Shutdown
-        // runs even when the messenger throws or is cancelled.
+        // runs even when the messenger throws or is cancelled. Stop cancels the listening too.
+        _stopSource = CancellationTokenSource.CreateLinkedTokenSource(stoppingToken);
         _serviceModule.Initialize();
         try
         {
-            await _serviceMessenger.Start(stoppingToken);
+            await _serviceMessenger.Start(_stopSource.Token);
         }
         finally
         {
@@ -42,6 +44,7 @@ public class MessageBroker
 
     public void Stop()
     {
+        _stopSource?.Cancel();
         _serviceMessenger.Stop();
     }
 
@@ -89,8 +92,8 @@ public class MessageBroker
                 _serviceModule.HandleInstallUpdate(true, false);
                 break;
 
-            // Stop closes the pipes from inside a message handler, so the listening loop ends
-            // through its own disconnect or error path.
+            // Stop cancels the listening and closes the pipes from inside a message handler, so
+            // the listening loop ends and the module shuts down.
             case "stop":
                 Stop();
                 break;

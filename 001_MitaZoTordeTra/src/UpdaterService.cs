@@ -70,8 +70,8 @@ public class UpdaterService : BackgroundService
         {
             var version = Assembly.GetExecutingAssembly().GetName().Version;
             _logger.Info($"MitaZo service starting - Version: {version}");
-            // The task is neither awaited nor kept; ExecuteAsync returns right away, and
-            // exceptions from Start do not reach the catch below.
+            // Awaited below, after the sweep has started, so exceptions from Start reach the
+            // catch.
             var messengerTask = Task.Run(async () => await _messageBroker.Start(stoppingToken), stoppingToken);
 
             // Run startup sweep in background to not block messaging loop
@@ -86,6 +86,7 @@ public class UpdaterService : BackgroundService
                     _logger.Warn($"NSIS startup sweep failed: {ex.Message}");
                 }
             }, stoppingToken);
+            await messengerTask;
         }
         catch (Exception ex)
         {

@@ -132,16 +132,24 @@ public sealed class MitaZoRun : IAsyncDisposable
     /// <summary>Starts MitaZo as the README does and connects to its pipe, as MireZa does.</summary>
     public async Task StartAsync()
     {
+        _process = Launch();
+        await _commands.ConnectAsync(10000);
+        _writer = new StreamWriter(_commands) { AutoFlush = true, NewLine = "\n" };
+    }
+
+    /// <summary>The MitaZo process as the README starts it; env adds to its environment.</summary>
+    public Process Launch(string env = "")
+    {
         var dir = Path.Combine(Layout, "MitaZo");
         var start = new ProcessStartInfo("dotnet") { ArgumentList = { Path.Combine(dir, "MitaZo.dll") }, WorkingDirectory = dir, RedirectStandardOutput = true };
         start.Environment["HOME"] = Path.Combine(Layout, "home");
         start.Environment["TORDETRA_API_URL"] = Api.Url;
         start.Environment["TORDETRA_UPDATE_KEY"] = _trustedKey;
         start.Environment["TORDETRA_UPDATE_KEY_ID"] = (string)Api.Seed["updates"]!["key_id"]!;
-        _process = Process.Start(start)!;
-        _process.BeginOutputReadLine();
-        await _commands.ConnectAsync(10000);
-        _writer = new StreamWriter(_commands) { AutoFlush = true, NewLine = "\n" };
+        if (env.Split('=') is [var name, var value]) start.Environment[name] = value;
+        var process = Process.Start(start)!;
+        process.BeginOutputReadLine();
+        return process;
     }
 
     public void Send(string line) => _writer!.WriteLine(line);
@@ -205,6 +213,8 @@ public sealed class MitaZoRun : IAsyncDisposable
             File.Copy(file, target);
         }
         Directory.CreateDirectory(Path.Combine(layout, "service"));
+        // MitaZo's HOME, where its data protection keeps the key ring the test reads storage with.
+        Directory.CreateDirectory(Path.Combine(layout, "home"));
         File.Copy(Path.Combine(StandInApi.Root, $"stubs/TordeTraApp/bin/{StandInApi.Config}/net10.0/TordeTra.exe"), Path.Combine(layout, "TordeTra.exe"));
         return layout;
     }

@@ -29,6 +29,20 @@ public class MitaZoJobTests
     }
 
     [Fact]
+    public async Task U1_WithoutItsPipeTheProgramExitsAsFailed()
+    {
+        await using var run = new MitaZoRun(new StandInApi());
+        // No folder for the pipe's socket: the pipe cannot be made.
+        using var process = run.Launch("TMPDIR=/nonexistent");
+
+        var exited = process.WaitForExit(60000);
+        if (!exited) process.Kill();
+        Assert.True(exited);
+        Assert.Equal(1, process.ExitCode);
+        Assert.Contains("Failed to create service communication pipe", run.Log);
+    }
+
+    [Fact]
     public async Task U2_DeviceUuidIsStoredEncrypted()
     {
         await using var run = await Started();
@@ -121,6 +135,9 @@ public class MitaZoJobTests
 
         Assert.Null(await run.Expect("no such line"));
         Assert.True(await run.Logged("Service messenger stopped"));
+        // The listening ends with the pipes and the checks stop, without retrying a closed pipe.
+        Assert.True(await run.Logged("Periodic check stopped"));
+        Assert.DoesNotContain("Error in service communication", run.Log);
         Assert.Contains("Debug mode set to: True", run.Log);
         Assert.Contains("Service acknowledged pre-update state capture", run.Log);
     }

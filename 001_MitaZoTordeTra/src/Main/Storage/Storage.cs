@@ -36,12 +36,14 @@ public class Storage : IClientStorage, IUpdaterStorage
     
     public void SetChannel(string channel)
     {
-        // Each setter reads the whole file, changes one field and writes it back. The read and the
-        // write take the lock separately, so two setters running at the same moment can lose one
-        // of the changes.
-        var json = ReadFile();
-        json.Channel = channel;
-        WriteFile(json);
+        // Each setter reads the whole file, changes one field and writes it back, all under the
+        // lock, so two setters running at the same moment never lose one of the changes.
+        lock (_fileLock)
+        {
+            var json = ReadFile(true);
+            json.Channel = channel;
+            WriteFile(json);
+        }
     }
     
     public string GetDeviceUUID()
@@ -51,9 +53,12 @@ public class Storage : IClientStorage, IUpdaterStorage
     
     public void SetDeviceUUID(string deviceUUID)
     {
-        var json = ReadFile();
-        json.DeviceUUID = deviceUUID;
-        WriteFile(json);
+        lock (_fileLock)
+        {
+            var json = ReadFile(true);
+            json.DeviceUUID = deviceUUID;
+            WriteFile(json);
+        }
     }
        
     /// <summary>
@@ -69,9 +74,12 @@ public class Storage : IClientStorage, IUpdaterStorage
     /// </summary>
     public void SetPendingUpdate(PendingUpdate? pendingUpdate)
     {
-        var json = ReadFile();
-        json.PendingUpdate = pendingUpdate;
-        WriteFile(json);
+        lock (_fileLock)
+        {
+            var json = ReadFile(true);
+            json.PendingUpdate = pendingUpdate;
+            WriteFile(json);
+        }
     }
 
     private void WriteFile(object json)
@@ -84,7 +92,10 @@ public class Storage : IClientStorage, IUpdaterStorage
         }
     }
 
-    private StorageType ReadFile()
+    /// <summary>
+    /// forUpdate is set by the setters, which write the result back.
+    /// </summary>
+    private StorageType ReadFile(bool forUpdate = false)
     {
         lock (_fileLock)
         {
@@ -146,8 +157,10 @@ public class Storage : IClientStorage, IUpdaterStorage
             catch (Exception e)
             {
                 // Any other read error returns empty state without overwriting the file, so the
-                // file is kept for a later read.
+                // file is kept for a later read; a setter gets the error instead, since writing
+                // that empty state back would wipe the file.
                 _logger.Info(e);
+                if (forUpdate) throw;
                 return new StorageType();
             }
         }

@@ -87,7 +87,7 @@ public class PeriodicCheck
 
         _shutdownCts = new CancellationTokenSource();
         _isRunning = true;
-        _periodicTask = RunPeriodicLoopAsync();
+        _periodicTask = RunPeriodicLoopAsync(_shutdownCts.Token);
         _logger.Info($"Periodic check started (interval: {_checkInterval.TotalMinutes}m)");
     }
 
@@ -270,22 +270,23 @@ public class PeriodicCheck
     /// <summary>
     /// Single scheduling loop: executes a satisfied trigger whenever one is pending, otherwise
     /// waits from the last check timestamp until the next interval boundary (or an early reset).
-    /// All timing decisions live here so callers only ever set state and wake the loop.
+    /// All timing decisions live here so callers only ever set state and wake the loop. The loop
+    /// keeps the token of the Start that began it, so after a Stop it ends even if Start runs again.
     /// </summary>
-    private async Task RunPeriodicLoopAsync()
+    private async Task RunPeriodicLoopAsync(CancellationToken shutdownToken)
     {
-        while (_isRunning && !(_shutdownCts?.Token.IsCancellationRequested ?? true))
+        while (_isRunning && !shutdownToken.IsCancellationRequested)
         {
             try
             {
-                await WaitForNextCheckAsync();
+                await WaitForNextCheckAsync(shutdownToken);
 
                 if (_isPaused)
                 {
                     _logger.Debug("Periodic check skipped - paused for installation");
                     // The short delay keeps a paused loop from spinning, since the deadline has
                     // already passed and the wait returns immediately.
-                    await Task.Delay(TimeSpan.FromSeconds(2), _shutdownCts?.Token ?? CancellationToken.None);
+                    await Task.Delay(TimeSpan.FromSeconds(2), shutdownToken);
                     continue;
                 }
 
@@ -293,7 +294,7 @@ public class PeriodicCheck
                 _pendingTrigger = null;
 
                 var lastCheckBefore = _lastCheckTime;
-                await PerformFullCycleAsync(trigger);
+                await PerformFullCycleAsync(trigger, shutdownToken);
 
                 // the loop owns the reset timestamp: a cycle that never reached a conclusive
                 // outcome (no data provider, lock contention, crash) must not silence the
@@ -313,14 +314,14 @@ public class PeriodicCheck
             }
         }
 
-        _logger.Warn($"Periodic check loop exited (isRunning: {_isRunning}, shutdownRequested: {_shutdownCts?.Token.IsCancellationRequested})");
+        _logger.Warn($"Periodic check loop exited (isRunning: {_isRunning}, shutdownRequested: {shutdownToken.IsCancellationRequested})");
     }
 
     /// <summary>
     /// Sleeps until the interval elapses, a trigger arrives, or shutdown. The deadline is
     /// re-evaluated after every wake and each wait is capped at the tick interval.
     /// </summary>
-    private async Task WaitForNextCheckAsync()
+    private async Task WaitForNextCheckAsync(CancellationToken shutdownToken)
     {
         var waitLogged = false;
         while (true)
@@ -341,7 +342,7 @@ public class PeriodicCheck
             // Each wait is capped at the tick interval so the deadline is recomputed at least
             // every 5 minutes, picking up a changed last-check time or backoff even without a
             // wake. The semaphore is released at most once, so several wakes collapse into one.
-            await _wake.WaitAsync(remaining < TickInterval ? remaining : TickInterval, _shutdownCts?.Token ?? CancellationToken.None);
+            await _wake.WaitAsync(remaining < TickInterval ? remaining : TickInterval, shutdownToken);
         }
     }
 
@@ -350,6 +351,7 @@ public class PeriodicCheck
         CancellationToken cancellationToken = default)
     {
         UpdateManifest? preloadedManifest = null;
+        UpdateApp? preloadedUpdate = null;
         // A zero timeout makes this a try-acquire, so a second trigger never queues behind a
         // running cycle unless the branch below decides it should.
         if (!await _checkLock.WaitAsync(0, cancellationToken))
@@ -362,9 +364,9 @@ public class PeriodicCheck
             }
 
             // The manifest is fetched without holding the lock so its channel and version can be
-            // compared with the running cycle; it is then handed to the cycle so it is not fetched
-            // twice.
-            preloadedManifest = await FetchManifestForComparison(cancellationToken);
+            // compared with the running cycle; it is then handed to the cycle, with the update data
+            // it came with, so it is not fetched twice.
+            (preloadedManifest, preloadedUpdate) = await FetchManifestForComparison(cancellationToken);
             if (preloadedManifest == null)
             {
                 _logger.Debug($"Manifest fetch failed, aborting trigger: {trigger}");
@@ -374,10 +376,10 @@ public class PeriodicCheck
             var incomingVersion = preloadedManifest.FullVersion;
 
             var (currentChannel, currentVersion) = GetCurrentCycleInfo();
-            // Both values are null when no cycle is tracked, or the running cycle has not yet
+            // The version is null when no cycle is tracked, or the running cycle has not yet
             // reached its manifest; in that case there is nothing to compare and the manual
-            // trigger simply waits for the lock.
-            if (currentChannel != null && currentVersion != null)
+            // trigger simply waits for the lock. A manifest may leave its channel unset.
+            if (currentVersion != null)
             {
                 var currentChannelNorm = string.IsNullOrEmpty(currentChannel)
                     ? "production"
@@ -402,7 +404,7 @@ public class PeriodicCheck
 
         try
         {
-            await ExecuteCycleWithLock(trigger, cancellationToken, preloadedManifest);
+            await ExecuteCycleWithLock(trigger, cancellationToken, preloadedManifest, preloadedUpdate);
         }
         finally
         {
@@ -412,7 +414,8 @@ public class PeriodicCheck
     private async Task ExecuteCycleWithLock(
         CheckTrigger trigger,
         CancellationToken cancellationToken,
-        UpdateManifest? preloadedManifest = null)
+        UpdateManifest? preloadedManifest = null,
+        UpdateApp? preloadedUpdate = null)
     {
 
         // The cycle gets its own source linked to the caller's token, so a newer manual trigger
@@ -441,7 +444,7 @@ public class PeriodicCheck
             await RaiseEventAsync(OnCheckStarted, new CheckStartedEventArgs { Context = context });
 
             UpdateManifest? manifest = preloadedManifest;
-            UpdateApp? updateApp = null;
+            UpdateApp? updateApp = preloadedUpdate;
 
             if (manifest == null)
             {
@@ -517,8 +520,7 @@ public class PeriodicCheck
                 if (existingPending != null)
                 {
                     // The deadline from the latest update data overwrites the stored one, so a
-                    // moved or removed deadline takes effect without a new download. On a
-                    // preloaded manifest this becomes null.
+                    // moved or removed deadline takes effect without a new download.
                     existingPending.ForcedUpdateAfter = forcedUpdateAfter;
                     _updaterRepository.SetPendingUpdate(existingPending);
 
@@ -579,7 +581,8 @@ public class PeriodicCheck
                 MarkCheckFailed(UpdateCheckErrorType.InsufficientDiskSpace);
                 return;
             }
-            catch (Exception ex)
+            // A download cancelled by Stop is no network error: it ends the cycle.
+            catch (Exception ex) when (!cancellationToken.IsCancellationRequested)
             {
                 await RaiseEventAsync(OnError, new UpdateErrorEventArgs
                 {
@@ -778,25 +781,25 @@ public class PeriodicCheck
         }
     }
 
-    private async Task<UpdateManifest?> FetchManifestForComparison(CancellationToken cancellationToken)
+    private async Task<(UpdateManifest?, UpdateApp?)> FetchManifestForComparison(CancellationToken cancellationToken)
     {
         try
         {
             if (_updateDataProvider == null)
-                return null;
+                return (null, null);
 
             var (updateData, errorType) = await _updateDataProvider(cancellationToken);
 
             if (errorType.HasValue || updateData?.Data == null || !updateData.UpdateAvailable)
-                return null;
+                return (null, null);
 
             var manifest = await _manifestGetter.FetchAndVerifyManifest(updateData.Data);
-            return manifest;
+            return (manifest, updateData);
         }
         catch (Exception ex)
         {
             _logger.Debug("Error fetching manifest for comparison: " + ex.Message);
-            return null;
+            return (null, null);
         }
     }
 

@@ -79,7 +79,8 @@ public class ServiceProcessManager
                     {
                         _logger.Warn($"Process {process.Id} did not close gracefully, killing it");
                         process.Kill();
-                        await WaitForProcessExitAsync(process, TimeSpan.FromSeconds(5), cancellationToken);
+                        if (!await WaitForProcessExitAsync(process, TimeSpan.FromSeconds(5), cancellationToken))
+                            throw new System.TimeoutException("still running after kill");
                     }
                     
                     _logger.Debug($"Process {process.Id} stopped");

@@ -1,3 +1,4 @@
+using System.Runtime.InteropServices;
 using System.Security.Cryptography;
 using System.Security.Cryptography.X509Certificates;
 using TordeTra.Shared;
@@ -10,6 +11,9 @@ namespace MitaZo.TordeTra.Update.Domain;
 /// </summary>
 public class SignatureVerifier
 {
+    // WINTRUST_ACTION_GENERIC_VERIFY_V2: the Authenticode policy, which also checks the file's hash.
+    private static readonly Guid GenericVerifyV2 = new("00AAC56B-CD44-11d0-8CC2-00C04FC295EE");
+
     private readonly Logger _logger;
 
     public SignatureVerifier(Logger logger)
@@ -57,6 +61,15 @@ public class SignatureVerifier
                 throw new CodeSigningVerificationException($"Code signing verification failed. Expected thumbprint: {expectedThumbprint}, Got: {actualThumbprint}");
             }
 
+            // The signature must cover the file as it is now; the certificate alone does not show
+            // that the content was left unchanged after signing.
+            int trustResult = VerifyTrust(filePath);
+            if (trustResult != 0)
+            {
+                _logger.Warn($"Authenticode signature is not valid (0x{trustResult:X8})");
+                throw new CodeSigningVerificationException($"Authenticode signature is not valid (0x{trustResult:X8})");
+            }
+
             _logger.Debug($"Code signing verified. Subject: {cert2.Subject}");
         }
         catch (CodeSigningVerificationException)
@@ -73,5 +86,62 @@ public class SignatureVerifier
             _logger.Warn($"Code signing verification error: {ex.Message}");
             throw new CodeSigningVerificationException("Code signing verification error: " + ex.Message, ex);
         }
+    }
+
+    /// <summary>
+    /// WinVerifyTrust on the file with the Authenticode policy, without UI or revocation checks;
+    /// 0 means the signature is valid for the file's current content.
+    /// </summary>
+    private static int VerifyTrust(string filePath)
+    {
+        var fileInfo = new WinTrustFileInfo { cbStruct = (uint)Marshal.SizeOf<WinTrustFileInfo>(), pcwszFilePath = filePath };
+        IntPtr fileInfoPtr = Marshal.AllocHGlobal(Marshal.SizeOf<WinTrustFileInfo>());
+        Marshal.StructureToPtr(fileInfo, fileInfoPtr, false);
+        try
+        {
+            var data = new WinTrustData
+            {
+                cbStruct = (uint)Marshal.SizeOf<WinTrustData>(),
+                dwUIChoice = 2, // WTD_UI_NONE
+                dwUnionChoice = 1, // WTD_CHOICE_FILE
+                pFile = fileInfoPtr
+            };
+            return WinVerifyTrust(IntPtr.Zero, GenericVerifyV2, ref data);
+        }
+        finally
+        {
+            Marshal.DestroyStructure<WinTrustFileInfo>(fileInfoPtr);
+            Marshal.FreeHGlobal(fileInfoPtr);
+        }
+    }
+
+    [DllImport("wintrust.dll", CharSet = CharSet.Unicode)]
+    private static extern int WinVerifyTrust(IntPtr hwnd, [MarshalAs(UnmanagedType.LPStruct)] Guid pgActionID, ref WinTrustData pWVTData);
+
+    [StructLayout(LayoutKind.Sequential, CharSet = CharSet.Unicode)]
+    private struct WinTrustFileInfo
+    {
+        public uint cbStruct;
+        public string pcwszFilePath;
+        public IntPtr hFile;
+        public IntPtr pgKnownSubject;
+    }
+
+    [StructLayout(LayoutKind.Sequential)]
+    private struct WinTrustData
+    {
+        public uint cbStruct;
+        public IntPtr pPolicyCallbackData;
+        public IntPtr pSIPClientData;
+        public uint dwUIChoice;
+        public uint fdwRevocationChecks;
+        public uint dwUnionChoice;
+        public IntPtr pFile;
+        public uint dwStateAction;
+        public IntPtr hWVTStateData;
+        public IntPtr pwszURLReference;
+        public uint dwProvFlags;
+        public uint dwUIContext;
+        public IntPtr pSignatureSettings;
     }
 }
