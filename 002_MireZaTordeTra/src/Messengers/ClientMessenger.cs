@@ -67,6 +67,9 @@ namespace MireZa.TordeTra.Messengers
                     // client session.
                     _clientSender.StopWritableClient();
                     _clientSender.StopListnableServer();
+                    // A service stop ends the loop here, with no new pipe and no client to wait for.
+                    if (stoppingToken.IsCancellationRequested)
+                        break;
                     // A failed recreate ends the loop after the "clientDisconnect" event below is
                     // raised (outside update mode).
                     pipeCreating = _clientSender.CreateListenableServer();
@@ -83,10 +86,11 @@ namespace MireZa.TordeTra.Messengers
                         await OnClientMessage.Invoke(new ClientMessageEventArgs("clientDisconnect", []));
                     }
                 }
-                catch
+                catch (Exception e)
                 {
                     // Any failure in the session loop stops the messenger for good; Stop is
                     // started without being awaited.
+                    _logger.Error(e);
                     _ = Stop();
                     break;
                 }

@@ -157,13 +157,13 @@ public class UpdaterMessenger
                         // example, "updateReady data true" yields (data, true, false). A bare
                         // "updateReady" is ignored.
                         case "updateReady" when commandLine.Length > 3:
-                            UpdateReady(commandLine[1], commandLine[2], commandLine[3]);
+                            await UpdateReady(commandLine[1], commandLine[2], commandLine[3]);
                             break;
                         case "updateReady" when commandLine.Length > 2:
-                            UpdateReady(commandLine[1], commandLine[2], "false");
+                            await UpdateReady(commandLine[1], commandLine[2], "false");
                             break;
                         case "updateReady" when commandLine.Length > 1:
-                            UpdateReady(commandLine[1], "false", "false");
+                            await UpdateReady(commandLine[1], "false", "false");
                             break;
                         case "updateReady":
                             break;
@@ -171,29 +171,29 @@ public class UpdaterMessenger
                         // and a missing autoUpdateEnabled becomes "true". For example,
                         // "updateFound 2.1 false" yields (2.1, false, "", true).
                         case "updateFound" when commandLine.Length > 4:
-                            UpdateFound(commandLine[1], commandLine[2], commandLine[3], commandLine[4]);
+                            await UpdateFound(commandLine[1], commandLine[2], commandLine[3], commandLine[4]);
                             break;
                         case "updateFound" when commandLine.Length > 3:
-                            UpdateFound(commandLine[1], commandLine[2], commandLine[3], "true");
+                            await UpdateFound(commandLine[1], commandLine[2], commandLine[3], "true");
                             break;
                         case "updateFound" when commandLine.Length > 2:
-                            UpdateFound(commandLine[1], commandLine[2], "", "true");
+                            await UpdateFound(commandLine[1], commandLine[2], "", "true");
                             break;
                         case "updateFound":
                             break;
                         case "checkingUpdate":
-                            CheckingUpdate();
+                            await CheckingUpdate();
                             break;
                         case "noUpdate":
-                            NoUpdate();
+                            await NoUpdate();
                             break;
                         case "updateError" when commandLine.Length > 1:
-                            UpdateError(commandLine[1]);
+                            await UpdateError(commandLine[1]);
                             break;
                         case "updateError":
                             break;
                         case "installationFailed" when commandLine.Length > 1:
-                            InstallationFailed(commandLine[1]);
+                            await InstallationFailed(commandLine[1]);
                             break;
                         case "installationFailed":
                             break;
@@ -212,12 +212,12 @@ public class UpdaterMessenger
                             await OnUpdaterMessage(new UpdaterMessageEventArgs("installationCompleted", Array.Empty<string>()));
                             break;
                         case "forceInstallUpdate" when commandLine.Length > 1:
-                            ForceInstallUpdate(commandLine[1]);
+                            await ForceInstallUpdate(commandLine[1]);
                             break;
                         // Without a manifest the forced install is still forwarded, with an empty
                         // string as its parameter.
                         case "forceInstallUpdate":
-                            ForceInstallUpdate("");
+                            await ForceInstallUpdate("");
                             break;
                         // Unknown commands are logged and skipped. The connection stays open.
                         default:

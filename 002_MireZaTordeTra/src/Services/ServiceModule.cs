@@ -422,6 +422,7 @@ public class ServiceModule
         {
             OnServiceModuleMessage?.Invoke(new ServiceModuleMessageEventArgs("sendRespondToApp",
                 MessageCommandExtensions.BuildMessage(ServiceEvent.noSlotAvailable, ex.Message)));
+            await StartDevicePosture(false);
         }
         catch (Exception ex)
         {
@@ -429,6 +430,7 @@ public class ServiceModule
             OnServiceModuleMessage?.Invoke(new ServiceModuleMessageEventArgs("sendRespondToApp",
                 MessageCommandExtensions.BuildMessage(ServiceEvent.connectionStatusUpdate, agentName, "error",
                     gatewayUUID)));
+            await StartDevicePosture(false);
         }
     }
 
@@ -462,9 +464,10 @@ public class ServiceModule
         if (_protoService.GetPersistent() && _protoService.IsThereConnectionData())
         {
             // A new source is created on each call, and Connect only cancels the latest one. The
-            // token passed to Task.Run only prevents a task that has not yet started from running.
-            // Once the body is running, it does not check the token.
+            // token passed to Task.Run only prevents a task that has not yet started from running;
+            // once the body is running, it checks the token before it connects.
             _persistentToken = new CancellationTokenSource();
+            var persistentToken = _persistentToken.Token;
             _ = Task.Run(async () =>
             {
                 try
@@ -476,6 +479,10 @@ public class ServiceModule
                     var devicePostureCheckStatus =
                         await _clientService.GetDevicePostureCheckStatusBeforeConnection();
                     _logger.Info("Connection data for Persistent are available");
+
+                    // A connect by the user while this body waited has taken over.
+                    if (persistentToken.IsCancellationRequested)
+                        return;
 
                     if (devicePostureCheckStatus.Result == PostureResult.Success)
                     {
@@ -524,7 +531,7 @@ public class ServiceModule
                 {
                     _logger.Error(ex);
                 }
-            }, _persistentToken.Token);
+            }, persistentToken);
         }
         else
         {

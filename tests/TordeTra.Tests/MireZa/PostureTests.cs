@@ -1,3 +1,5 @@
+using System.Net;
+using System.Net.Sockets;
 using System.Text.Json.Nodes;
 
 namespace TordeTra.Tests.MireZa;
@@ -51,6 +53,28 @@ public class PostureTests(StandInApi api) : IClassFixture<StandInApi>
         finally
         {
             File.Delete(path);
+        }
+    }
+
+    /// <summary>An API that takes connections but answers none: the check cannot be made, so it is not passed.</summary>
+    [Fact]
+    public async Task ConnectWhenThePostureCheckCannotReachTheApiAnswersPostureCheckDisconnect()
+    {
+        var gone = new StandInApi();
+        await using var run = new MireZaRun(gone);
+        await run.SignIn(gone);
+        gone.Dispose();
+        var silent = new TcpListener(IPAddress.Loopback, new Uri(gone.Url).Port);
+        silent.Start();
+        _ = Task.Run(async () => { while (true) (await silent.AcceptTcpClientAsync()).Close(); });
+        try
+        {
+            run.Send("connect", "openvpn", "gw-1", "false");
+            await run.App.Until("posture-check-disconnect;Network request to get-requirements failed", 40000);
+        }
+        finally
+        {
+            silent.Stop();
         }
     }
 }

@@ -62,9 +62,12 @@ public class SessionTests(StandInApi api) : IClassFixture<StandInApi>
     public async Task StopDisconnectsForShutdownAndExits()
     {
         await using var run = new MireZaRun(api);
-        await run.WaitForPipes();
+        await run.Connect();
+        await run.Updater.Expect("clientConnected;True");
         System.Diagnostics.Process.Start("kill", ["-TERM", run.Process.Id.ToString()]).WaitForExit();
         Assert.True(run.Process.WaitForExit(15000));
         Assert.Contains("Stopping service", run.Log());
+        // The open session ends with the stop, and no new pipe waits for a client.
+        Assert.Contains("ClientMessenger ended", run.Log());
     }
 }

@@ -403,7 +403,7 @@ public class Storage(string path, Logger logger, IDataProtector protector) : IAu
         catch (IOException ex)
         {
             _logger.Warn($"Storage file IO failed after {MaxRetries} retries: {ex.Message}");
-            return CreateAndWriteNewStorage();
+            return PreserveAndRecreate("io");
         }
         catch (System.Security.Cryptography.CryptographicException ex)
         {

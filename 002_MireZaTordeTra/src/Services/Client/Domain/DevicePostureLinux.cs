@@ -105,7 +105,7 @@ public class DevicePostureLinux : IDevicePosture
         try
         {
             string path = "/etc/os-release";
-            using (var fs = new FileStream(path, FileMode.Open))
+            using (var fs = new FileStream(path, FileMode.Open, FileAccess.Read))
             {
                 using (var sr = new StreamReader(fs))
                 {
@@ -292,7 +292,7 @@ public class DevicePostureLinux : IDevicePosture
         try
         {
             string path = "/etc/os-release";
-            using (var fs = new FileStream(path, FileMode.Open))
+            using (var fs = new FileStream(path, FileMode.Open, FileAccess.Read))
             {
                 using (var sr = new StreamReader(fs))
                 {

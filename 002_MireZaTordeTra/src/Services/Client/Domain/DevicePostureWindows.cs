@@ -120,16 +120,16 @@ public class DevicePostureWindows : IDevicePosture
                 try
                 {
                     // Local users are tested by validating their name with an empty password
-                    // against the local machine. The boolean result is not read, so any call that
-                    // returns without throwing sets the flag to true.
+                    // against the local machine. If the empty password is accepted, the account
+                    // has no password and the lock screen protects nothing.
                     string password = "";
-                    PrincipalContext principalContext = new PrincipalContext(ContextType.Machine);
+                    using PrincipalContext principalContext = new PrincipalContext(ContextType.Machine);
                     // Attempt to validate user credentials
 
                     bool credentialsMatch = principalContext.ValidateCredentials(deviceAccountUsername, password);
 
                     // If no exception is thrown, credentials were validated
-                    _lockScreen = true;
+                    _lockScreen = !credentialsMatch;
                 }
                 catch (System.IO.FileNotFoundException argEx)
                 {
@@ -491,7 +491,7 @@ public class DevicePostureWindows : IDevicePosture
         try
         {
             // Create a ServiceController object for the given service name
-            ServiceController service = new ServiceController(serviceName);
+            using ServiceController service = new ServiceController(serviceName);
 
             // Check if the service status is running
             if (service.Status == ServiceControllerStatus.Running)

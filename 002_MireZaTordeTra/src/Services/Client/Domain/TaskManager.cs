@@ -24,9 +24,10 @@ namespace MireZa.TordeTra.Services.Client.Domain
 
             cts = new CancellationTokenSource();
 
-            // The token is read when the lambda runs, after cts has already been replaced, so the
-            // task receives the token of the source created just above.
-            taskToRun = Task.Run(() => taskFunction(cts.Token));
+            // The token is read here, not when the lambda runs, so a later StartTask that replaces
+            // cts before this task starts still cancels this task.
+            var token = cts.Token;
+            taskToRun = Task.Run(() => taskFunction(token));
         }
 
         public void EndTask()

@@ -335,10 +335,10 @@ public class ClientService
         }
         catch (NetworkException e)
         {
-            // Network unreachable: posture cannot be evaluated now, so this pass is
-            // skipped without failing; the next timer pass re-checks.
-            _logger.Info("Device Posture Check skipped - network unreachable: " + e.Message);
-            return new DevicePostureResult(PostureResult.Success);
+            // Network unreachable: posture cannot be evaluated now, so the check is not passed;
+            // the next timer pass re-checks.
+            _logger.Info("Device Posture Check failed - network unreachable: " + e.Message);
+            return new DevicePostureResult(PostureResult.Failed, e.Message);
         }
         catch (Exception e)
         {
