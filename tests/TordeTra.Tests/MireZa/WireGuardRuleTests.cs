@@ -68,9 +68,29 @@ public class WireGuardRuleTests
         if (ipChanged != null) Assert.Equal(pingsBeforeFailure, gateway.Received.Count);
     }
 
-    private class Counters : IWireguardStatistic
+    [Fact]
+    public async Task StatisticsThatStayUnavailableEndInTheInactivityTimeout()
     {
-        public (ulong BytesReceived, ulong BytesSent)? GetStatistics() => (10, 20);
+        using var gateway = new SessionGateway("ok");
+        var routine = new WireGuardSessionRoutine(Log, gateway.Sender(), new WgGatewayApiClient(Log));
+        var failed = new TaskCompletionSource<bool>();
+        routine.OnTunnelFailed += changed => failed.TrySetResult(changed);
+        var activation = gateway.Activation();
+        activation.InactivityTimeout = 2;
+
+        routine.Start(new WireGuardConfig { GwPrivateIp = "127.0.0.1", GwID = 7, VpnUsername = "peer-1" }, activation, new Counters(null));
+        var outcome = await Task.WhenAny(failed.Task, Task.Delay(6000));
+        routine.Stop();
+
+        Assert.Same(failed.Task, outcome);
+        Assert.False(failed.Task.Result);
+        Assert.Empty(gateway.Received); // nothing to send without statistics
+    }
+
+    private class Counters((ulong, ulong)? counters) : IWireguardStatistic
+    {
+        public Counters() : this((10, 20)) { }
+        public (ulong BytesReceived, ulong BytesSent)? GetStatistics() => counters;
     }
 }
 

@@ -37,7 +37,7 @@ namespace MireZa.TordeTra.Services.Proto.Domain
             _adapterMetricSetUped = false;
             _interval = interval ?? TimeSpan.FromSeconds(10);
 
-            _outputEvent = "(100% loss)";
+            _outputEvent = "TTL=";
         }
 
         public void Start(string clientPrivateIp, string gwPrivateIp, int? metric)
@@ -89,6 +89,12 @@ namespace MireZa.TordeTra.Services.Proto.Domain
                     }
 
                     var pingResult = await PingAsync(clientPrivateIp, gwPrivateIp, metric);
+
+                    // A Stop during the ping ends this loop; a failure then is no tunnel failure.
+                    if (cancellationToken.IsCancellationRequested)
+                    {
+                        break;
+                    }
 
                     if (!pingResult)
                     {
@@ -152,9 +158,10 @@ namespace MireZa.TordeTra.Services.Proto.Domain
 
             var bufferStr = stdOutBuffer.ToString();
 
-
-            bool ifExist = bufferStr.Contains(_outputEvent);
-            if (ifExist)
+            // Only a reply counts: loss, unreachable replies and errors have no "TTL=" in any
+            // language.
+            bool ifExist = bufferStr.Contains(_outputEvent, StringComparison.OrdinalIgnoreCase);
+            if (!ifExist)
             {
                 return false;
             }

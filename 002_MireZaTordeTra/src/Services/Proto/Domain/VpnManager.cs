@@ -331,8 +331,12 @@ namespace MireZa.TordeTra.Services.Proto.Domain
                     catch (Exception e)
                     {
                         // Any unexpected error ends the session. The current agent is disconnected
-                        // if there is one, and "disconnected" is reported either way.
+                        // if there is one, and "disconnected" is reported either way. A checker
+                        // that was cancelled (sleep, disconnect, a new connect) no longer owns the
+                        // current details, so it only ends.
                         _logger.Debug(e);
+                        if (_cts.IsCancellationRequested)
+                            break;
                         var err = _connectionDetails;
                         if (err != null && err.Agent != null)
                         {

@@ -424,6 +424,7 @@ public class ProtoService
             catch (Exception e)
             {
                 _logger.Info(e);
+                _vpnManager.ConnectionStatus = ConnectionStatus.Disconnected;
                 sendMessage("error", agentName, gatewayUUID);
             }
         } 

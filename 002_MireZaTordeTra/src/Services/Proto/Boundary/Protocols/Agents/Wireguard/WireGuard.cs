@@ -243,7 +243,8 @@ public class WireGuard : IAgent
                         // Bound the unreachable case so a dead gateway doesn't spin forever.
                         if (++configRefreshFailures >= 2)
                             return ReconnectResult.GatewayUnavailable;
-                        reason = ReconnectReason.New;
+                        // Still a StartFail: the next pass waits, then refreshes again.
+                        reason = ReconnectReason.StartFail;
                         continue;
                     }
 

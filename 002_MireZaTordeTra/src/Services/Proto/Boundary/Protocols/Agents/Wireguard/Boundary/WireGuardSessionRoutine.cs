@@ -167,16 +167,6 @@ namespace MireZa.TordeTra.Services.Proto.Boundary.Protocols.Agents.Wireguard.Bou
                         }
                     }
 
-                    var statistics = wireguardStatistic.GetStatistics();
-                    if (!statistics.HasValue)
-                    {
-                        _logger.Info("unable to get statistics - can not send session data");
-                        // Skipping here leaves _timestamp untouched, so persistent stats failures
-                        // still end in the inactivity timeout only if a pass reaches the check;
-                        // this pass sends nothing.
-                        continue; // unable to get stats
-                    }
-
                     // _timestamp advances only on an Ok outcome, so this measures time since the
                     // last successful exchange.
                     if (_timestamp != null &&
@@ -184,6 +174,15 @@ namespace MireZa.TordeTra.Services.Proto.Boundary.Protocols.Agents.Wireguard.Bou
                     {
                         TunnelRoutineFailed();
                         break;
+                    }
+
+                    var statistics = wireguardStatistic.GetStatistics();
+                    if (!statistics.HasValue)
+                    {
+                        _logger.Info("unable to get statistics - can not send session data");
+                        // Skipping here leaves _timestamp untouched, so persistent stats failures
+                        // still end in the inactivity timeout above; this pass sends nothing.
+                        continue; // unable to get stats
                     }
 
                     _logger.Debug("Public IP adress: " + publicIpAdress);

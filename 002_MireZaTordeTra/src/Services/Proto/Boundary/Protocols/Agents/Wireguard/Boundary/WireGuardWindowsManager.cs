@@ -1,3 +1,4 @@
+using System.ComponentModel;
 using System.Diagnostics;
 using System.Net;
 using System.Net.Sockets;
@@ -382,10 +383,12 @@ public class WireGuardWindowsManager : IWireGuardManager, IWireguardStatistic
         var existing = GetRoutesForAdapter(adapterLuid);
 
         // Add routes not in existing
+        Exception? failure = null;
         foreach (var route in desired)
         {
             // Matching relies on RouteInfo record equality, which compares the IPAddress values
-            // and prefix length. A failed add is logged and does not stop the other routes.
+            // and prefix length. A failed add is logged and does not stop the other routes; the
+            // first failure is thrown once all were tried.
             if (!existing.Contains(route))
             {
                 try
@@ -396,9 +399,13 @@ public class WireGuardWindowsManager : IWireGuardManager, IWireguardStatistic
                 catch (Exception ex)
                 {
                     _logger.Debug($"Failed to add route {route.Address}/{route.PrefixLength}: {ex.Message}");
+                    failure ??= ex;
                 }
             }
         }
+
+        if (failure != null)
+            throw failure;
     }
 
     // Get existing routes for a WireGuard adapter by LUID
@@ -484,7 +491,7 @@ public class WireGuardWindowsManager : IWireGuardManager, IWireguardStatistic
         var result = CreateIpForwardEntry2(ref row);
         if (result != 0)
         {
-            _logger.Debug($"CreateIpForwardEntry2 for {route.Address}/{route.PrefixLength} returned {result}");
+            throw new Win32Exception((int)result, $"CreateIpForwardEntry2 for {route.Address}/{route.PrefixLength} returned {result}");
         }
     }
 
@@ -564,6 +571,9 @@ public class WireGuardWindowsManager : IWireGuardManager, IWireguardStatistic
 
     private record struct RouteInfo(IPAddress Address, byte PrefixLength);
 
+    // 32 bytes as in the native struct: the 28-byte address, the length byte and padding to the
+    // address's 4-byte alignment, so that the fields after it in the row sit at their offsets.
+    [StructLayout(LayoutKind.Sequential, Size = 32)]
     private struct IP_ADDRESS_PREFIX
     {
         public SOCKADDR_INET Prefix;
