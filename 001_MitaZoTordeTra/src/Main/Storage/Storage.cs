@@ -40,7 +40,7 @@ public class Storage : IClientStorage, IUpdaterStorage
         // lock, so two setters running at the same moment never lose one of the changes.
         lock (_fileLock)
         {
-            var json = ReadFile(true);
+            var json = ReadFile(forUpdate: true);
             json.Channel = channel;
             WriteFile(json);
         }
@@ -55,7 +55,7 @@ public class Storage : IClientStorage, IUpdaterStorage
     {
         lock (_fileLock)
         {
-            var json = ReadFile(true);
+            var json = ReadFile(forUpdate: true);
             json.DeviceUUID = deviceUUID;
             WriteFile(json);
         }
@@ -76,7 +76,7 @@ public class Storage : IClientStorage, IUpdaterStorage
     {
         lock (_fileLock)
         {
-            var json = ReadFile(true);
+            var json = ReadFile(forUpdate: true);
             json.PendingUpdate = pendingUpdate;
             WriteFile(json);
         }
