@@ -205,7 +205,7 @@ public sealed class MitaZoRun : IAsyncDisposable
     {
         var layout = Path.Combine(Path.GetTempPath(), "mitazo-layout");
         if (Directory.Exists(layout)) Directory.Delete(layout, true);
-        var bin = Path.Combine(StandInApi.Root, $"001_MitaZoTordeTra/bin/{StandInApi.Config}/net10.0");
+        var bin = Path.Combine(StandInApi.Root, $"MitaZo.TordeTra/bin/{StandInApi.Config}/net10.0");
         foreach (var file in Directory.GetFiles(bin, "*", SearchOption.AllDirectories))
         {
             var target = Path.Combine(layout, "MitaZo", Path.GetRelativePath(bin, file));

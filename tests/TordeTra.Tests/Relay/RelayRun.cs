@@ -22,7 +22,7 @@ internal sealed class RelayRun : IAsyncDisposable
         if (Directory.Exists(Downloads)) Directory.Delete(Downloads, true);
         Service = new MireZaRun(api, playUpdater: false, beforeStart: dir =>
         {
-            MireZaRun.CopyDirectory(Built.Output("001_MitaZoTordeTra"), Path.Combine(dir, "run", "MitaZo"));
+            MireZaRun.CopyDirectory(Built.Output("MitaZo.TordeTra"), Path.Combine(dir, "run", "MitaZo"));
             if (!updaterFirst) return;
             StartUpdater(api, dir);
             for (var i = 0; i < 100 && !File.Exists(Path.Combine(dir, "CoreFxPipe_MitaZoPipe")); i++) Thread.Sleep(100);
