@@ -136,7 +136,7 @@ public sealed class MireZaRun : IAsyncDisposable
         Dir = formerDir ?? Path.Combine(Path.GetTempPath(), "mireza-test-" + Guid.NewGuid().ToString("N")[..8]);
         if (formerDir == null)
             File.Delete(StoragePath);
-        CopyDirectory(Built.Output("002_MireZaTordeTra"), ServiceDir);
+        CopyDirectory(Built.Output("MireZa.TordeTra"), ServiceDir);
         File.Copy(Path.Combine(Built.Output("stubs/TordeTraApp"), "TordeTra.exe"), Path.Combine(Dir, "run", "TordeTra.exe"));
         App = new Lines(Pipe("TordeTraAppPipe"));
         Updater = playUpdater ? new Lines(Pipe("MitaZoPipe")) : null!;
