@@ -11,7 +11,6 @@ using MitaZo.TordeTra.Update.Domain;
 using MitaZo.TordeTra.Update.Domain.Models;
 using MitaZo.TordeTra.Update.Service;
 using Microsoft.Win32;
-using LoggerClassOriginal = TordeTra.Shared.Logger;
 
 namespace MitaZo.TordeTra.Services;
 
@@ -26,11 +25,11 @@ public class ServiceModule
     /// Set once in the constructor and never changed, so a change to the registry policy only takes
     /// effect when the service is restarted.
     /// </summary>
-    private readonly LoggerClassOriginal _logger;
+    private readonly Logger _logger;
     private readonly APIClient _apiClient;
     private readonly ClientService _clientService;
     private readonly AuthService _authService;
-    private readonly global::MitaZo.TordeTra.Update.Service.UpdateService _updateService;
+    private readonly UpdateService _updateService;
     /// <summary>
     /// These three flags are plain bools that the pipe handlers write and the update callbacks
     /// read, so their values are set one field at a time.
@@ -57,11 +56,11 @@ public class ServiceModule
     /// Initialize, so the first check that Initialize triggers already sees both.
     /// </summary>
     public ServiceModule(
-        LoggerClassOriginal logger,
+        Logger logger,
         APIClient apiClient,
         ClientService clientService,
         AuthService authService,
-        global::MitaZo.TordeTra.Update.Service.UpdateService updateService)
+        UpdateService updateService)
     {
         _logger = logger;
         _apiClient = apiClient;

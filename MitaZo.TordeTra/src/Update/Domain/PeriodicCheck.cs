@@ -9,7 +9,7 @@ namespace MitaZo.TordeTra.Update.Domain;
 
 public class PeriodicCheck
 {
-    private readonly global::TordeTra.Shared.Logger _logger;
+    private readonly Logger _logger;
     private readonly ManifestGetter _manifestGetter;
     private readonly DownloadManager _downloadManager;
     private readonly InstallerManager _installerManager;
@@ -59,7 +59,7 @@ public class PeriodicCheck
     public event Func<UpdateErrorEventArgs, Task>? OnError;
 
     public PeriodicCheck(
-        global::TordeTra.Shared.Logger logger,
+        Logger logger,
         ManifestGetter manifestGetter,
         DownloadManager downloadManager,
         InstallerManager installerManager,

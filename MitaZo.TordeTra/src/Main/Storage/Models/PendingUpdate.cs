@@ -56,7 +56,7 @@ public class PendingUpdate
     /// <summary>
     /// Category of failure from last installation attempt
     /// </summary>
-    public Update.Domain.Models.InstallationFailureType LastFailureType { get; set; }
+    public InstallationFailureType LastFailureType { get; set; }
 
     /// <summary>
     /// Error message from last installation attempt
