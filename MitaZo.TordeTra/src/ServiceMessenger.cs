@@ -31,8 +31,7 @@ public class ServiceMessenger
     {
         // Without the listening pipe nothing can be received, so startup fails hard instead of
         // retrying.
-        var initResult = _serviceSender.CreateListenableServer();
-        if (!initResult) throw new Exception("Failed to create service communication pipe");
+        if (!_serviceSender.CreateListenableServer()) throw new Exception("Failed to create service communication pipe");
 
         try
         {
@@ -41,8 +40,7 @@ public class ServiceMessenger
             CheckConnection();
 
             // Use Task.Run to convert blocking operation to async
-            var listeningTask = Task.Run(() => StartListening(stoppingToken), stoppingToken);
-            await listeningTask;
+            await Task.Run(() => StartListening(stoppingToken), stoppingToken);
         }
         catch (OperationCanceledException)
         {

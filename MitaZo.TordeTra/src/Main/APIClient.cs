@@ -51,8 +51,7 @@ public class APIClient
         bool issueToken = false)
     {
         // auth and issueToken are passed through to APIBase unchanged.
-        var result = await _apiBase.FetchDataFromAPI(path, method, parameters, auth, issueToken);
-        return result;
+        return await _apiBase.FetchDataFromAPI(path, method, parameters, auth, issueToken);
     }
 
     /// <summary>
@@ -60,7 +59,6 @@ public class APIClient
     /// </summary>
     public async Task<RestResponse> FetchManifestedUpdate(string path)
     {
-        var result = await _apiBase.FetchManifestedUpdate(path);
-        return result;
+        return await _apiBase.FetchManifestedUpdate(path);
     }
 }

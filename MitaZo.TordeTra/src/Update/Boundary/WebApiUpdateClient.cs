@@ -37,8 +37,7 @@ public class WebApiUpdateClient
             throw new ResponseContentNullException("ResponseNullException");
         }
 
-        var updateApp = JsonSerializer.Deserialize<UpdateApp>(response.Content) ?? throw new ContentConvertNullException("ContentConvertNullException");
-        return updateApp;
+        return JsonSerializer.Deserialize<UpdateApp>(response.Content) ?? throw new ContentConvertNullException("ContentConvertNullException");
     }
 
     public async Task<RestResponse> GetUpdateManifest(UpdateData manifestData)
