@@ -46,9 +46,9 @@ public class Program
             });
 
             // MitaZo runs from MireZa/service subdirectory
-            var grandParentPath = Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "..", "service");
-            var pFolder = Directory.Exists(grandParentPath) ? grandParentPath : AppDomain.CurrentDomain.BaseDirectory;
-            var logger = new ServiceLogger("UpdaterLog_", "UpdaterLogs", pFolder);
+            var serviceFolder = Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "..", "service");
+            var logBaseDir = Directory.Exists(serviceFolder) ? serviceFolder : AppDomain.CurrentDomain.BaseDirectory;
+            var logger = new ServiceLogger("UpdaterLog_", "UpdaterLogs", logBaseDir);
 
             // Validate DataProtection security - shared folder must be secure
             var dataProtectionVerifier = new DataProtectionVerifier(logger);
