@@ -192,10 +192,10 @@ public class UpdaterService : BackgroundService
         var webApiUpdateClient = new WebApiUpdateClient(_logger, apiClient);
 
 
-        var storage =
+        var pipeStorage =
             new PipeStorage(AppDomain.CurrentDomain.BaseDirectory + "env" + "\\" + "pipeUpdater.json", _logger);
         
-        var serviceSender = new ServiceSender(_logger, storage, cmdClient);
+        var serviceSender = new ServiceSender(_logger, pipeStorage, cmdClient);
         var executionBlocker = new ExecutionBlocker(_logger);
         var signatureVerifier = new SignatureVerifier(_logger);
         var installerManager = new InstallerManager(_logger, executionBlocker, signatureVerifier);
@@ -206,13 +206,13 @@ public class UpdaterService : BackgroundService
 
         // Manifests are accepted if signed by either key, so the signing key can rotate without a
         // client update. Checks run every 24 hours.
-        var updater = new PeriodicCheck(_logger, new ManifestGetter(_logger, webApiUpdateClient,
+        var periodicCheck = new PeriodicCheck(_logger, new ManifestGetter(_logger, webApiUpdateClient,
                 new ManifestVerifier(_logger, [currentKey, secondKey])), downloadManager, installerManager,
             updaterRepository, integrityVerifier, TimeSpan.FromHours(24));
 
         _nsisUninstallGuard = new NsisUninstallGuard(_logger);
         var updateService = new UpdateService(_logger, webApiUpdateClient, updaterRepository, serviceSender,
-            serviceProcessManager, updater, executionBlocker, _nsisUninstallGuard);
+            serviceProcessManager, periodicCheck, executionBlocker, _nsisUninstallGuard);
         var authService = new AuthService(_logger, webApiTokenStorage);
         var clientService = new ClientService(_logger, new OsVersionGetter(_logger),
             new ClientRepository(updaterStorage));
