@@ -123,7 +123,7 @@ public class ServiceProcessManager
     /// <summary>
     /// Gets the current status of the TordeTra service
     /// </summary>
-    public ServiceStatus GetServiceStatusAsync()
+    public ServiceStatus GetServiceStatus()
     {
         try
         {
