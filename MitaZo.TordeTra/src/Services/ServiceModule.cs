@@ -21,10 +21,6 @@ namespace MitaZo.TordeTra.Services;
 
 public class ServiceModule
 {
-    /// <summary>
-    /// Set once in the constructor and never changed, so a change to the registry policy only takes
-    /// effect when the service is restarted.
-    /// </summary>
     private readonly Logger _logger;
     private readonly APIClient _apiClient;
     private readonly ClientService _clientService;
@@ -42,6 +38,10 @@ public class ServiceModule
     /// Interlocked.CompareExchange can claim it atomically.
     /// </summary>
     private int _isInstalling; // Thread-safe flag using Interlocked
+    /// <summary>
+    /// Set once in the constructor and never changed, so a change to the registry policy only takes
+    /// effect when the service is restarted.
+    /// </summary>
     private readonly bool _autoUpdateEnabled;
 
     /// <summary>
