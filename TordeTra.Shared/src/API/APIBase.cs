@@ -113,8 +113,7 @@ public class APIBase
                 var candidate = Path.Combine(dir.FullName, "TordeTra.exe");
                 if (File.Exists(candidate))
                 {
-                    var v2 = FileVersionInfo.GetVersionInfo(candidate).FileVersion;
-                    return v2;
+                    return FileVersionInfo.GetVersionInfo(candidate).FileVersion;
                 }
                 dir = dir.Parent;
             }
@@ -143,8 +142,7 @@ public class APIBase
                 var candidate = Path.Combine(dir.FullName, "TordeTra.exe");
                 if (File.Exists(candidate))
                 {
-                    var v = FileVersionInfo.GetVersionInfo(candidate);
-                    return v.FilePrivatePart;
+                    return FileVersionInfo.GetVersionInfo(candidate).FilePrivatePart;
                 }
                 dir = dir.Parent;
             }
@@ -361,8 +359,7 @@ public class APIBase
         }
 
         // This should never be reached because we either return success or throw an exception
-        var lastAttemptSegment = Path.GetFileName(path);
-        throw new ApiException($"ApiException {lastAttemptSegment} failed after {RetryDelays.Length} attempts");
+        throw new ApiException($"ApiException {lastSegment} failed after {RetryDelays.Length} attempts");
     }
 
     /// <summary>
