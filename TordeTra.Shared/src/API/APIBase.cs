@@ -20,7 +20,7 @@ public class APIBase
     private int _buildNumber;
     private string? _deviceUUID;
     private string? _userAgent;
-    private WebApiTokenStorage _webApiClientStorage;
+    private WebApiTokenStorage _webApiTokenStorage;
     private readonly ApplicationEnvironment _env;
 
     // Retry configuration: 2 retries (3 total attempts) with exponential backoff
@@ -34,7 +34,7 @@ public class APIBase
     {
         _logger = logger;
         _apiHost = apiHost;
-        _webApiClientStorage = webApiTokenStorage;
+        _webApiTokenStorage = webApiTokenStorage;
         _env = env;
         _userAgent = "windows";
     }
@@ -200,12 +200,12 @@ public class APIBase
         if (_deviceUUID == null)
             throw new DeviceUUIDIsNullException("DeviceUUIDIsNullException");
 
-        if (auth && _webApiClientStorage.AccessToken == null)
+        if (auth && _webApiTokenStorage.AccessToken == null)
             throw new AccessTokenNotFoundException("AccessTokenNotFoundException");
 
         // Expiry is checked here, before sending, so a stale token fails fast without a network
         // round trip.
-        if (auth && _webApiClientStorage.AccessToken != null && _webApiClientStorage.AccessToken.IsExpired())
+        if (auth && _webApiTokenStorage.AccessToken != null && _webApiTokenStorage.AccessToken.IsExpired())
             throw new AccessTokenExpiredException("AccessTokenExpiredException");
 
         int attempt = 0;
@@ -235,8 +235,8 @@ public class APIBase
                 if (_appVersionFromFile != null && _appVersionFromFile != _appVersion)
                     _logger.Info("App version mismatch: cached=" + _appVersion + " file=" + _appVersionFromFile);
 
-                if (auth && _webApiClientStorage.AccessToken != null)
-                    request.AddHeader("Authorization", _webApiClientStorage.AccessToken.TokenType + " " + _webApiClientStorage.AccessToken.Token);
+                if (auth && _webApiTokenStorage.AccessToken != null)
+                    request.AddHeader("Authorization", _webApiTokenStorage.AccessToken.TokenType + " " + _webApiTokenStorage.AccessToken.Token);
 
                 // Parameters
                 if (parameters != null && parameters.Count > 0)
