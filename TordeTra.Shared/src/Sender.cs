@@ -329,21 +329,21 @@ public class Sender
             var message = parts[i];
             if (!string.IsNullOrEmpty(message))
             {
-                var parts2 = message.Split(PARAM_DELIMITER);
+                var messageParts = message.Split(PARAM_DELIMITER);
                 try
                 {
                     // A "connect" message with no parameter throws here; the empty catch still
                     // lets it be queued.
-                    if (parts2[0] == "connect")
-                        _logger.Info($"{_logName} - Service received: {parts2[1]} {parts2[0]}");
+                    if (messageParts[0] == "connect")
+                        _logger.Info($"{_logName} - Service received: {messageParts[1]} {messageParts[0]}");
                     else
                     {
-                        _logger.Info($"{_logName} - Service received: {parts2[0]}");
+                        _logger.Info($"{_logName} - Service received: {messageParts[0]}");
                         _logger.Debug($"{_logName} - Full command: {message}");
                     }
                 }
                 catch (Exception) { }
-                _messageQueue.Enqueue(parts2);
+                _messageQueue.Enqueue(messageParts);
             }
         }
 
@@ -390,18 +390,18 @@ public class Sender
                     _logger.Info($"{_logName} - Succesfully sent respond message - autoLoginToken/issueAccessToken");
                 else
                 {
-                    string[] array = new[] { "unknown" };
+                    string[] messageParts = new[] { "unknown" };
                     try
                     {
-                        array = message.Split(PARAM_DELIMITER);
-                        if (array.Length == 0)
+                        messageParts = message.Split(PARAM_DELIMITER);
+                        if (messageParts.Length == 0)
                         {
-                            array = new[] { "unknown" };
+                            messageParts = new[] { "unknown" };
                         }
                     }
                     catch (Exception) { }
 
-                    _logger.Info($"{_logName} - Succesfully sent respond message {array[0]}");
+                    _logger.Info($"{_logName} - Succesfully sent respond message {messageParts[0]}");
                 }
             }
             catch
