@@ -346,9 +346,9 @@ public class CmdClient
                     if (containsSystemEncrypt)
                     {
                         bool notCrypted = false;
-                        foreach (var encryptedPartitionLocation in unencryptedPartitions)
+                        foreach (var unencryptedPartitionLocation in unencryptedPartitions)
                         {
-                            if (ContainsMountPoints(path, encryptedPartitionLocation))
+                            if (ContainsMountPoints(path, unencryptedPartitionLocation))
                             {
                                 notCrypted = true;
                             }
