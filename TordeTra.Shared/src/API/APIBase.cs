@@ -20,7 +20,7 @@ public class APIBase
     private int _buildNumber;
     private string? _deviceUUID;
     private string? _userAgent;
-    private WebApiTokenStorage _webApiClientStorage;
+    private WebApiTokenStorage _webApiTokenStorage;
     private readonly ApplicationEnvironment _env;
 
     // Retry configuration: 2 retries (3 total attempts) with exponential backoff
@@ -34,7 +34,7 @@ public class APIBase
     {
         _logger = logger;
         _apiHost = apiHost;
-        _webApiClientStorage = webApiTokenStorage;
+        _webApiTokenStorage = webApiTokenStorage;
         _env = env;
         _userAgent = "windows";
     }
@@ -113,8 +113,7 @@ public class APIBase
                 var candidate = Path.Combine(dir.FullName, "TordeTra.exe");
                 if (File.Exists(candidate))
                 {
-                    var v2 = FileVersionInfo.GetVersionInfo(candidate).FileVersion;
-                    return v2;
+                    return FileVersionInfo.GetVersionInfo(candidate).FileVersion;
                 }
                 dir = dir.Parent;
             }
@@ -143,8 +142,7 @@ public class APIBase
                 var candidate = Path.Combine(dir.FullName, "TordeTra.exe");
                 if (File.Exists(candidate))
                 {
-                    var v = FileVersionInfo.GetVersionInfo(candidate);
-                    return v.FilePrivatePart;
+                    return FileVersionInfo.GetVersionInfo(candidate).FilePrivatePart;
                 }
                 dir = dir.Parent;
             }
@@ -202,12 +200,12 @@ public class APIBase
         if (_deviceUUID == null)
             throw new DeviceUUIDIsNullException("DeviceUUIDIsNullException");
 
-        if (auth && _webApiClientStorage.AccessToken == null)
+        if (auth && _webApiTokenStorage.AccessToken == null)
             throw new AccessTokenNotFoundException("AccessTokenNotFoundException");
 
         // Expiry is checked here, before sending, so a stale token fails fast without a network
         // round trip.
-        if (auth && _webApiClientStorage.AccessToken != null && _webApiClientStorage.AccessToken.IsExpired())
+        if (auth && _webApiTokenStorage.AccessToken != null && _webApiTokenStorage.AccessToken.IsExpired())
             throw new AccessTokenExpiredException("AccessTokenExpiredException");
 
         int attempt = 0;
@@ -237,8 +235,8 @@ public class APIBase
                 if (_appVersionFromFile != null && _appVersionFromFile != _appVersion)
                     _logger.Info("App version mismatch: cached=" + _appVersion + " file=" + _appVersionFromFile);
 
-                if (auth && _webApiClientStorage.AccessToken != null)
-                    request.AddHeader("Authorization", _webApiClientStorage.AccessToken.TokenType + " " + _webApiClientStorage.AccessToken.Token);
+                if (auth && _webApiTokenStorage.AccessToken != null)
+                    request.AddHeader("Authorization", _webApiTokenStorage.AccessToken.TokenType + " " + _webApiTokenStorage.AccessToken.Token);
 
                 // Parameters
                 if (parameters != null && parameters.Count > 0)
@@ -361,8 +359,7 @@ public class APIBase
         }
 
         // This should never be reached because we either return success or throw an exception
-        var lastAttemptSegment = Path.GetFileName(path);
-        throw new ApiException($"ApiException {lastAttemptSegment} failed after {RetryDelays.Length} attempts");
+        throw new ApiException($"ApiException {lastSegment} failed after {RetryDelays.Length} attempts");
     }
 
     /// <summary>
