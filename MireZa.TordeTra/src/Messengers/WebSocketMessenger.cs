@@ -124,10 +124,10 @@ public class WebSocketMessenger
 
     private async Task HandlePush(string text)
     {
-        PuNoPayload? payload;
+        PushNotificationPayload? payload;
         try
         {
-            payload = JsonSerializer.Deserialize<PuNoPayload>(text);
+            payload = JsonSerializer.Deserialize<PushNotificationPayload>(text);
         }
         catch (JsonException e)
         {

@@ -6,13 +6,13 @@ namespace MireZa.TordeTra.Main.Domain;
 /// JSON model for a received push message; the property names must match the wire keys given in the
 /// attributes.
 /// </summary>
-internal class PuNoPayload
+internal class PushNotificationPayload
 {
     [JsonPropertyName("data")]
     public DataPayload Data { get; set; }
 
     [JsonPropertyName("notification")]
-    public ŃotificationPayload Notification { get; set; }
+    public NotificationPayload Notification { get; set; }
 }
 
 internal class DataPayload
@@ -30,10 +30,7 @@ internal class DataPayload
     public string UserId { get; set; }
 }
 
-/// <summary>
-/// The type name uses a non-ASCII first letter; references must use it exactly as written.
-/// </summary>
-internal class ŃotificationPayload
+internal class NotificationPayload
 {
     [JsonPropertyName("title")]
     public string Title { get; set; }
