@@ -19,7 +19,7 @@ namespace MireZa.TordeTra
         private readonly Logger _logger;
         private readonly ClientMessenger _clientMessenger;
         private readonly UpdaterMessenger _updaterMessenger;
-        private readonly WebSocketMessenger _webSockeMessenger;
+        private readonly WebSocketMessenger _webSocketMessenger;
         private readonly UpdaterServiceManager _updaterServiceManager;
         private readonly TapAdapterServiceManager _tapAdapterServiceManager;
         private readonly DcoAdapterServiceManager _dcoAdapterServiceManager;
@@ -53,10 +53,10 @@ namespace MireZa.TordeTra
             _logger = logger;
             _preUpdateRepository = preUpdateRepository;
             _serviceModule = serviceModule;
-            _webSockeMessenger = webSocketMessenger;
+            _webSocketMessenger = webSocketMessenger;
 
             _clientMessenger.OnClientMessage += HandleClientMessage;
-            _webSockeMessenger.OnWebSocketMessage += HandleWebSocketMessage;
+            _webSocketMessenger.OnWebSocketMessage += HandleWebSocketMessage;
             _updaterMessenger.OnUpdaterMessage += HandleUpdaterMessage;
             _serviceModule.OnServiceModuleMessage += HandleServiceModuleMessage;
         }
@@ -251,7 +251,7 @@ namespace MireZa.TordeTra
             await _serviceModule.ClientDisconnect();
             if (!_serviceModule.GetPersistent())
             {
-                await _webSockeMessenger.EndPushNotifications();
+                await _webSocketMessenger.EndPushNotifications();
             }
         }
 
@@ -373,13 +373,13 @@ namespace MireZa.TordeTra
             await _serviceModule.LoginCompleted(accessToken, refreshToken, teamName, userUUID, accessTokenExpiresIn);
 
             _updaterMessenger.SendLogIn(new AccessToken(accessToken, accessTokenExpiresIn));
-            await _webSockeMessenger.LogIn(accessToken);
+            await _webSocketMessenger.LogIn(accessToken);
         }
 
         private async Task LogOutFromClient()
         {
             await _serviceModule.LogOutClient();
-            await _webSockeMessenger.EndPushNotifications();
+            await _webSocketMessenger.EndPushNotifications();
             _updaterMessenger.SendLogOut();
         }
 

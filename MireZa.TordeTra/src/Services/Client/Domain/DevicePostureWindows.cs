@@ -679,7 +679,7 @@ public class DevicePostureWindows : IDevicePosture
     /// <summary>
     /// An update-check failure is reported as not outdated.
     /// </summary>
-    private async Task<bool> GeOSOutdateStatus()
+    private async Task<bool> GetOsOutdatedStatus()
     {
         try
         {
@@ -825,7 +825,7 @@ public class DevicePostureWindows : IDevicePosture
         {
             try
             {
-                os_outdated = await GeOSOutdateStatus();
+                os_outdated = await GetOsOutdatedStatus();
             }
             catch (Exception ex)
             {
