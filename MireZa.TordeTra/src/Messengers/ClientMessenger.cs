@@ -204,9 +204,9 @@ namespace MireZa.TordeTra.Messengers
                                 {
                                     // Strips the local pipe namespace prefix so only the bare name
                                     // is kept.
-                                    var os = commandLine[1].Replace("\\\\.\\pipe\\", "");
+                                    var pipeName = commandLine[1].Replace("\\\\.\\pipe\\", "");
                                     _logger.Info("Client handshake received");
-                                    _clientSender.SetClientName(os);
+                                    _clientSender.SetClientName(pipeName);
                                     _clientSender.CreateWritableClient();
                                 }
                                 else

@@ -13,10 +13,10 @@ public class AuthRepository : IRefreshTokenStorage
     private readonly IAuthStorage _storage;
     private readonly Logger _logger;
 
-    public AuthRepository(IAuthStorage storage, Logger Logger)
+    public AuthRepository(IAuthStorage storage, Logger logger)
     {
         _storage = storage;
-        _logger = Logger;
+        _logger = logger;
     }
 
     public void SetRefreshToken(string userSid, string token, string teamName, string userUUID)

@@ -187,10 +187,10 @@ public class DevicePostureLinux : IDevicePosture
             _logger.Debug(e);
         }
 
-        OsSpecLinux getOsSpecLinux = await GetOperationSystemSpec(avList);
+        OsSpecLinux osSpecLinux = await GetOperationSystemSpec(avList);
 
         return new DevicePosture(deviceName, os, deviceID, hostname, appVersion, lockScreen, 
-            JsonSerializer.Serialize(versionLinux), JsonSerializer.Serialize(getOsSpecLinux));
+            JsonSerializer.Serialize(versionLinux), JsonSerializer.Serialize(osSpecLinux));
     }
 
     public DevicePostureLight GetPostureLight(string deviceID, string appVersion, string userSid)

@@ -67,10 +67,10 @@ public class DevicePostureWindows : IDevicePosture
 
         UpdateLockScreenStatus(deviceAccountUsername, userSid);
         var osSpec = await GetOperationSystemSpec(userSid, true, avList);
-        var v = _versionGetter.OsVersion(userSid);
+        var osVersion = _versionGetter.OsVersion(userSid);
         return new DevicePosture( deviceName, os ,   deviceID, hostName,
             appVersion, _lockScreen  ,
-            JsonSerializer.Serialize(v),
+            JsonSerializer.Serialize(osVersion),
             JsonSerializer.Serialize(osSpec));
     }
     
@@ -82,9 +82,9 @@ public class DevicePostureWindows : IDevicePosture
         var os = "Windows";
         var deviceName = GetDeviceName() ?? throw new DeviceNameNullException("DeviceNameNullException");
         
-        var v = _versionGetter.OsVersion(userSid);
+        var osVersion = _versionGetter.OsVersion(userSid);
         return new DevicePostureLight(deviceName, os, deviceID, appVersion, hostName,
-            JsonSerializer.Serialize(v)
+            JsonSerializer.Serialize(osVersion)
         );
     }
 
@@ -328,7 +328,7 @@ public class DevicePostureWindows : IDevicePosture
             // Passing false skips the OS update check for rule evaluation, so os_outdated stays
             // false here.
             var osSpec = await GetOperationSystemSpec(userSid, false) ; 
-            var v = _versionGetter.OsVersion(userSid);
+            var osVersion = _versionGetter.OsVersion(userSid);
 
             var ruleResult =  new RuleResult[rules.Length];
 
@@ -342,7 +342,7 @@ public class DevicePostureWindows : IDevicePosture
                     {
                         if (rules[i].Rules.OsVersion != null)
                         {
-                            ruleResult[i].OsVersion = v;
+                            ruleResult[i].OsVersion = osVersion;
                         }
 
                         if (rules[i].Rules.AppVersion != null)

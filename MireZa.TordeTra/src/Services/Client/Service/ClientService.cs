@@ -375,7 +375,7 @@ public class ClientService
             return new DevicePostureResult(PostureResult.Success);
         }
 
-        PostureToCheckResult getPostureToCheckResult = await _periodicCheck.GetPostureToCheck(deviceRequirements, firstTime);
+        PostureToCheckResult postureToCheckResult = await _periodicCheck.GetPostureToCheck(deviceRequirements, firstTime);
         
         if (!cts.IsCancellationRequested)
         {
@@ -384,7 +384,7 @@ public class ClientService
                 if (deviceRequirements.DevicePostureCheck.Length != 0)
                 {
                     bool compareDPCList = _periodicCheck.CompareLists(_temporaryPostureToCheckResult.DevicePostureCheck,
-                        getPostureToCheckResult.DevicePostureCheck);
+                        postureToCheckResult.DevicePostureCheck);
 
                     _logger.Info($"DPC COMPARE: {compareDPCList}");
 
@@ -400,15 +400,15 @@ public class ClientService
                 }
             }
 
-            _temporaryPostureToCheckResult = getPostureToCheckResult;
+            _temporaryPostureToCheckResult = postureToCheckResult;
             DevicePostureCheck DPC =
-                new DevicePostureCheck(getPostureToCheckResult.GeoRestrictions,
-                    getPostureToCheckResult.DevicePostureCheck, getPostureToCheckResult.Torrents);
+                new DevicePostureCheck(postureToCheckResult.GeoRestrictions,
+                    postureToCheckResult.DevicePostureCheck, postureToCheckResult.Torrents);
             string jsonDPC = JsonSerializer.Serialize(DPC);
             _postureCheckCount = 1;
 
-            _logger.Info("DPC: " + JsonSerializer.Serialize(getPostureToCheckResult.DevicePostureCheck));
-            _logger.Info($"GEO restriction: {getPostureToCheckResult.GeoRestrictions}");
+            _logger.Info("DPC: " + JsonSerializer.Serialize(postureToCheckResult.DevicePostureCheck));
+            _logger.Info($"GEO restriction: {postureToCheckResult.GeoRestrictions}");
 
             bool retVal = await _webApiDeviceInventory.DevicePostureCheckSend(_deviceID, jsonDPC);
 
