@@ -72,8 +72,7 @@ public class ServiceModule
 
     public async Task<IssueResult> IssueToken()
     {
-        var issueResult = await _apiClient.IssueToken();
-        return issueResult;
+        return await _apiClient.IssueToken();
     }
 
     public void ClearLoginData()
@@ -366,8 +365,7 @@ public class ServiceModule
 
     public async Task<UserData> GetUserResult()
     {
-        var userData = await _clientService.GetUserResult();
-        return userData;
+        return await _clientService.GetUserResult();
     }
 
     public async Task ReconnectToOtherGateway(string agentName, string gatewayUUID, bool ignoreMfa = false, string? otp = null)

@@ -32,8 +32,7 @@ public class AuthRepository : IRefreshTokenStorage
     {
         try
         {
-            RefreshTokenStorage refreshToken = _storage.GetRefreshToken(userSid);
-            return refreshToken;
+            return _storage.GetRefreshToken(userSid);
         }
         catch
         {
@@ -45,8 +44,7 @@ public class AuthRepository : IRefreshTokenStorage
     {
         try
         {
-            string userUUID = _storage.GetUserUUID(userSid);
-            return userUUID;
+            return _storage.GetUserUUID(userSid);
         }
         catch
         {

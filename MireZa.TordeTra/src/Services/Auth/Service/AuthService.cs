@@ -59,8 +59,7 @@ public class AuthService
             // Throws NoSuchTokenException if the SID exists but no token is stored; this method
             // does not catch it.
             var refreshTokenStorage = _authRepository.GetRefreshToken(userSid);
-            var response = await _webApiAuthClient.RevokeToken(refreshTokenStorage.Token, refreshTokenStorage.TeamName);
-            return response;
+            return await _webApiAuthClient.RevokeToken(refreshTokenStorage.Token, refreshTokenStorage.TeamName);
         }
 
         return false;

@@ -30,8 +30,7 @@ public class WebApiDeviceInventory
     {
         // Returns true whenever the request completes; the response is never inspected, so a
         // server-side rejection still reads as success.
-        var return_message = await DeviceInventoryWin(inventory);
-        return return_message;
+        return await DeviceInventoryWin(inventory);
     }
 
     private async Task<bool> DeviceInventoryWin(DevicePosture inventory)

@@ -685,8 +685,7 @@ public class DevicePostureWindows : IDevicePosture
         {
             var su = new SystemUpdate(_internetConnection, _logger);
 
-            var result = await su.CheckForUpdatesAsync();
-            return result;
+            return await su.CheckForUpdatesAsync();
         }
         catch (Exception e)
         {

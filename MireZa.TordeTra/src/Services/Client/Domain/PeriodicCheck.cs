@@ -67,8 +67,7 @@ namespace MireZa.TordeTra.Services.Client.Domain
 
         public async Task<DevicePosture> GetPosture(List<Antivirus>? avList = null) 
         {
-            var posture = await _devicePosture.GetPosture(_deviceID, _appVersion, _deviceAccountUsername, _userSid, avList);
-            return posture;
+            return await _devicePosture.GetPosture(_deviceID, _appVersion, _deviceAccountUsername, _userSid, avList);
         }
 
         public DevicePostureLight GetPostureLight() 
@@ -96,9 +95,7 @@ namespace MireZa.TordeTra.Services.Client.Domain
                 torrentsCheckResult = _devicePosture.GetTorrents(requirements.Torrents);
             }
 
-            var result = new PostureToCheckResult(requirements.GeoRestrictions, devicePostureCheckResult, torrentsCheckResult);
-
-            return result;
+            return new PostureToCheckResult(requirements.GeoRestrictions, devicePostureCheckResult, torrentsCheckResult);
         }
 
         /// <summary>

@@ -321,8 +321,7 @@ public class ClientService
             if (!cts.IsCancellationRequested)
             {
                 await _internetConnection.WaitUntilInternetIsAvailable();
-                DevicePostureResult retValue = await GetAndSendDevicePostureCheck(cts, firstTime);
-                return retValue;
+                return await GetAndSendDevicePostureCheck(cts, firstTime);
             }
             else
             {
@@ -478,8 +477,7 @@ public class ClientService
             {
                 throw new Exception("No internet - using default team data");
             }
-            TeamData teamResult = await _webApiTeamClient.GetTeam();
-            return teamResult;
+            return await _webApiTeamClient.GetTeam();
         }
         catch (Exception e)
         {
@@ -505,8 +503,7 @@ public class ClientService
                 throw new Exception("No internet - using default user data");
             }
             
-            UserData userResult = await _webApiTeamClient.GetUser();
-            return userResult;
+            return await _webApiTeamClient.GetUser();
         }
         catch (Exception e)
         {
@@ -521,8 +518,7 @@ public class ClientService
     public async Task<DeviceLoginToken> GetDeviceLoginToken()
     {
         DevicePostureLight devicePostureLight = _periodicCheck.GetPostureLight();
-        DeviceLoginToken deviceLoginToken = await _webApiDeviceInventory.GetDeviceLoginToken(devicePostureLight);
-        return deviceLoginToken;
+        return await _webApiDeviceInventory.GetDeviceLoginToken(devicePostureLight);
     }
 
     public string GetUserSid()
