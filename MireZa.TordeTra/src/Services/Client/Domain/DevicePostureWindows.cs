@@ -763,7 +763,7 @@ public class DevicePostureWindows : IDevicePosture
                 {
                     if (key != null)
                     {
-                        var enableFirewallValue = GetRegistryValueSafely(key, "EnableFirewall");;
+                        var enableFirewallValue = GetRegistryValueSafely(key, "EnableFirewall");
 
                         // EnableFirewall = 1 means the firewall is ON
                         if (enableFirewallValue == "1")

@@ -365,7 +365,7 @@ public class ClientService
         }
 
         if(
-            deviceRequirements.GeoRestrictions == false && 
+            !deviceRequirements.GeoRestrictions && 
             deviceRequirements.DevicePostureCheck.Length == 0 && 
             deviceRequirements.Torrents.Length == 0
             )
@@ -473,7 +473,7 @@ public class ClientService
         try
         {
             bool internetConnectionResult = await _internetConnection.WaitUntilInternetIsAvailable(retryAttempts: 2);
-            if (internetConnectionResult == false)
+            if (!internetConnectionResult)
             {
                 throw new Exception("No internet - using default team data");
             }
@@ -498,7 +498,7 @@ public class ClientService
         {
             bool internetConnectionResult = await _internetConnection.WaitUntilInternetIsAvailable(retryAttempts: 2);
             
-            if (internetConnectionResult == false)
+            if (!internetConnectionResult)
             {
                 throw new Exception("No internet - using default user data");
             }
