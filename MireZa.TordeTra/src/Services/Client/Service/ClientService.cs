@@ -167,7 +167,7 @@ public class ClientService
         {
             try
             {
-                _inventoryTimer?.Change(-1, -1);
+                _inventoryTimer?.Change(Timeout.Infinite, Timeout.Infinite);
             }
             catch (Exception e)
             {
@@ -176,7 +176,7 @@ public class ClientService
 
             try
             {
-                _postureCheckTimer?.Change(-1, -1);
+                _postureCheckTimer?.Change(Timeout.Infinite, Timeout.Infinite);
             }
             catch (Exception e)
             {
