@@ -377,7 +377,7 @@ public class ServiceModule
             var devicePostureCheckStatus = await _clientService.GetDevicePostureCheckStatusBeforeConnection();
 
             // Logout is checked before Success. Any other result sends forcedDisconnect, because
-            // an existing connection is being moved. Connect sends DevicePostureFailed instead in
+            // an existing connection is being moved. Connect sends postureCheckDisconnect instead in
             // this case.
             if (devicePostureCheckStatus.Result == PostureResult.Logout)
             {

@@ -3,8 +3,7 @@ using System;
 namespace MireZa.TordeTra.Services.Client.Domain.Models
 {
     /// <summary>
-    /// Thrown when a device name is missing. The file is named after the team name, but the class
-    /// refers to the device name.
+    /// Thrown when a device name is missing.
     /// </summary>
     public class DeviceNameNullException : Exception
     {
