@@ -72,8 +72,7 @@ public class ServiceModule
 
     public async Task<IssueResult> IssueToken()
     {
-        var issueResult = await _apiClient.IssueToken();
-        return issueResult;
+        return await _apiClient.IssueToken();
     }
 
     public void ClearLoginData()
@@ -366,8 +365,7 @@ public class ServiceModule
 
     public async Task<UserData> GetUserResult()
     {
-        var userData = await _clientService.GetUserResult();
-        return userData;
+        return await _clientService.GetUserResult();
     }
 
     public async Task ReconnectToOtherGateway(string agentName, string gatewayUUID, bool ignoreMfa = false, string? otp = null)
@@ -379,7 +377,7 @@ public class ServiceModule
             var devicePostureCheckStatus = await _clientService.GetDevicePostureCheckStatusBeforeConnection();
 
             // Logout is checked before Success. Any other result sends forcedDisconnect, because
-            // an existing connection is being moved. Connect sends DevicePostureFailed instead in
+            // an existing connection is being moved. Connect sends postureCheckDisconnect instead in
             // this case.
             if (devicePostureCheckStatus.Result == PostureResult.Logout)
             {

@@ -13,10 +13,10 @@ public class AuthRepository : IRefreshTokenStorage
     private readonly IAuthStorage _storage;
     private readonly Logger _logger;
 
-    public AuthRepository(IAuthStorage storage, Logger Logger)
+    public AuthRepository(IAuthStorage storage, Logger logger)
     {
         _storage = storage;
-        _logger = Logger;
+        _logger = logger;
     }
 
     public void SetRefreshToken(string userSid, string token, string teamName, string userUUID)
@@ -32,8 +32,7 @@ public class AuthRepository : IRefreshTokenStorage
     {
         try
         {
-            RefreshTokenStorage refreshToken = _storage.GetRefreshToken(userSid);
-            return refreshToken;
+            return _storage.GetRefreshToken(userSid);
         }
         catch
         {
@@ -45,8 +44,7 @@ public class AuthRepository : IRefreshTokenStorage
     {
         try
         {
-            string userUUID = _storage.GetUserUUID(userSid);
-            return userUUID;
+            return _storage.GetUserUUID(userSid);
         }
         catch
         {

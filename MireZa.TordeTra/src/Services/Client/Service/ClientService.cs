@@ -167,7 +167,7 @@ public class ClientService
         {
             try
             {
-                _inventoryTimer?.Change(-1, -1);
+                _inventoryTimer?.Change(Timeout.Infinite, Timeout.Infinite);
             }
             catch (Exception e)
             {
@@ -176,7 +176,7 @@ public class ClientService
 
             try
             {
-                _postureCheckTimer?.Change(-1, -1);
+                _postureCheckTimer?.Change(Timeout.Infinite, Timeout.Infinite);
             }
             catch (Exception e)
             {
@@ -321,8 +321,7 @@ public class ClientService
             if (!cts.IsCancellationRequested)
             {
                 await _internetConnection.WaitUntilInternetIsAvailable();
-                DevicePostureResult retValue = await GetAndSendDevicePostureCheck(cts, firstTime);
-                return retValue;
+                return await GetAndSendDevicePostureCheck(cts, firstTime);
             }
             else
             {
@@ -366,7 +365,7 @@ public class ClientService
         }
 
         if(
-            deviceRequirements.GeoRestrictions == false && 
+            !deviceRequirements.GeoRestrictions && 
             deviceRequirements.DevicePostureCheck.Length == 0 && 
             deviceRequirements.Torrents.Length == 0
             )
@@ -375,7 +374,7 @@ public class ClientService
             return new DevicePostureResult(PostureResult.Success);
         }
 
-        PostureToCheckResult getPostureToCheckResult = await _periodicCheck.GetPostureToCheck(deviceRequirements, firstTime);
+        PostureToCheckResult postureToCheckResult = await _periodicCheck.GetPostureToCheck(deviceRequirements, firstTime);
         
         if (!cts.IsCancellationRequested)
         {
@@ -384,7 +383,7 @@ public class ClientService
                 if (deviceRequirements.DevicePostureCheck.Length != 0)
                 {
                     bool compareDPCList = _periodicCheck.CompareLists(_temporaryPostureToCheckResult.DevicePostureCheck,
-                        getPostureToCheckResult.DevicePostureCheck);
+                        postureToCheckResult.DevicePostureCheck);
 
                     _logger.Info($"DPC COMPARE: {compareDPCList}");
 
@@ -400,15 +399,15 @@ public class ClientService
                 }
             }
 
-            _temporaryPostureToCheckResult = getPostureToCheckResult;
+            _temporaryPostureToCheckResult = postureToCheckResult;
             DevicePostureCheck DPC =
-                new DevicePostureCheck(getPostureToCheckResult.GeoRestrictions,
-                    getPostureToCheckResult.DevicePostureCheck, getPostureToCheckResult.Torrents);
+                new DevicePostureCheck(postureToCheckResult.GeoRestrictions,
+                    postureToCheckResult.DevicePostureCheck, postureToCheckResult.Torrents);
             string jsonDPC = JsonSerializer.Serialize(DPC);
             _postureCheckCount = 1;
 
-            _logger.Info("DPC: " + JsonSerializer.Serialize(getPostureToCheckResult.DevicePostureCheck));
-            _logger.Info($"GEO restriction: {getPostureToCheckResult.GeoRestrictions}");
+            _logger.Info("DPC: " + JsonSerializer.Serialize(postureToCheckResult.DevicePostureCheck));
+            _logger.Info($"GEO restriction: {postureToCheckResult.GeoRestrictions}");
 
             bool retVal = await _webApiDeviceInventory.DevicePostureCheckSend(_deviceID, jsonDPC);
 
@@ -474,12 +473,11 @@ public class ClientService
         try
         {
             bool internetConnectionResult = await _internetConnection.WaitUntilInternetIsAvailable(retryAttempts: 2);
-            if (internetConnectionResult == false)
+            if (!internetConnectionResult)
             {
                 throw new Exception("No internet - using default team data");
             }
-            TeamData teamResult = await _webApiTeamClient.GetTeam();
-            return teamResult;
+            return await _webApiTeamClient.GetTeam();
         }
         catch (Exception e)
         {
@@ -500,13 +498,12 @@ public class ClientService
         {
             bool internetConnectionResult = await _internetConnection.WaitUntilInternetIsAvailable(retryAttempts: 2);
             
-            if (internetConnectionResult == false)
+            if (!internetConnectionResult)
             {
                 throw new Exception("No internet - using default user data");
             }
             
-            UserData userResult = await _webApiTeamClient.GetUser();
-            return userResult;
+            return await _webApiTeamClient.GetUser();
         }
         catch (Exception e)
         {
@@ -521,8 +518,7 @@ public class ClientService
     public async Task<DeviceLoginToken> GetDeviceLoginToken()
     {
         DevicePostureLight devicePostureLight = _periodicCheck.GetPostureLight();
-        DeviceLoginToken deviceLoginToken = await _webApiDeviceInventory.GetDeviceLoginToken(devicePostureLight);
-        return deviceLoginToken;
+        return await _webApiDeviceInventory.GetDeviceLoginToken(devicePostureLight);
     }
 
     public string GetUserSid()
