@@ -60,7 +60,7 @@ namespace MireZa.TordeTra.Services.Proto.Domain
             _appVersion = appVersion;
             _osRelease = osRelease;
         }
-        public async Task<bool> Connect(IAgent agent, IVPNConfig config, string gatewayUUID, Func<string, string, string, bool> sendDisconnected, CancellationToken cancellationToken)
+        public async Task<bool> Connect(IAgent agent, IVPNConfig config, string gatewayUUID, Func<string, string, string, bool> sendMessage, CancellationToken cancellationToken)
         {
             // The epoch is read before any await. If Disconnect runs while the agent is still
             // connecting, the value changes and the tunnel brought up below is torn down.
@@ -107,7 +107,7 @@ namespace MireZa.TordeTra.Services.Proto.Domain
                 {
                     // This only starts the checker loop on a background task and returns at once;
                     // the loop's own failures are not thrown here.
-                    CheckConnection(sendDisconnected, gatewayUUID, config.ClientPrivateIp, config.GwPrivateIp, config.InterfaceMetric, _connectionDetails.Cts, _connectionDetails.Wakeup);
+                    CheckConnection(sendMessage, gatewayUUID, config.ClientPrivateIp, config.GwPrivateIp, config.InterfaceMetric, _connectionDetails.Cts, _connectionDetails.Wakeup);
                 }
                 catch (Exception e)
                 {
@@ -152,7 +152,7 @@ namespace MireZa.TordeTra.Services.Proto.Domain
         /// the wakeup semaphore for up to 10 s. The tunnel-failed handler releases the semaphore to
         /// cut that wait short.
         /// </summary>
-        private void CheckConnection(Func<string, string, string, bool> sendDisconnected, string gatewayUUID, string privateIp, string firstGatewayPrivateIp, int? metric, CancellationTokenSource _cts, SemaphoreSlim wakeup)
+        private void CheckConnection(Func<string, string, string, bool> sendMessage, string gatewayUUID, string privateIp, string firstGatewayPrivateIp, int? metric, CancellationTokenSource _cts, SemaphoreSlim wakeup)
         {
 
             Task.Run(async () =>
@@ -198,10 +198,10 @@ namespace MireZa.TordeTra.Services.Proto.Domain
                             // If Reconnect is set, "connecting" is reported once and the flag
                             // cleared; every later failure reports "reconnecting".
                             if (!details.Reconnect)
-                                sendDisconnected("reconnecting", agentName, gatewayUUID);
+                                sendMessage("reconnecting", agentName, gatewayUUID);
                             else
                             {
-                                sendDisconnected("connecting", agentName, gatewayUUID);
+                                sendMessage("connecting", agentName, gatewayUUID);
                                 details.Reconnect = false;
                             }
 
@@ -226,7 +226,7 @@ namespace MireZa.TordeTra.Services.Proto.Domain
                                 if (reconnectResult == ReconnectResult.Success)
                                 {
                                     ConnectionStatus = ConnectionStatus.Connected;
-                                    sendDisconnected("connected", agentName, gatewayUUID);
+                                    sendMessage("connected", agentName, gatewayUUID);
                                     // The forced flag is cleared only on success, so a forced
                                     // reconnect keeps being retried until one succeeds.
                                     Interlocked.Exchange(ref details.ForceReconnect, 0);
@@ -242,7 +242,7 @@ namespace MireZa.TordeTra.Services.Proto.Domain
                                     or ReconnectResult.GatewayUnavailable)
                                 {
                                     await Disconnect(details.Agent);
-                                    sendDisconnected(
+                                    sendMessage(
                                         reconnectResult == ReconnectResult.SubnetConflict ? "subnet-conflict" : "disconnected",
                                         agentName,
                                         gatewayUUID);
@@ -298,7 +298,7 @@ namespace MireZa.TordeTra.Services.Proto.Domain
                                     {
                                         wasConnected = true;
                                         ConnectionStatus = ConnectionStatus.Connected;
-                                        sendDisconnected("connected", agentName, gatewayUUID);
+                                        sendMessage("connected", agentName, gatewayUUID);
                                         // As for WireGuard, a forced reconnect ends with this
                                         // success (the old process's exit also reports a failure).
                                         Interlocked.Exchange(ref details.ForceReconnect, 0);
@@ -341,13 +341,13 @@ namespace MireZa.TordeTra.Services.Proto.Domain
                         if (err != null && err.Agent != null)
                         {
                             await Disconnect(err.Agent);
-                            sendDisconnected("disconnected", err.Agent.Name, gatewayUUID);
+                            sendMessage("disconnected", err.Agent.Name, gatewayUUID);
                         }
                         else
                         {
                             EndConnectionCheckerThread();
                             ConnectionStatus = ConnectionStatus.Disconnected;
-                            sendDisconnected("disconnected", "", gatewayUUID);
+                            sendMessage("disconnected", "", gatewayUUID);
                         }
                     }
 

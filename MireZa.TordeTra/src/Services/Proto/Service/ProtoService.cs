@@ -650,7 +650,7 @@ public class ProtoService
     // Tracked separately from _switchCts so Disconnect()/sleep can cancel the pending loop.
     // Cancelled in EnterSleepMode and Disconnect so stale reconnects don't fire after the user disconnects.
 
-    public bool AwakeFromSleepMode(Func<string, string, string, bool> sendDisconnected)
+    public bool AwakeFromSleepMode(Func<string, string, string, bool> sendMessage)
     {
         // Wake only reconnects when persistence is on and nothing is connected or connecting.
         if (!GetPersistent() || _vpnManager.ConnectionStatus != ConnectionStatus.Disconnected)
@@ -676,7 +676,7 @@ public class ProtoService
                 cts.Token.ThrowIfCancellationRequested();
                 // PersistentConnect does not take the connection gate, so it can overlap with
                 // Connect or ReconnectToOtherGateway; its own status checks are the only guard.
-                await PersistentConnect(sendDisconnected);
+                await PersistentConnect(sendMessage);
             }
             catch (OperationCanceledException) { _logger.Info("Wake reconnect cancelled"); }
             finally
