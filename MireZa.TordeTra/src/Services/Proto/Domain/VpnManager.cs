@@ -152,7 +152,7 @@ namespace MireZa.TordeTra.Services.Proto.Domain
         /// the wakeup semaphore for up to 10 s. The tunnel-failed handler releases the semaphore to
         /// cut that wait short.
         /// </summary>
-        private void CheckConnection(Func<string, string, string, bool> sendMessage, string gatewayUUID, string privateIp, string firstGatewayPrivateIp, int? metric, CancellationTokenSource _cts, SemaphoreSlim wakeup)
+        private void CheckConnection(Func<string, string, string, bool> sendMessage, string gatewayUUID, string privateIp, string firstGatewayPrivateIp, int? metric, CancellationTokenSource cts, SemaphoreSlim wakeup)
         {
 
             Task.Run(async () =>
@@ -160,17 +160,17 @@ namespace MireZa.TordeTra.Services.Proto.Domain
 
 
                 bool firstRun = true;
-                while (!_cts.Token.IsCancellationRequested)
+                while (!cts.Token.IsCancellationRequested)
                 {
                     ConnectionDetails? details;
                     try
                     {
-                        if (_cts.Token.IsCancellationRequested) break;
+                        if (cts.Token.IsCancellationRequested) break;
 
                         bool connection = await _pingAdapter.PingAsync(privateIp, firstGatewayPrivateIp, firstRun, metric);
 
                         // A second ping keeps a single lost reply from triggering a reconnect.
-                        if (!connection && !_cts.Token.IsCancellationRequested)
+                        if (!connection && !cts.Token.IsCancellationRequested)
                             connection = await _pingAdapter.PingAsync(privateIp, firstGatewayPrivateIp, firstRun, metric);
 
                         // Read again each round, because Disconnect or Connect may have replaced
@@ -179,7 +179,7 @@ namespace MireZa.TordeTra.Services.Proto.Domain
                         bool forceReconnect = details != null && Volatile.Read(ref details.ForceReconnect) == 1;
 
                         // Skipping to the loop condition ends the loop once it is cancelled.
-                        if (_cts.Token.IsCancellationRequested) continue;
+                        if (cts.Token.IsCancellationRequested) continue;
 
                         if (connection && !forceReconnect)
                         {
@@ -215,7 +215,7 @@ namespace MireZa.TordeTra.Services.Proto.Domain
                                 ReconnectResult reconnectResult;
                                 try
                                 {
-                                    reconnectResult = await details.Agent.Reconnect(_cts.Token);
+                                    reconnectResult = await details.Agent.Reconnect(cts.Token);
                                 }
                                 catch (Exception e)
                                 {
@@ -283,7 +283,7 @@ namespace MireZa.TordeTra.Services.Proto.Domain
                                 // cancellation wasConnected is set only to leave the loop.
                                 while (!wasConnected)
                                 {
-                                    if (_cts.Token.IsCancellationRequested)
+                                    if (cts.Token.IsCancellationRequested)
                                     {
                                         wasConnected = true;
                                         break;
@@ -291,7 +291,7 @@ namespace MireZa.TordeTra.Services.Proto.Domain
                                     // Blocks until internet is reachable again, checking every 5
                                     // s.
                                     await _internetConnection.WaitUntilInternetIsAvailable(_checkInternetTime[0], 0);
-                                    await details.Agent.Connect(details.Config, _osRelease, _appVersion, gatewayUUID, _cts.Token);
+                                    await details.Agent.Connect(details.Config, _osRelease, _appVersion, gatewayUUID, cts.Token);
                                     bool pingable = await _pingAdapter.PingAsync(privateIp, firstGatewayPrivateIp, true, metric);
                                     _logger.Debug($"Ping after connection result - {pingable}");
                                     if (pingable)
@@ -335,13 +335,13 @@ namespace MireZa.TordeTra.Services.Proto.Domain
                         // that was cancelled (sleep, disconnect, a new connect) no longer owns the
                         // current details, so it only ends.
                         _logger.Debug(e);
-                        if (_cts.IsCancellationRequested)
+                        if (cts.IsCancellationRequested)
                             break;
-                        var err = _connectionDetails;
-                        if (err != null && err.Agent != null)
+                        var current = _connectionDetails;
+                        if (current != null && current.Agent != null)
                         {
-                            await Disconnect(err.Agent);
-                            sendMessage("disconnected", err.Agent.Name, gatewayUUID);
+                            await Disconnect(current.Agent);
+                            sendMessage("disconnected", current.Agent.Name, gatewayUUID);
                         }
                         else
                         {
@@ -354,7 +354,7 @@ namespace MireZa.TordeTra.Services.Proto.Domain
 
                 }
 
-            }, _cts.Token).ContinueWith(t => _logger.Warn("CheckConnection task faulted: " + t.Exception.GetBaseException()), TaskContinuationOptions.OnlyOnFaulted);
+            }, cts.Token).ContinueWith(t => _logger.Warn("CheckConnection task faulted: " + t.Exception.GetBaseException()), TaskContinuationOptions.OnlyOnFaulted);
         }
         /// <summary>
         /// Disconnect clears _connectionDetails, so a copy is made first and stored back
