@@ -71,9 +71,9 @@ namespace MireZa.TordeTra.Services.Proto.Domain
             var bufferStr = stdOutBuffer.ToString();
 
             // Windows prints "TTL=", iputils "ttl=".
-            bool ifExist = bufferStr.Contains("TTL=", StringComparison.OrdinalIgnoreCase);
+            bool replied = bufferStr.Contains("TTL=", StringComparison.OrdinalIgnoreCase);
 
-            if (!ifExist)
+            if (!replied)
             {
                 _logger.Debug($"Ping output (exit {result.ExitCode}): {bufferStr.Trim()}");
                 return false;
@@ -98,9 +98,9 @@ namespace MireZa.TordeTra.Services.Proto.Domain
                         continue;
                     }
 
-                    var adptr = ipInfo.Address.ToString();
+                    var address = ipInfo.Address.ToString();
 
-                    if (adptr == privateIp)
+                    if (address == privateIp)
                     {
                         if (firstPing && metric != null)
                         {

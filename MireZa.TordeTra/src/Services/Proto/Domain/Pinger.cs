@@ -24,8 +24,8 @@ namespace MireZa.TordeTra.Services.Proto.Domain
         private CancellationTokenSource _cts;
         private Task _pingTask = null;
         private bool _disposed;
-        private bool _adapterMetricSetUped = false;
-        private readonly string _outputEvent;
+        private bool _adapterMetricSet = false;
+        private readonly string _replyMarker;
         private TaskCompletionSource _wakeSignal = null!;
 
         public event Action? OnTunnelFailed;
@@ -34,10 +34,10 @@ namespace MireZa.TordeTra.Services.Proto.Domain
         {
             _logger = logger;
             _targetAddress = targetAddress;
-            _adapterMetricSetUped = false;
+            _adapterMetricSet = false;
             _interval = interval ?? TimeSpan.FromSeconds(10);
 
-            _outputEvent = "TTL=";
+            _replyMarker = "TTL=";
         }
 
         public void Start(string clientPrivateIp, string gwPrivateIp, int? metric)
@@ -47,7 +47,7 @@ namespace MireZa.TordeTra.Services.Proto.Domain
                 return;
             }
 
-            _adapterMetricSetUped = false;
+            _adapterMetricSet = false;
             _cts = new CancellationTokenSource();
             _pingTask = PingLoopAsync(_cts.Token, clientPrivateIp, gwPrivateIp, metric);
         }
@@ -63,7 +63,7 @@ namespace MireZa.TordeTra.Services.Proto.Domain
             _cts.Dispose();
             _cts = null;
             _pingTask = null;
-            _adapterMetricSetUped = false;
+            _adapterMetricSet = false;
             _wakeSignal?.TrySetCanceled();
             _wakeSignal = null;
         }
@@ -160,8 +160,8 @@ namespace MireZa.TordeTra.Services.Proto.Domain
 
             // Only a reply counts: loss, unreachable replies and errors have no "TTL=" in any
             // language.
-            bool ifExist = bufferStr.Contains(_outputEvent, StringComparison.OrdinalIgnoreCase);
-            if (!ifExist)
+            bool replied = bufferStr.Contains(_replyMarker, StringComparison.OrdinalIgnoreCase);
+            if (!replied)
             {
                 return false;
             }
@@ -195,10 +195,10 @@ namespace MireZa.TordeTra.Services.Proto.Domain
                     {
                         _logger.Info($"Adapter found: {adapter.Name} ({ipInfo.Address})");
                         
-                        if (!_adapterMetricSetUped && metric != null)
+                        if (!_adapterMetricSet && metric != null)
                         {
                             await SetAdapterMetric(adapter, (int)metric);
-                            _adapterMetricSetUped = true;
+                            _adapterMetricSet = true;
                         }
 
                         return true;
