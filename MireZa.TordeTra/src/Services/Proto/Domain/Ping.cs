@@ -33,7 +33,7 @@ namespace MireZa.TordeTra.Services.Proto.Domain
             {
                 await GetAdapter(privateIp, firstPing, metric);
 
-                var pingResult = await PowershellPing(OperatingSystem.IsWindows()
+                var pingResult = await RunPing(OperatingSystem.IsWindows()
                     ? firstGatewayPrivateIp + " -l 0 -S " + privateIp + " -n 4"
                     : "-s 0 -I " + privateIp + " -c 4 " + firstGatewayPrivateIp);
 
@@ -56,7 +56,7 @@ namespace MireZa.TordeTra.Services.Proto.Domain
             }
         }
 
-        public async Task<bool> PowershellPing(string argument)
+        public async Task<bool> RunPing(string argument)
         {
             var stdOutBuffer = new StringBuilder();
             var stdErrBuffer = new StringBuilder();

@@ -128,7 +128,7 @@ namespace MireZa.TordeTra.Services.Proto.Domain
                     return false;
                 }
 
-                var pingResult = await PowershellPing(gwPrivateIp + " -l 0 -S " + clientPrivateIp + " -n 4");
+                var pingResult = await RunPing(gwPrivateIp + " -l 0 -S " + clientPrivateIp + " -n 4");
 
                 if (!pingResult)
                 {
@@ -144,7 +144,7 @@ namespace MireZa.TordeTra.Services.Proto.Domain
             }
         }
 
-        public async Task<bool> PowershellPing(string argument)
+        public async Task<bool> RunPing(string argument)
         {
             var stdOutBuffer = new StringBuilder();
             var stdErrBuffer = new StringBuilder();
