@@ -15,7 +15,7 @@ public class IKEv2 : IAgent, IDisposable
 	private IKEv2Config? _currentConfig;
 	private bool _disposed;
 	private readonly global::TordeTra.Shared.Logger _logger;
-	private readonly ProtocolProcess _pp;
+	private readonly ProtocolProcess _protocolProcess;
 	private readonly GuidGetter _guidGetter;
 	private readonly string _port;
 	private readonly string _phoneBookPath;
@@ -25,9 +25,9 @@ public class IKEv2 : IAgent, IDisposable
 
 	public event Action? OnTunnelFailed;
 
-	public IKEv2(global::TordeTra.Shared.Logger logger, ProtocolProcess pp, GuidGetter guidGetter, string phoneBookPath, string port)
+	public IKEv2(global::TordeTra.Shared.Logger logger, ProtocolProcess protocolProcess, GuidGetter guidGetter, string phoneBookPath, string port)
 	{
-		_pp = pp;
+		_protocolProcess = protocolProcess;
 		_logger = logger;
 		_guidGetter = guidGetter;
 		_port = port;
@@ -155,7 +155,7 @@ public class IKEv2 : IAgent, IDisposable
 			{
 				// Success is read from rasdial's output text; errors 623 and 800 are listed as
 				// failure outputs, and the wait is capped at 30000 ms.
-				result = await _pp.Connect("rasdial.exe", connectionArguments,
+				result = await _protocolProcess.Connect("rasdial.exe", connectionArguments,
 				    "Successfully connected to", 
 				    new[]{"Remote Access error 623", "Remote Access error 800"},
 				    Domain.Models.VPNAgents.IKEv2, 30000);
@@ -169,7 +169,7 @@ public class IKEv2 : IAgent, IDisposable
 			{
 				// The process is killed and disposed whatever the dial result, so no rasdial
 				// instance outlives the attempt.
-				_pp.KillAndDisposeProcess();
+				_protocolProcess.KillAndDisposeProcess();
 			}
 			catch (Exception e)
 			{
@@ -197,7 +197,7 @@ public class IKEv2 : IAgent, IDisposable
 	{
 		try
 		{
-			var result = await _pp.Disconnect("rasdial.exe", "/disconnect", "Command completed successfully.", 20000);
+			var result = await _protocolProcess.Disconnect("rasdial.exe", "/disconnect", "Command completed successfully.", 20000);
 			return result;
 		}
 		catch (Exception e)

@@ -29,7 +29,7 @@ public class OpenVPN : IAgent, IDisposable
     public event Action OnTunnelFailed;
     
     private OpenVPNManagementClient? _managementClient;
-    private readonly ProtocolProcess _pp;
+    private readonly ProtocolProcess _protocolProcess;
     private readonly CertificateVerifier _certificateVerifier;
     private string _managementPassword;
     private readonly string _managementPasswordPath;
@@ -38,10 +38,10 @@ public class OpenVPN : IAgent, IDisposable
     private readonly string _openVPNBinaryPath;
     private int _openVPNPort;
 
-    public OpenVPN(Logger logger, ProtocolProcess pp, CertificateVerifier certificateVerifier, string managementPasswordPath, string credentialsPath, string configPath, string openVPNBinaryPath)
+    public OpenVPN(Logger logger, ProtocolProcess protocolProcess, CertificateVerifier certificateVerifier, string managementPasswordPath, string credentialsPath, string configPath, string openVPNBinaryPath)
     {
         _logger = logger;
-        _pp = pp;
+        _protocolProcess = protocolProcess;
         _certificateVerifier = certificateVerifier;
         _managementPasswordPath = managementPasswordPath;
         _credentialsPath = credentialsPath;
@@ -208,13 +208,13 @@ public class OpenVPN : IAgent, IDisposable
             
             // Waits up to 30 s for the completion line; AUTH_FAILED in the output ends the wait
             // early.
-            var result  = await _pp.Connect(_openVPNBinaryPath, arguments,
+            var result  = await _protocolProcess.Connect(_openVPNBinaryPath, arguments,
                 "Initialization Sequence Completed", new[] { "AUTH_FAILED" },
                 VPNAgents.OpenVPN, 30000);
             
             // Rethrown past the general catch below so callers can tell an overlapping subnet
             // apart from an ordinary failure.
-            if (_pp.SubnetConflict)
+            if (_protocolProcess.SubnetConflict)
                 throw new SubnetConflictException("VPN subnet overlaps with a local network");
             
             _logger.Debug($"VpnUsername:{LogMask.Value(config.VpnUsername)}");
@@ -313,7 +313,7 @@ public class OpenVPN : IAgent, IDisposable
             {
                 // Waits up to 30 s for the process to exit; ObjectDisposedException is ignored and
                 // does not count as an error.
-                await _pp.Disconnect("process exiting", 30000);
+                await _protocolProcess.Disconnect("process exiting", 30000);
 
             }
             catch (Exception e)
