@@ -36,7 +36,7 @@ public class OpenVPN : IAgent, IDisposable
     private readonly string _credentialsPath;
     private readonly string _configPath;
     private readonly string _openVPNBinaryPath;
-    private int _openVPNPort;
+    private int _managementPort;
 
     public OpenVPN(Logger logger, ProtocolProcess protocolProcess, CertificateVerifier certificateVerifier, string managementPasswordPath, string credentialsPath, string configPath, string openVPNBinaryPath)
     {
@@ -49,7 +49,7 @@ public class OpenVPN : IAgent, IDisposable
         _openVPNBinaryPath = openVPNBinaryPath;
         // Placeholder until DoConnect takes the port from the config; the management client
         // connects to whatever port DoConnect stored.
-        _openVPNPort = 7000;
+        _managementPort = 7000;
     }
 
     public async Task<bool> Connect(IVPNConfig configuration, string os, string appVersion, string gatewayUUID, CancellationToken cancellationToken)
@@ -191,7 +191,7 @@ public class OpenVPN : IAgent, IDisposable
 
             // Must be set before ConnectManagementClient, which connects to this field rather than
             // to the config value.
-            _openVPNPort = config.ManagementPort;
+            _managementPort = config.ManagementPort;
             CreateCredentialsFile(config.VpnUsername, config.VpnPassword);
             CreateConfigFile(config);
 
@@ -249,13 +249,13 @@ public class OpenVPN : IAgent, IDisposable
             try
             {
                 var client = new OpenVPNManagementClient(_logger);
-                await client.ConnectAsync(_openVPNPort, _managementPassword);
+                await client.ConnectAsync(_managementPort, _managementPassword);
                 // Subscribed only once ConnectAsync succeeds, so a half-open client never raises
                 // events.
                 client.OnUnexpectedState += HandleManagementUnexpectedState;
 
                 _managementClient = client;
-                _logger.Info($"OVPN: Management client connected on port {_openVPNPort}");
+                _logger.Info($"OVPN: Management client connected on port {_managementPort}");
                 return;
             }
             catch (Exception e)
