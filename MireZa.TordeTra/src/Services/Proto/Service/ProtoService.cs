@@ -47,7 +47,7 @@ public class ProtoService
         _internetConnection = internetConnection;
 
 
-        _vpnManager.OnTokenExpired += () => { this.OnTokenExpired?.Invoke(); };
+        _vpnManager.OnTokenExpired += () => { OnTokenExpired?.Invoke(); };
     }
     
     public void SetDeviceInfo(string appVersion, string deviceUUID, string os)
@@ -613,8 +613,7 @@ public class ProtoService
             if (ignoreMfa)
             {
                 var orToken = await _webApiConfigClient.GetOrToken();
-                var newConfigs = await _webApiConfigClient.GetConfigs(agentName, gatewayUUID, failedGateways, otp, orToken, replaceDeviceId);
-                return newConfigs;
+                return await _webApiConfigClient.GetConfigs(agentName, gatewayUUID, failedGateways, otp, orToken, replaceDeviceId);
             }
 
             throw;
@@ -671,8 +670,7 @@ public class ProtoService
         {
             try
             {
-                var internetToken = _internetConnection.WaitUntilInternetIsAvailable(0, 0);
-                await internetToken.WaitAsync(cts.Token);
+                await _internetConnection.WaitUntilInternetIsAvailable(0, 0).WaitAsync(cts.Token);
                 cts.Token.ThrowIfCancellationRequested();
                 // PersistentConnect does not take the connection gate, so it can overlap with
                 // Connect or ReconnectToOtherGateway; its own status checks are the only guard.
