@@ -468,8 +468,8 @@ public class ProtoService
                         // whatever status the caller that cancelled it has set, not the
                         // Reconnecting written above.
                         if (token.IsCancellationRequested) return;
-                        var connectOutVpn = await ConnectFunction(agent, config, gatewayToSend, sendMessage, token);
-                        if (connectOutVpn)
+                        var connect = await ConnectFunction(agent, config, gatewayToSend, sendMessage, token);
+                        if (connect)
                         {
                             sendMessage("connected", agent.Name, gatewayToSend);
                             return;
