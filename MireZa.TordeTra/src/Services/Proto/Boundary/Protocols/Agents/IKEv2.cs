@@ -197,8 +197,7 @@ public class IKEv2 : IAgent, IDisposable
 	{
 		try
 		{
-			var result = await _protocolProcess.Disconnect("rasdial.exe", "/disconnect", "Command completed successfully.", 20000);
-			return result;
+			return await _protocolProcess.Disconnect("rasdial.exe", "/disconnect", "Command completed successfully.", 20000);
 		}
 		catch (Exception e)
 		{

@@ -66,7 +66,6 @@ public class OpenVPNManagementClient : IDisposable
     /// </summary>
     private static async Task<string> ReadUntilAsync(NetworkStream stream, char delimiter, int timeoutMs)
     {
-        var charBuffer = new char[1];
         var byteBuffer = new byte[1];
         var sb = new System.Text.StringBuilder();
         using var cts = new CancellationTokenSource(timeoutMs);

@@ -162,14 +162,13 @@ public class WireGuardSecureSessionDataSender
                 tx_bytes = _baselineTx + txBytes
             });
 
-        var pingResult = await ExchangeForOutcome(
+        return await ExchangeForOutcome(
             securityInfo,
             datagram,
             isSessionStart: false,
             PingUpdateReplyTimeouts,
             gwPrivateIp,
             wireguardPort);
-        return pingResult;
     }
 
     public async Task<WireGuardSessionOutcome> SendSessionUpdate(
@@ -199,14 +198,13 @@ public class WireGuardSecureSessionDataSender
                 tx_bytes = _baselineTx + txBytes
             });
 
-        var updateResult = await ExchangeForOutcome(
+        return await ExchangeForOutcome(
             securityInfo,
             datagram,
             isSessionStart: false,
             PingUpdateReplyTimeouts,
             gwPrivateIp,
             wireguardPort);
-        return updateResult;
     }
 
     private byte[] BuildDatagram(WireGuardSecurityInfo securityInfo, string cmd, object data)
