@@ -158,7 +158,7 @@ public class IKEv2 : IAgent, IDisposable
 				result = await _protocolProcess.Connect("rasdial.exe", connectionArguments,
 				    "Successfully connected to", 
 				    new[]{"Remote Access error 623", "Remote Access error 800"},
-				    Domain.Models.VPNAgents.IKEv2, 30000);
+				    VPNAgents.IKEv2, 30000);
 			}
 			catch (Exception e)
 			{
