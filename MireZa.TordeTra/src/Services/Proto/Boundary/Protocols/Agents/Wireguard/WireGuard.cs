@@ -543,11 +543,11 @@ public class WireGuard : IAgent
             return false;
         }
         
-        var (allowedIps, disallowedIps2) = await _domainNameTranslator.Translate(config.AllowedDomains, config.DisallowedDomains);
-        _logger.Debug($"WG domain-resolved IPs: allowed=[{string.Join(", ", allowedIps)}], disallowed=[{string.Join(", ", disallowedIps2)}]");
+        var (domainAllowedIps, domainDisallowedIps) = await _domainNameTranslator.Translate(config.AllowedDomains, config.DisallowedDomains);
+        _logger.Debug($"WG domain-resolved IPs: allowed=[{string.Join(", ", domainAllowedIps)}], disallowed=[{string.Join(", ", domainDisallowedIps)}]");
         // Domain-resolved addresses are appended to the static lists, and nothing is dropped.
-        var updatedAllowedIps = config.AllowedIps.Concat(allowedIps).ToArray();
-        var updatedDisallowedIps = disallowedIps.Concat(disallowedIps2).ToArray();
+        var updatedAllowedIps = config.AllowedIps.Concat(domainAllowedIps).ToArray();
+        var updatedDisallowedIps = disallowedIps.Concat(domainDisallowedIps).ToArray();
         
         var allowedIpsFullConfig = _allowedIpsCalculator.Calculate(updatedAllowedIps, updatedDisallowedIps);
         var allowedIpsEntries = allowedIpsFullConfig.Split(',', StringSplitOptions.RemoveEmptyEntries | StringSplitOptions.TrimEntries);
