@@ -21,7 +21,7 @@ public class WireguardActivationResult
     [JsonPropertyName("status")]
     public int Status { get; set; }
     /// <summary>
-    /// Seconds; the shown code does not read it.
+    /// Seconds without a successful session exchange before the session routine gives up.
     /// </summary>
     [JsonPropertyName("inactivity_timeout")]
     public int InactivityTimeout { get; set; } = 180;
