@@ -226,8 +226,8 @@ public class IKEv2 : IAgent, IDisposable
 		    "\r\nDEVICE=vpn\r\nPhoneNumber=" + config.Hostname + "\r\n";
 		// File.CreateText overwrites the phonebook, so it only ever holds the entry of the latest
 		// dial; the connection name must match the one passed to rasdial.
-		using var sr = File.CreateText(_phoneBookPath);
-		sr.WriteLine(configPhoneBookLine);
+		using var writer = File.CreateText(_phoneBookPath);
+		writer.WriteLine(configPhoneBookLine);
 	}
 
 	private string RandomString(int length)
