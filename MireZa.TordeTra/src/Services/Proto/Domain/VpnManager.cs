@@ -60,7 +60,7 @@ namespace MireZa.TordeTra.Services.Proto.Domain
             _appVersion = appVersion;
             _osRelease = osRelease;
         }
-        public async Task<bool> Connect(IAgent agent, IVPNConfig config, string gatewayUUID, Func<string, string, string, bool> sendDisconnected, CancellationToken cancellationToken)
+        public async Task<bool> Connect(IAgent agent, IVPNConfig config, string gatewayUUID, Func<string, string, string, bool> sendMessage, CancellationToken cancellationToken)
         {
             // The epoch is read before any await. If Disconnect runs while the agent is still
             // connecting, the value changes and the tunnel brought up below is torn down.
@@ -107,7 +107,7 @@ namespace MireZa.TordeTra.Services.Proto.Domain
                 {
                     // This only starts the checker loop on a background task and returns at once;
                     // the loop's own failures are not thrown here.
-                    CheckConnection(sendDisconnected, gatewayUUID, config.ClientPrivateIp, config.GwPrivateIp, config.InterfaceMetric, _connectionDetails.Cts, _connectionDetails.Wakeup);
+                    CheckConnection(sendMessage, gatewayUUID, config.ClientPrivateIp, config.GwPrivateIp, config.InterfaceMetric, _connectionDetails.Cts, _connectionDetails.Wakeup);
                 }
                 catch (Exception e)
                 {
@@ -152,7 +152,7 @@ namespace MireZa.TordeTra.Services.Proto.Domain
         /// the wakeup semaphore for up to 10 s. The tunnel-failed handler releases the semaphore to
         /// cut that wait short.
         /// </summary>
-        private void CheckConnection(Func<string, string, string, bool> sendDisconnected, string gatewayUUID, string privateIp, string firstGatewayPrivateIp, int? metric, CancellationTokenSource _cts, SemaphoreSlim wakeup)
+        private void CheckConnection(Func<string, string, string, bool> sendMessage, string gatewayUUID, string privateIp, string firstGatewayPrivateIp, int? metric, CancellationTokenSource cts, SemaphoreSlim wakeup)
         {
 
             Task.Run(async () =>
@@ -160,17 +160,17 @@ namespace MireZa.TordeTra.Services.Proto.Domain
 
 
                 bool firstRun = true;
-                while (!_cts.Token.IsCancellationRequested)
+                while (!cts.Token.IsCancellationRequested)
                 {
                     ConnectionDetails? details;
                     try
                     {
-                        if (_cts.Token.IsCancellationRequested) break;
+                        if (cts.Token.IsCancellationRequested) break;
 
                         bool connection = await _pingAdapter.PingAsync(privateIp, firstGatewayPrivateIp, firstRun, metric);
 
                         // A second ping keeps a single lost reply from triggering a reconnect.
-                        if (!connection && !_cts.Token.IsCancellationRequested)
+                        if (!connection && !cts.Token.IsCancellationRequested)
                             connection = await _pingAdapter.PingAsync(privateIp, firstGatewayPrivateIp, firstRun, metric);
 
                         // Read again each round, because Disconnect or Connect may have replaced
@@ -179,7 +179,7 @@ namespace MireZa.TordeTra.Services.Proto.Domain
                         bool forceReconnect = details != null && Volatile.Read(ref details.ForceReconnect) == 1;
 
                         // Skipping to the loop condition ends the loop once it is cancelled.
-                        if (_cts.Token.IsCancellationRequested) continue;
+                        if (cts.Token.IsCancellationRequested) continue;
 
                         if (connection && !forceReconnect)
                         {
@@ -198,10 +198,10 @@ namespace MireZa.TordeTra.Services.Proto.Domain
                             // If Reconnect is set, "connecting" is reported once and the flag
                             // cleared; every later failure reports "reconnecting".
                             if (!details.Reconnect)
-                                sendDisconnected("reconnecting", agentName, gatewayUUID);
+                                sendMessage("reconnecting", agentName, gatewayUUID);
                             else
                             {
-                                sendDisconnected("connecting", agentName, gatewayUUID);
+                                sendMessage("connecting", agentName, gatewayUUID);
                                 details.Reconnect = false;
                             }
 
@@ -215,7 +215,7 @@ namespace MireZa.TordeTra.Services.Proto.Domain
                                 ReconnectResult reconnectResult;
                                 try
                                 {
-                                    reconnectResult = await details.Agent.Reconnect(_cts.Token);
+                                    reconnectResult = await details.Agent.Reconnect(cts.Token);
                                 }
                                 catch (Exception e)
                                 {
@@ -226,7 +226,7 @@ namespace MireZa.TordeTra.Services.Proto.Domain
                                 if (reconnectResult == ReconnectResult.Success)
                                 {
                                     ConnectionStatus = ConnectionStatus.Connected;
-                                    sendDisconnected("connected", agentName, gatewayUUID);
+                                    sendMessage("connected", agentName, gatewayUUID);
                                     // The forced flag is cleared only on success, so a forced
                                     // reconnect keeps being retried until one succeeds.
                                     Interlocked.Exchange(ref details.ForceReconnect, 0);
@@ -242,7 +242,7 @@ namespace MireZa.TordeTra.Services.Proto.Domain
                                     or ReconnectResult.GatewayUnavailable)
                                 {
                                     await Disconnect(details.Agent);
-                                    sendDisconnected(
+                                    sendMessage(
                                         reconnectResult == ReconnectResult.SubnetConflict ? "subnet-conflict" : "disconnected",
                                         agentName,
                                         gatewayUUID);
@@ -283,7 +283,7 @@ namespace MireZa.TordeTra.Services.Proto.Domain
                                 // cancellation wasConnected is set only to leave the loop.
                                 while (!wasConnected)
                                 {
-                                    if (_cts.Token.IsCancellationRequested)
+                                    if (cts.Token.IsCancellationRequested)
                                     {
                                         wasConnected = true;
                                         break;
@@ -291,14 +291,14 @@ namespace MireZa.TordeTra.Services.Proto.Domain
                                     // Blocks until internet is reachable again, checking every 5
                                     // s.
                                     await _internetConnection.WaitUntilInternetIsAvailable(_checkInternetTime[0], 0);
-                                    await details.Agent.Connect(details.Config, _osRelease, _appVersion, gatewayUUID, _cts.Token);
+                                    await details.Agent.Connect(details.Config, _osRelease, _appVersion, gatewayUUID, cts.Token);
                                     bool pingable = await _pingAdapter.PingAsync(privateIp, firstGatewayPrivateIp, true, metric);
                                     _logger.Debug($"Ping after connection result - {pingable}");
                                     if (pingable)
                                     {
                                         wasConnected = true;
                                         ConnectionStatus = ConnectionStatus.Connected;
-                                        sendDisconnected("connected", agentName, gatewayUUID);
+                                        sendMessage("connected", agentName, gatewayUUID);
                                         // As for WireGuard, a forced reconnect ends with this
                                         // success (the old process's exit also reports a failure).
                                         Interlocked.Exchange(ref details.ForceReconnect, 0);
@@ -335,26 +335,26 @@ namespace MireZa.TordeTra.Services.Proto.Domain
                         // that was cancelled (sleep, disconnect, a new connect) no longer owns the
                         // current details, so it only ends.
                         _logger.Debug(e);
-                        if (_cts.IsCancellationRequested)
+                        if (cts.IsCancellationRequested)
                             break;
-                        var err = _connectionDetails;
-                        if (err != null && err.Agent != null)
+                        var current = _connectionDetails;
+                        if (current != null && current.Agent != null)
                         {
-                            await Disconnect(err.Agent);
-                            sendDisconnected("disconnected", err.Agent.Name, gatewayUUID);
+                            await Disconnect(current.Agent);
+                            sendMessage("disconnected", current.Agent.Name, gatewayUUID);
                         }
                         else
                         {
                             EndConnectionCheckerThread();
                             ConnectionStatus = ConnectionStatus.Disconnected;
-                            sendDisconnected("disconnected", "", gatewayUUID);
+                            sendMessage("disconnected", "", gatewayUUID);
                         }
                     }
 
 
                 }
 
-            }, _cts.Token).ContinueWith(t => _logger.Warn("CheckConnection task faulted: " + t.Exception.GetBaseException()), TaskContinuationOptions.OnlyOnFaulted);
+            }, cts.Token).ContinueWith(t => _logger.Warn("CheckConnection task faulted: " + t.Exception.GetBaseException()), TaskContinuationOptions.OnlyOnFaulted);
         }
         /// <summary>
         /// Disconnect clears _connectionDetails, so a copy is made first and stored back

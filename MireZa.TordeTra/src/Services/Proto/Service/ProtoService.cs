@@ -47,7 +47,7 @@ public class ProtoService
         _internetConnection = internetConnection;
 
 
-        _vpnManager.OnTokenExpired += () => { this.OnTokenExpired?.Invoke(); };
+        _vpnManager.OnTokenExpired += () => { OnTokenExpired?.Invoke(); };
     }
     
     public void SetDeviceInfo(string appVersion, string deviceUUID, string os)
@@ -468,8 +468,8 @@ public class ProtoService
                         // whatever status the caller that cancelled it has set, not the
                         // Reconnecting written above.
                         if (token.IsCancellationRequested) return;
-                        var connectOutVpn = await ConnectFunction(agent, config, gatewayToSend, sendMessage, token);
-                        if (connectOutVpn)
+                        var connect = await ConnectFunction(agent, config, gatewayToSend, sendMessage, token);
+                        if (connect)
                         {
                             sendMessage("connected", agent.Name, gatewayToSend);
                             return;
@@ -613,8 +613,7 @@ public class ProtoService
             if (ignoreMfa)
             {
                 var orToken = await _webApiConfigClient.GetOrToken();
-                var newConfigs = await _webApiConfigClient.GetConfigs(agentName, gatewayUUID, failedGateways, otp, orToken, replaceDeviceId);
-                return newConfigs;
+                return await _webApiConfigClient.GetConfigs(agentName, gatewayUUID, failedGateways, otp, orToken, replaceDeviceId);
             }
 
             throw;
@@ -650,7 +649,7 @@ public class ProtoService
     // Tracked separately from _switchCts so Disconnect()/sleep can cancel the pending loop.
     // Cancelled in EnterSleepMode and Disconnect so stale reconnects don't fire after the user disconnects.
 
-    public bool AwakeFromSleepMode(Func<string, string, string, bool> sendDisconnected)
+    public bool AwakeFromSleepMode(Func<string, string, string, bool> sendMessage)
     {
         // Wake only reconnects when persistence is on and nothing is connected or connecting.
         if (!GetPersistent() || _vpnManager.ConnectionStatus != ConnectionStatus.Disconnected)
@@ -671,12 +670,11 @@ public class ProtoService
         {
             try
             {
-                var internetToken = _internetConnection.WaitUntilInternetIsAvailable(0, 0);
-                await internetToken.WaitAsync(cts.Token);
+                await _internetConnection.WaitUntilInternetIsAvailable(0, 0).WaitAsync(cts.Token);
                 cts.Token.ThrowIfCancellationRequested();
                 // PersistentConnect does not take the connection gate, so it can overlap with
                 // Connect or ReconnectToOtherGateway; its own status checks are the only guard.
-                await PersistentConnect(sendDisconnected);
+                await PersistentConnect(sendMessage);
             }
             catch (OperationCanceledException) { _logger.Info("Wake reconnect cancelled"); }
             finally

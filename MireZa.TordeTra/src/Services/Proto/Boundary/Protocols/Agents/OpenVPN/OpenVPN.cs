@@ -29,19 +29,19 @@ public class OpenVPN : IAgent, IDisposable
     public event Action OnTunnelFailed;
     
     private OpenVPNManagementClient? _managementClient;
-    private readonly ProtocolProcess _pp;
+    private readonly ProtocolProcess _protocolProcess;
     private readonly CertificateVerifier _certificateVerifier;
     private string _managementPassword;
     private readonly string _managementPasswordPath;
     private readonly string _credentialsPath;
     private readonly string _configPath;
     private readonly string _openVPNBinaryPath;
-    private int _openVPNPort;
+    private int _managementPort;
 
-    public OpenVPN(Logger logger, ProtocolProcess pp, CertificateVerifier certificateVerifier, string managementPasswordPath, string credentialsPath, string configPath, string openVPNBinaryPath)
+    public OpenVPN(Logger logger, ProtocolProcess protocolProcess, CertificateVerifier certificateVerifier, string managementPasswordPath, string credentialsPath, string configPath, string openVPNBinaryPath)
     {
         _logger = logger;
-        _pp = pp;
+        _protocolProcess = protocolProcess;
         _certificateVerifier = certificateVerifier;
         _managementPasswordPath = managementPasswordPath;
         _credentialsPath = credentialsPath;
@@ -49,7 +49,7 @@ public class OpenVPN : IAgent, IDisposable
         _openVPNBinaryPath = openVPNBinaryPath;
         // Placeholder until DoConnect takes the port from the config; the management client
         // connects to whatever port DoConnect stored.
-        _openVPNPort = 7000;
+        _managementPort = 7000;
     }
 
     public async Task<bool> Connect(IVPNConfig configuration, string os, string appVersion, string gatewayUUID, CancellationToken cancellationToken)
@@ -191,7 +191,7 @@ public class OpenVPN : IAgent, IDisposable
 
             // Must be set before ConnectManagementClient, which connects to this field rather than
             // to the config value.
-            _openVPNPort = config.ManagementPort;
+            _managementPort = config.ManagementPort;
             CreateCredentialsFile(config.VpnUsername, config.VpnPassword);
             CreateConfigFile(config);
 
@@ -208,13 +208,13 @@ public class OpenVPN : IAgent, IDisposable
             
             // Waits up to 30 s for the completion line; AUTH_FAILED in the output ends the wait
             // early.
-            var result  = await _pp.Connect(_openVPNBinaryPath, arguments,
+            var result  = await _protocolProcess.Connect(_openVPNBinaryPath, arguments,
                 "Initialization Sequence Completed", new[] { "AUTH_FAILED" },
                 VPNAgents.OpenVPN, 30000);
             
             // Rethrown past the general catch below so callers can tell an overlapping subnet
             // apart from an ordinary failure.
-            if (_pp.SubnetConflict)
+            if (_protocolProcess.SubnetConflict)
                 throw new SubnetConflictException("VPN subnet overlaps with a local network");
             
             _logger.Debug($"VpnUsername:{LogMask.Value(config.VpnUsername)}");
@@ -249,13 +249,13 @@ public class OpenVPN : IAgent, IDisposable
             try
             {
                 var client = new OpenVPNManagementClient(_logger);
-                await client.ConnectAsync(_openVPNPort, _managementPassword);
+                await client.ConnectAsync(_managementPort, _managementPassword);
                 // Subscribed only once ConnectAsync succeeds, so a half-open client never raises
                 // events.
                 client.OnUnexpectedState += HandleManagementUnexpectedState;
 
                 _managementClient = client;
-                _logger.Info($"OVPN: Management client connected on port {_openVPNPort}");
+                _logger.Info($"OVPN: Management client connected on port {_managementPort}");
                 return;
             }
             catch (Exception e)
@@ -313,7 +313,7 @@ public class OpenVPN : IAgent, IDisposable
             {
                 // Waits up to 30 s for the process to exit; ObjectDisposedException is ignored and
                 // does not count as an error.
-                await _pp.Disconnect("process exiting", 30000);
+                await _protocolProcess.Disconnect("process exiting", 30000);
 
             }
             catch (Exception e)
