@@ -593,9 +593,9 @@ public class ServiceModule
         await _protoService.EnterSleepMode();
     }
 
-    public void AwakeFromSleepMode(Func<string, string, string, bool> sendDisconnected)
+    public void AwakeFromSleepMode(Func<string, string, string, bool> sendMessage)
     {
-        _protoService.AwakeFromSleepMode(sendDisconnected);
+        _protoService.AwakeFromSleepMode(sendMessage);
     }
 
     public void SetUpdateMode(bool isUpdating)
