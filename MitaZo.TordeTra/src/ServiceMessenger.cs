@@ -58,7 +58,7 @@ public class ServiceMessenger
         try
         {
             _serviceSender.StopWritableClient();
-            _serviceSender.StopListnableServer();
+            _serviceSender.StopListenableServer();
             _logger.Info("Service messenger stopped");
         }
         catch (Exception ex)

@@ -416,7 +416,7 @@ public class Sender
         }
     }
 
-    public void StopListnableServer()
+    public void StopListenableServer()
     {
         try
         {

@@ -66,7 +66,7 @@ namespace MireZa.TordeTra.Messengers
                     // Both pipes are torn down and the listening server is recreated for each
                     // client session.
                     _clientSender.StopWritableClient();
-                    _clientSender.StopListnableServer();
+                    _clientSender.StopListenableServer();
                     // A service stop ends the loop here, with no new pipe and no client to wait for.
                     if (stoppingToken.IsCancellationRequested)
                         break;
@@ -105,7 +105,7 @@ namespace MireZa.TordeTra.Messengers
         public async Task Stop()
         {
             _clientSender.StopWritableClient();
-            _clientSender.StopListnableServer();
+            _clientSender.StopListenableServer();
             
             if (_isUpdating)
             {

@@ -272,7 +272,7 @@ public class UpdaterMessenger
         try
         {
             _updaterSender.StopWritableClient();
-            _updaterSender.StopListnableServer();
+            _updaterSender.StopListenableServer();
             _logger.Info("Updater messenger stopped");
         }
         catch (Exception e)

@@ -48,9 +48,9 @@ namespace MireZa.TordeTra.Updater
             return await _sender.ListeningToServer(stoppingToken);
         }
 
-        public void StopListnableServer()
+        public void StopListenableServer()
         {
-            _sender.StopListnableServer();
+            _sender.StopListenableServer();
         }
 
         public void StopWritableClient()

@@ -74,9 +74,9 @@ namespace MitaZo.TordeTra.Main
             return await _sender.ListeningToServer(stoppingToken);
         }
 
-        public void StopListnableServer()
+        public void StopListenableServer()
         {
-            _sender.StopListnableServer();
+            _sender.StopListenableServer();
         }
 
         public void StopWritableClient()

@@ -20,7 +20,7 @@ public class SenderTests : IDisposable
 
     public void Dispose()
     {
-        _sender.StopListnableServer();
+        _sender.StopListenableServer();
         _sender.StopWritableClient();
     }
 

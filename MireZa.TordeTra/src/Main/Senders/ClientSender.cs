@@ -72,9 +72,9 @@ public class ClientSender : IClientSender
         return await _sender.ListeningToServer(stoppingToken);
     }
 
-    public void StopListnableServer()
+    public void StopListenableServer()
     {
-        _sender.StopListnableServer();
+        _sender.StopListenableServer();
     }
 
     public void StopWritableClient()
